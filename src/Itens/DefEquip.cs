@@ -1,0 +1,45 @@
+using UnityEngine;
+
+namespace CysaNia.Itens;
+
+/// <summary>
+/// Definição de um equipamento Helheim, baseado num item vanilla. O <see cref="Tipo"/> é usado na montagem da
+/// receita. O <see cref="Conjunto"/> liga o item a um Efeito de Conjunto do Helheim (<see cref="Conjuntos"/>).
+/// </summary>
+internal sealed class DefEquip
+{
+    /// <summary>Prefab do item Helheim.</summary>
+    public string Prefab;
+    /// <summary>Prefab vanilla no qual o item é baseado.</summary>
+    public string Base;
+    /// <summary>Modelo próprio do item; <c>null</c> quando se usa o de <see cref="Base"/>.</summary>
+    public string Modelo;
+    /// <summary>
+    /// Nome and Chave are not assigned by the constructor and stay null unless set afterwards.
+    /// </summary>
+    public string Nome;                 // nome base (T2)
+    public string Chave;                // chave do nome localizado
+    public TipoReceita Tipo;
+    /// <summary>
+    /// Nenhum means Marca and Efeito do nothing for this item.
+    /// </summary>
+    public Conjunto Conjunto = Conjunto.Nenhum;
+    /// <summary>O tier da linha deste item (9 por padrão).</summary>
+    public int Tier = 9;
+    /// <summary>O <see cref="Modelo"/>, ou o <see cref="Base"/> quando não há modelo próprio.</summary>
+    public string ModeloOuBase => Modelo ?? Base;
+
+    /// <summary>
+    /// Parameters map by position: p → Prefab, b → Base, n → Nome, t → Tipo; Modelo stays null, so
+    /// ModeloOuBase falls back to Base.
+    /// </summary>
+    public DefEquip(string p, string b, string n,
+                    TipoReceita t, Conjunto c = Conjunto.Nenhum, int tier = 9)
+    { Prefab = p; Base = b; Nome = n; Tipo = t; Conjunto = c; Tier = tier; }
+
+    /// <summary>É uma arma (uma ou duas mãos, à distância, cajado).</summary>
+    public bool EhArma => Tipo == TipoReceita.Arma || Tipo == TipoReceita.Arma2M || Tipo == TipoReceita.Distancia || Tipo == TipoReceita.Cajado;
+
+    /// <summary>A linha deste item (<see cref="Equipamento.LinhaDo"/>).</summary>
+    public Linha Linha => Equipamento.LinhaDo(Tier);
+}

@@ -197,7 +197,7 @@ namespace CysaNia.Acampamento
                 int goldReq = Mathf.CeilToInt(valMat * needs * 1.5f * mult);
                 string matName = Localization.instance.Localize(
                     ObjectDB.instance.GetItemPrefab(matPrefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
-                lista.Add(Nova(tier, dia, baseIdx + 1, QuestKind.Gather, matPrefab,
+                lista.Add(Nova(tier, dia, baseIdx + 1, QuestKind.Delivery, matPrefab,
                                matName, needs, goldReq));
             }
 

@@ -105,7 +105,7 @@ namespace CysaNia.Chefes
                 if (fonte != null)
                 {
                     _trono = Enfeite(fonte, PrefabTrono);
-                    Criaturas.Criaturas.Corrompe(_trono, Sangue, 0.8f, 0.55f, bronzeLimpo: true, semCorDeAltar: false);
+                    Criaturas.Criaturas.Corrompe(_trono, Sangue, 0.8f, 0.55f, soOndeTemMapa: true, mapaCinza: false);
                     Luz(_trono, Sangue, 16f, 2f, 2.5f);
                     _trono.AddComponent<TronoDeHel>();
                 }
@@ -116,7 +116,7 @@ namespace CysaNia.Chefes
                 if (fonte != null)
                 {
                     _ossada = Enfeite(fonte, PrefabOssada);
-                    Criaturas.Criaturas.Corrompe(_ossada, Sangue, 0f, 0.50f, bronzeLimpo: false, semCorDeAltar: false);
+                    Criaturas.Criaturas.Corrompe(_ossada, Sangue, 0f, 0.50f, soOndeTemMapa: false, mapaCinza: false);
                     Luz(_ossada, Sangue, 10f, 1.2f, 3f);
                 }
             }
@@ -139,7 +139,7 @@ namespace CysaNia.Chefes
                         stand.m_guardianPower = _poder;
                         stand.m_name = "Pedra de Hel";
                     }
-                    Criaturas.Criaturas.Corrompe(_pedra, Sangue, 0f, 0.55f, bronzeLimpo: false, semCorDeAltar: false);
+                    Criaturas.Criaturas.Corrompe(_pedra, Sangue, 0f, 0.55f, soOndeTemMapa: false, mapaCinza: false);
                 }
             }
             // Every prefab is added to both m_prefabs and the hash table keyed by the stable name

@@ -57,7 +57,7 @@ internal static class MaeDaNinhada
         var ca = Anel.CentroDoNinho();
         // Center is read as (x, y) on the ground plane; negating it points the Ninho away from
         // that center. A zero center gives a zero vector, which LookRotation cannot face.
-        return Quaternion.LookRotation(new(-ca.x, 0f, -ca.y).normalized);
+        return Quaternion.LookRotation(new Vector3(-ca.x, 0f, -ca.y).normalized);
     }
 
     /// <summary>Ponto dentro do Ninho, coordenadas locais.</summary>
@@ -156,7 +156,7 @@ internal static class MaeDaNinhada
             _primordial = Copia(ovoFonte, PrefabOvoPrimordial, new[] { "EggHatch", "Destructible", "DropOnDestroyed" });
             // Scale multiplies the source scale, so the copy keeps the source's proportions.
             _primordial.transform.localScale = ovoFonte.transform.localScale * 5.0f;
-            Criaturas.Criaturas.Corrompe(_primordial, Violeta, 0.9f, 0.8f, aura: true);
+            Criaturas.Criaturas.Corrompe(_primordial, Violeta, 0.9f, 0.8f, soOndeTemMapa: false);
             Tinge(_primordial, Violeta, 12f);
             _primordial.AddComponent<OvoPrimordial>();
         }
@@ -174,7 +174,7 @@ internal static class MaeDaNinhada
                 // damage against the 3000 health.
                 d.m_damages = default;                      // sem resistências
             }
-            Criaturas.Criaturas.Corrompe(_ovo, Violeta, 1.2f, 0.7f, aura: true);
+            Criaturas.Criaturas.Corrompe(_ovo, Violeta, 1.2f, 0.7f, soOndeTemMapa: false);
             Tinge(_ovo, Violeta, 6f);
             _ovo.AddComponent<OvoDaNinhada>();
         }
@@ -183,7 +183,7 @@ internal static class MaeDaNinhada
         if (_costela == null && cena.GetPrefab("giant_ribs") is { } skylitch)
         {
             _costela = Copia(skylitch, PrefabCostela, new[] { "Destructible", "HoverText" });
-            Criaturas.Criaturas.Corrompe(_costela, Violeta, 0f, 0.55f, aura: false);
+            Criaturas.Criaturas.Corrompe(_costela, Violeta, 0f, 0.55f, soOndeTemMapa: true);
         }
 
         // A Pedra, com o troféu da Mãe no espeto, como a do Eikthyr.
@@ -206,7 +206,7 @@ internal static class MaeDaNinhada
                 espeto.m_guardianPower = _poder;
                 espeto.m_name = "Pedra da Mãe";
             }
-            Criaturas.Criaturas.Corrompe(_pedra, Violeta, 0f, 0.7f, aura: false);
+            Criaturas.Criaturas.Corrompe(_pedra, Violeta, 0f, 0.7f, soOndeTemMapa: true);
         }
 
         foreach (var go in new[] { _primordial, _ovo, _costela, _pedra })

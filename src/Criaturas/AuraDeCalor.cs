@@ -91,6 +91,17 @@ internal static partial class AuraDeCalor
 
     private static List<ParticleSystemVertexStream> _fluxos;
 
+    // Os fluxos de vértice que o material de calor lê (posição, cor e UV), montados uma vez.
+    private static List<ParticleSystemVertexStream> FluxosDoCalor()
+    {
+        return _fluxos ??= new List<ParticleSystemVertexStream>
+        {
+            ParticleSystemVertexStream.Position,
+            ParticleSystemVertexStream.Color,
+            ParticleSystemVertexStream.UV,
+        };
+    }
+
     internal static Material MaterialDeCalor()
     {
         // The material is built once and shared; every heat particle points at this same instance.

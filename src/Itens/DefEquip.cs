@@ -38,7 +38,7 @@ internal sealed class DefEquip
     { Prefab = p; Base = b; Nome = n; Tipo = t; Conjunto = c; Tier = tier; }
 
     /// <summary>É uma arma (uma ou duas mãos, à distância, cajado).</summary>
-    public bool EhArma => Tipo == TipoReceita.Arma || Tipo == TipoReceita.Arma2M || Tipo == TipoReceita.Distancia || Tipo == TipoReceita.Cajado;
+    public bool EhArma => Tipo == TipoReceita.Arma1M || Tipo == TipoReceita.Arma2M || Tipo == TipoReceita.Distancia || Tipo == TipoReceita.Cajado;
 
     /// <summary>A linha deste item (<see cref="Equipamento.LinhaDo"/>).</summary>
     public Linha Linha => Equipamento.LinhaDo(Tier);

@@ -18,7 +18,7 @@ namespace CysaNia.Viagem
             {
                 // Tier 9 lands beside the camp portal, on its exit side; one metre of height
                 // avoids spawning inside the ground.
-                Vector3 giro = Objetos.GiroDoAcampamento();
+                Quaternion giro = Objetos.GiroDoAcampamento();
                 return Objetos.Saida(Objetos.PortalDoAcampamento(), giro) + Vector3.up;
             }
 

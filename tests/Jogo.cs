@@ -1,0 +1,49 @@
+// The tests' start, as the program's: BepInEx's part (the plug-ins' GameObject) and the game's (the stand-in world's boot),
+// once for the whole run; the log is kept so tests can read what the mod wrote.
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LorviRo.Tests
+{
+    internal static class Jogo
+    {
+        public static readonly List<string> Log = new List<string>();
+        public static readonly List<string> Console = new List<string>();
+        private static bool _iniciado;
+
+        public static void Inicia()
+        {
+            if (_iniciado) return;
+            _iniciado = true;
+            BepInEx.Logging.Logger.LineWritten += l => { lock (Log) Log.Add(l); };
+            Terminal.LineAdded += l => Console.Add(l);
+            var bepinex = new GameObject("BepInEx_Manager");
+            bepinex.AddComponent<ValheimMMO.MmoPlugin>();
+            bepinex.AddComponent<CysaNia.Plugin>();
+            GameHost.Boot();
+        }
+
+        /// <summary>Types a line in the game's console and returns what the console printed for it.</summary>
+        public static List<string> Comando(string linha)
+        {
+            int antes = Console.Count;
+            global::Console.instance.TryRunCommand(linha);
+            return Console.Skip(antes).ToList();
+        }
+
+        /// <summary>Runs frames until the condition holds or the game time runs out.</summary>
+        public static bool Espera(System.Func<bool> ate, float segundos = 10f)
+        {
+            for (float t = 0f; t < segundos; t += 0.1f)
+            {
+                if (ate()) return true;
+                GameHost.Frame(0.1f);
+            }
+            return ate();
+        }
+    }
+}

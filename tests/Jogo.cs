@@ -14,11 +14,15 @@ namespace LorviRo.Tests
         public static readonly List<string> Log = new List<string>();
         public static readonly List<string> Console = new List<string>();
         private static bool _iniciado;
+        public static readonly string ArquivoDeConfig = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "com.fenvelor.helheim.cfg");
 
         public static void Inicia()
         {
             if (_iniciado) return;
             _iniciado = true;
+            // A user's edit of the config before the start (the ring starts 50 m further out).
+            System.IO.Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
+            System.IO.File.WriteAllText(ArquivoDeConfig, "[2 - Anel]\nRaioInterno = 10950\n");
             BepInEx.Logging.Logger.LineWritten += l => { lock (Log) Log.Add(l); };
             Terminal.LineAdded += l => Console.Add(l);
             var bepinex = new GameObject("BepInEx_Manager");
@@ -33,6 +37,14 @@ namespace LorviRo.Tests
             int antes = Console.Count;
             global::Console.instance.TryRunCommand(linha);
             return Console.Skip(antes).ToList();
+        }
+
+        /// <summary>Types a command and runs frames until the local player has landed from any teleport it started.</summary>
+        public static List<string> Viaja(string linha)
+        {
+            var saida = Comando(linha);
+            Espera(() => Player.m_localPlayer != null && !Player.m_localPlayer.IsTeleporting());
+            return saida;
         }
 
         /// <summary>Runs frames until the condition holds or the game time runs out.</summary>

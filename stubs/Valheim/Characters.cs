@@ -352,10 +352,12 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         m_seman?.Update(dt);
         UpdateLava(dt);
     }
-    /// <summary>The game's lava heat: outside lava it cools down by the base rate.</summary>
+    public float m_heatBuildupBase = 1.5f;
+    /// <summary>The game's lava heat: on lava it builds up, elsewhere it cools down by the base rate.</summary>
     public void UpdateLava(float dt)
     {
-        m_lavaHeatLevel = Mathf.Max(0f, m_lavaHeatLevel - dt * m_heatCooldownBase);
+        if (ZoneSystem.instance != null && ZoneSystem.instance.IsLava(transform.position)) m_lavaHeatLevel = Mathf.Min(1f, m_lavaHeatLevel + dt * m_heatBuildupBase);
+        else m_lavaHeatLevel = Mathf.Max(0f, m_lavaHeatLevel - dt * m_heatCooldownBase);
     }
 
     public bool IsOwner() => m_nview != null && m_nview.IsOwner();

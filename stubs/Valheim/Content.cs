@@ -34,6 +34,17 @@ public static class Content
         return go;
     }
 
+    /// <summary>A blank item: its ItemDrop with the game's shared values, in ObjectDB and the scene.</summary>
+    public static GameObject Item(string name, string token, ItemDrop.ItemData.ItemType type, int maxStack = 1, float weight = 1f)
+    {
+        var go = Prefab(name, true, typeof(Rigidbody), typeof(ItemDrop));
+        var s = go.GetComponent<ItemDrop>().m_itemData.m_shared;
+        s.m_name = token; s.m_itemType = type; s.m_maxStackSize = maxStack; s.m_weight = weight;
+        s.m_icons = new[] { Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f)) };
+        Items.Add(go);
+        return go;
+    }
+
     public static void Build()
     {
         if (PlayerPrefab != null) return;
@@ -47,7 +58,10 @@ public static class Content
             standGo.AddComponent<ItemStand>().m_name = stone;
         }
         Locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = "StartTemple", m_biome = Heightmap.Biome.Meadows, m_quantity = 1, m_iconAlways = true });
-        Environments.Add(new EnvSetup { m_name = "Clear", m_default = true });
+        foreach (var env in new[] { "Clear", "Twilight_Clear", "Darklands_dark", "Ashlands_ashrain", "Ashlands_misty" })
+            Environments.Add(new EnvSetup { m_name = env, m_default = env == "Clear", m_windMin = 0.1f, m_windMax = 0.6f });
+        Item("BoneFragments", "$item_bonefragments", ItemDrop.ItemData.ItemType.Material, 50, 0.5f);
+        Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999, 0.01f);
     }
 
     /// <summary>The game places the start temple once, with its eight stones around it.</summary>

@@ -136,6 +136,8 @@ public class ZRpc
 {
     private readonly Dictionary<int, Delegate> _handlers = new Dictionary<int, Delegate>();
     public ZRpc m_remote;
+    /// <summary>The ZNet of the process this end belongs to; while its handlers run it is ZNet.instance.</summary>
+    public ZNet m_owner;
     public static void Connect(ZRpc a, ZRpc b) { a.m_remote = b; b.m_remote = a; }
     public void Register(string name, Action<ZRpc> f) => _handlers[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<ZRpc, T> f) => _handlers[name.GetStableHashCode()] = f;
@@ -149,7 +151,10 @@ public class ZRpc
         var args = new object[parameters.Length + 1];
         args[0] = this;
         Array.Copy(parameters, 0, args, 1, parameters.Length);
-        d.DynamicInvoke(args);
+        var before = ZNet.instance;
+        if (m_owner != null) ZNet.instance = m_owner;
+        try { d.DynamicInvoke(args); }
+        finally { ZNet.instance = before; }
     }
     public bool IsConnected() => m_remote != null;
 }
@@ -194,6 +199,7 @@ public class ZNet : MonoBehaviour
     public void OnNewConnection(ZNetPeer peer)
     {
         m_peers.Add(peer);
+        peer.m_rpc.m_owner = this;
         peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
         peer.m_rpc.Register<int>("Error", (rpc, error) => m_connectionStatus = (ConnectionStatus)error);
         peer.m_rpc.Register("Disconnect", rpc => Disconnect(peer));

@@ -119,7 +119,8 @@ public class WorldGenerator
     }
     public AltBiome GetBiomeData(float wx, float wy)
         => GetBiomeSector(AltBiomeWorldData.WorldSpaceToMapSpace(wx), AltBiomeWorldData.WorldSpaceToMapSpace(wy), false)?.GetAltBiome();
-    public static bool IsAshlands(float x, float y) => instance != null && instance.GetBiome(x, y, 0.02f, false) == Heightmap.Biome.AshLands;
+    /// <summary>The Ashlands lie in the far south of the world, beyond its edge too.</summary>
+    public static bool IsAshlands(float x, float y) => y < -4000f && Mathf.Sqrt(x * x + y * y) > 6000f;
     public static bool IsDeepnorth(float x, float y) => instance != null && instance.GetBiome(x, y, 0.02f, false) == Heightmap.Biome.DeepNorth;
 }
 
@@ -229,8 +230,14 @@ public class ZoneSystem : MonoBehaviour
         hmap = Heightmap.FindHeightmap(p);
     }
     public bool IsBlocked(Vector3 p) => false;
-    public bool IsLava(Vector3 p, bool defaultTrue = false) => false;
-    public bool IsLava(ref Vector3 p, bool defaultTrue = false) => false;
+    /// <summary>Lava: Ashlands ground whose height mask marks it (alpha).</summary>
+    public bool IsLava(Vector3 p, bool defaultTrue = false)
+    {
+        if (WorldGenerator.instance == null || !WorldGenerator.IsAshlands(p.x, p.z)) return false;
+        WorldGenerator.instance.GetHeight(p.x, p.z, out Color mask);
+        return mask.a > 0.5f;
+    }
+    public bool IsLava(ref Vector3 p, bool defaultTrue = false) => IsLava(p, defaultTrue);
     public bool IsZoneLoaded(Vector3 point) => true;
     public bool InsideClearArea(List<ClearArea> areas, Vector3 point) => areas != null && areas.Any(a => Vector3.Distance(new Vector3(a.m_center.x, 0, a.m_center.z), new Vector3(point.x, 0, point.z)) < a.m_radius);
 
@@ -264,6 +271,8 @@ public class ZoneSystem : MonoBehaviour
         var root = new GameObject("_Zone" + zone);
         root.transform.position = GetZonePos(zone);
         var hm = root.AddComponent<Heightmap>();
+        var ctrl = ZNetScene.instance?.GetPrefab("_ZoneCtrl");
+        if (ctrl != null) Instantiate(ctrl, GetZonePos(zone), Quaternion.identity);
         var placed = new List<GameObject>();
         PlaceVegetation(zone, GetZonePos(zone), root.transform, hm, new List<ClearArea>(), SpawnMode.Full, placed);
     }
@@ -549,6 +558,7 @@ public class SpawnSystem : MonoBehaviour
         {
             if (!sd.m_enabled || sd.m_prefab == null) continue;
             if (EnvMan.IsDay() ? !sd.m_spawnAtDay : !sd.m_spawnAtNight) continue;
+            if ((sd.m_biome & WorldGenerator.instance.GetBiome(transform.position)) == 0) continue;
             string key = "b_" + sd.m_prefab.name + groupSalt;
             long last = zdo.GetLong(key, 0L);
             if ((currentTime.Ticks - last) / TimeSpan.TicksPerSecond < sd.m_spawnInterval) continue;
@@ -560,17 +570,19 @@ public class SpawnSystem : MonoBehaviour
             Spawn(sd, p, eventSpawners);
         }
     }
+    /// <summary>The game's spawn tick: the zone's lists, then the list of the biome modifier where the zone lies.</summary>
     private void Update()
     {
-        if (ZNet.instance == null) return;
+        if (ZNet.instance == null || WorldGenerator.instance == null) return;
         var now = new DateTime((long)(ZNet.instance.GetTimeSeconds() * TimeSpan.TicksPerSecond));
-        foreach (var list in SpawnSystemList.s_lists) UpdateSpawnList(list.m_spawners, now, false, list.name);
+        foreach (var list in m_spawnLists) if (list != null) UpdateSpawnList(list.m_spawners, now, false, "");
+        var alt = WorldGenerator.instance.GetBiomeData(transform.position.x, transform.position.z);
+        if (alt?.m_spawn != null) UpdateSpawnList(alt.m_spawn, now, false, "m" + alt.m_name);
     }
 }
 
 public class SpawnSystemList : MonoBehaviour
 {
-    public static readonly List<SpawnSystemList> s_lists = new List<SpawnSystemList>();
     public List<SpawnSystem.SpawnData> m_spawners = new List<SpawnSystem.SpawnData>();
 }
 

@@ -312,11 +312,11 @@ public static class Content
         // Vegetation of the world (the game's list) and of the Ashlands and Mistlands.
         foreach (var v in new[] { "AshlandsTree1", "AshlandsTree3", "AshlandsTree6", "AshlandsBranch1", "AshlandsBranch2", "LargeBone", "LargeBone_half01", "LargeBone_half02",
             "giant_helmet1", "giant_helmet2", "giant_sword1", "giant_sword2", "Skull1", "Skull2", "Charredskull", "Ashlands_rock1", "Ashlands_Pillar4", "Ashlands_ArchRoofDamaged",
-            "Ashlands_Ruins_Wall_Windows_Broken_4x6", "rock1_mountain", "rock4_coast", "Beech1", "MineRock_Copper", "Pickable_Flint", "YggaShoot1", "rock1_mistlands", "AshlandsBush1" })
+            "Ashlands_Ruins_Wall_Windows_Broken_4x6", "rock1_mountain", "rock4_coast", "Beech1", "MineRock_Tin", "Pickable_Flint", "YggaShoot1", "rock1_mistlands", "AshlandsBush1" })
             if (!NetPrefabs.Any(p => p.name == v)) Model(Prefab(v, true), "model", Color.gray, 2f);
         Child(NetPrefabs.First(p => p.name == "Pickable_Flint"), "pick", typeof(Pickable));
         foreach (var (v, biome) in new[] { ("rock1_mountain", Heightmap.Biome.Mountain), ("rock4_coast", Heightmap.Biome.Meadows), ("Beech1", Heightmap.Biome.Meadows),
-            ("MineRock_Copper", Heightmap.Biome.BlackForest), ("Pickable_Flint", Heightmap.Biome.Meadows), ("YggaShoot1", Heightmap.Biome.Mistlands), ("rock1_mistlands", Heightmap.Biome.Mistlands),
+            ("MineRock_Tin", Heightmap.Biome.BlackForest), ("Pickable_Flint", Heightmap.Biome.Meadows), ("YggaShoot1", Heightmap.Biome.Mistlands), ("rock1_mistlands", Heightmap.Biome.Mistlands),
             ("AshlandsTree1", Heightmap.Biome.AshLands), ("AshlandsBush1", Heightmap.Biome.AshLands), ("Ashlands_rock1", Heightmap.Biome.AshLands), ("LargeBone", Heightmap.Biome.AshLands),
             ("Skull1", Heightmap.Biome.AshLands), ("Charredskull", Heightmap.Biome.AshLands), ("giant_skull", Heightmap.Biome.AshLands), ("giant_ribs", Heightmap.Biome.AshLands) })
             Vegetation.Add(new ZoneSystem.ZoneVegetation { m_name = v, m_prefab = NetPrefabs.First(p => p.name == v), m_biome = biome, m_min = 1f, m_max = 3f });

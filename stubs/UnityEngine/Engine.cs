@@ -195,6 +195,8 @@ namespace UnityEngine
             Time.time += Time.deltaTime;
             Time.unscaledTime += dt;
             Time.fixedTime = Time.time;
+            // One physics step a frame, as long as the frame.
+            Time.fixedDeltaTime = Time.deltaTime;
             Time.frameCount++;
             var live = _live.ToList();
             foreach (var b in live)

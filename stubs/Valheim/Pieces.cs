@@ -349,15 +349,16 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
     public StatusEffect m_guardianPower;
     public ZNetView m_nview;
     private void Awake() { m_nview = GetComponent<ZNetView>() ?? GetComponentInParent<ZNetView>(); }
-    public bool HaveAttachment() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetString(ZDOVars.s_item, "") != "";
-    public string GetAttachedItem() => m_nview?.GetZDO()?.GetString(ZDOVars.s_item, "") ?? "";
+    /// <summary>The offered item is kept in the ZDO as the hash of its prefab's name.</summary>
+    public bool HaveAttachment() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_item, 0) != 0;
+    public string GetAttachedItem() { var g = ObjectDB.instance?.GetItemPrefab(m_nview?.GetZDO()?.GetInt(ZDOVars.s_item, 0) ?? 0); return g != null ? g.name : ""; }
     public bool CanAttach(ItemDrop.ItemData item) => m_supportedItems.Count == 0 || m_supportedItems.Any(s => s != null && s.m_itemData.m_shared.m_name == item.m_shared.m_name);
     /// <summary>Offering an item: a supported one is taken from the inventory and its name stored in the ZDO.</summary>
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
         if (HaveAttachment() || !CanAttach(item) || item.m_dropPrefab == null) return false;
         user.GetInventory().RemoveItem(item, 1);
-        m_nview.GetZDO().Set(ZDOVars.s_item, item.m_dropPrefab.name);
+        m_nview.GetZDO().Set(ZDOVars.s_item, item.m_dropPrefab.name.GetStableHashCode());
         GetComponentInParent<BossStone>()?.UpdateVisual();
         return true;
     }

@@ -20,9 +20,9 @@ namespace LorviRo.Tests
         {
             if (_iniciado) return;
             _iniciado = true;
-            // A user's edit of the config before the start (the ring starts 50 m further out).
+            // A user's edits of the config before the start: the ring starts 50 m further out, the Carniçal is tougher.
             System.IO.Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
-            System.IO.File.WriteAllText(ArquivoDeConfig, "[2 - Anel]\nRaioInterno = 10950\n");
+            System.IO.File.WriteAllText(ArquivoDeConfig, "[2 - Anel]\nRaioInterno = 10950\n[6 - Criaturas]\nVidaEDano = Helheim_Carnical=3100:260\n");
             BepInEx.Logging.Logger.LineWritten += l => { lock (Log) Log.Add(l); };
             Terminal.LineAdded += l => Console.Add(l);
             var bepinex = new GameObject("BepInEx_Manager");
@@ -45,6 +45,14 @@ namespace LorviRo.Tests
             var saida = Comando(linha);
             Espera(() => Player.m_localPlayer != null && !Player.m_localPlayer.IsTeleporting());
             return saida;
+        }
+
+        /// <summary>After a death, runs the game until the player is back, then puts him where he was.</summary>
+        public static void Renasce(Vector3 onde)
+        {
+            Espera(() => Player.m_localPlayer != null && !Player.m_localPlayer.IsDead(), 30f);
+            Player.m_localPlayer.transform.position = onde;
+            Player.m_localPlayer.SetGodMode(false);
         }
 
         /// <summary>Runs frames until the condition holds or the game time runs out.</summary>

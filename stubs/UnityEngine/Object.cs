@@ -383,7 +383,7 @@ namespace UnityEngine
         public static Object Clone(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject srcRoot = original is GameObject g ? g : ((Component)original)._gameObject;
+            GameObject srcRoot = original as GameObject ?? (original as Component)?._gameObject;
             if (srcRoot == null)
             {
                 if (original is Material mat) return new Material(mat) { name = mat.name + "(Clone)" };

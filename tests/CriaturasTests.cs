@@ -114,7 +114,7 @@ namespace LorviRo.Tests
                 Corrupcao.Define(eu, 0f);
                 Assert.InRange(Corre(10f), 10 * 0.2f * 1.25f * 3f - 0.8f, 10 * 0.2f * 1.25f * 3f + 0.8f);
                 env.m_debugTime = 0.5f;
-                eu.transform.position = Anel.Acampamento();
+                eu.transform.position = Anel.Acampamento() + Vector3.right * 8f;
                 Corrupcao.Define(eu, 50f);
                 Assert.InRange(Corre(5f), 50f - 15f - 3.1f, 50f - 15f + 3.1f);
                 eu.transform.position = volta;

@@ -9,6 +9,7 @@ using UnityEngine;
 var bepinex = new GameObject("BepInEx_Manager");
 Object.DontDestroyOnLoad(bepinex);
 bepinex.AddComponent<ValheimMMO.MmoPlugin>();
+bepinex.AddComponent<AdagasCruzadas.AdagasPlugin>();
 bepinex.AddComponent<CysaNia.Plugin>();
 
 GameHost.Boot();

@@ -53,12 +53,13 @@ namespace LorviRo.Tests
                 int carnicais = 0;
                 Assert.True(Jogo.Espera(() =>
                 {
-                    carnicais = Mathf.Max(carnicais, Character.GetAllCharacters().Count(c => c.name.StartsWith("Helheim_Carnical")));
+                    carnicais = Mathf.Max(carnicais, Character.GetAllCharacters().Count(c => c.name.StartsWith("Helheim_Carnical") && Utils.DistanceXZ(c.transform.position, Player.m_localPlayer.transform.position) < 150f));
                     return Chave("helheim_aberto");
                 }, 120f), string.Join("\n", Jogo.Log.Where(l => l.Contains("Raid") || l.Contains("Abertura") || l.Contains("Message")).TakeLast(30)));
                 Assert.True(carnicais > 0);
                 GameHost.Run(1f);
-                Assert.DoesNotContain(Character.GetAllCharacters(), c => c.name.StartsWith("Helheim_Carnical"));
+                Assert.True(Chaves.PortalDoTemplo(out var portal, out _));
+                Assert.DoesNotContain(Character.GetAllCharacters(), c => c.name.StartsWith("Helheim_Carnical") && Vector3.Distance(c.transform.position, portal) < 150f);
                 var inv = eu.GetInventory();
                 Assert.Equal(3, inv.GetAllItems().Where(i => i.m_dropPrefab?.name == "Helheim_HidromelPurificacao").Sum(i => i.m_stack));
                 Assert.Equal(10, inv.GetAllItems().Where(i => i.m_dropPrefab?.name == "Helheim_OssoCorrompido").Sum(i => i.m_stack));

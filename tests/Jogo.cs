@@ -20,13 +20,14 @@ namespace LorviRo.Tests
         {
             if (_iniciado) return;
             _iniciado = true;
-            // A user's edits of the config before the start: the ring starts 50 m further out, the Carniçal is tougher.
+            // A user's edits of the config before the start: the ring starts 50 m further out, the Carniçal is tougher, the gear hits harder.
             System.IO.Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
-            System.IO.File.WriteAllText(ArquivoDeConfig, "[2 - Anel]\nRaioInterno = 10950\n[6 - Criaturas]\nVidaEDano = Helheim_Carnical=3100:260\n");
+            System.IO.File.WriteAllText(ArquivoDeConfig, "[2 - Anel]\nRaioInterno = 10950\n[6 - Criaturas]\nVidaEDano = Helheim_Carnical=3100:260\n[7 - Equipamento]\nMultiplicadorDano = 1.5\n");
             BepInEx.Logging.Logger.LineWritten += l => { lock (Log) Log.Add(l); };
             Terminal.LineAdded += l => Console.Add(l);
             var bepinex = new GameObject("BepInEx_Manager");
             bepinex.AddComponent<ValheimMMO.MmoPlugin>();
+            bepinex.AddComponent<AdagasCruzadas.AdagasPlugin>();
             bepinex.AddComponent<CysaNia.Plugin>();
             GameHost.Boot();
         }

@@ -530,6 +530,21 @@ public class Humanoid : Character
         m_visEquipment.SetShoulderItem(m_shoulderItem?.m_dropPrefab != null ? m_shoulderItem.m_dropPrefab.name : "");
         m_visEquipment.SetHelmetItem(m_helmetItem?.m_dropPrefab != null ? m_helmetItem.m_dropPrefab.name : "");
         m_visEquipment.UpdateEquipmentVisuals();
+        UpdateEquipmentStatusEffects();
+    }
+    private readonly HashSet<StatusEffect> _equipEffects = new HashSet<StatusEffect>();
+    /// <summary>The game's equipment effects: each worn item's own, and a set's once enough of its pieces are worn.</summary>
+    public void UpdateEquipmentStatusEffects()
+    {
+        var worn = new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem }.Where(i => i != null).ToList();
+        var want = new HashSet<StatusEffect>(worn.Select(i => i.m_shared.m_equipStatusEffect).Where(e => e != null));
+        foreach (var set in worn.Where(i => !string.IsNullOrEmpty(i.m_shared.m_setName)).GroupBy(i => i.m_shared.m_setName))
+        {
+            var first = set.First().m_shared;
+            if (set.Count() >= first.m_setSize && first.m_setStatusEffect != null) want.Add(first.m_setStatusEffect);
+        }
+        foreach (var se in _equipEffects.Where(e => !want.Contains(e)).ToList()) { m_seman.RemoveStatusEffect(se.NameHash(), true); _equipEffects.Remove(se); }
+        foreach (var se in want.Where(e => !_equipEffects.Contains(e)).ToList()) { m_seman.AddStatusEffect(se); _equipEffects.Add(se); }
     }
 }
 

@@ -398,7 +398,7 @@ namespace UnityEngine
             root.name = srcRoot.name + "(Clone)";
             var pairs = map.Where(kv => kv.Key is Component).ToList();
             foreach (var kv in pairs)
-                if (!(kv.Key is Transform)) CopyFields(kv.Key, kv.Value, map);
+                if (!(kv.Key is Transform) || kv.Key is RectTransform) CopyFields(kv.Key, kv.Value, map);
             var t = root.transform;
             var st = srcRoot.transform;
             if (pos.HasValue)
@@ -430,7 +430,8 @@ namespace UnityEngine
                 Component n;
                 if (c is Transform st)
                 {
-                    var t = new Transform { localPosition = st.localPosition, localRotation = st.localRotation, localScale = st.localScale };
+                    var t = (Transform)Activator.CreateInstance(st.GetType(), true);
+                    t.localPosition = st.localPosition; t.localRotation = st.localRotation; t.localScale = st.localScale;
                     n = t;
                 }
                 else

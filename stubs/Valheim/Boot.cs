@@ -79,6 +79,15 @@ public static class GameHost
         WorldGenerator.Initialize(world);
         Content.Build();
 
+        // The main menu comes first, with its own database of the game's items.
+        var menu = new GameObject("_Menu");
+        menu.SetActive(false);
+        var menuDb = menu.AddComponent<ObjectDB>();
+        menuDb.m_items.AddRange(Content.Items);
+        menuDb.m_StatusEffects.AddRange(Content.StatusEffects);
+        menuDb.m_recipes.AddRange(Content.Recipes);
+        menu.SetActive(true);
+
         Root = new GameObject("_GameMain");
         Root.SetActive(false);
         Root.AddComponent<ZNet>();
@@ -112,8 +121,11 @@ public static class GameHost
 
         new ZDOMan(1000001L);
         new ZRoutedRpc(true);
-        // The components wake in the order added: ZNet, ZNetScene, ObjectDB, ZoneSystem, EnvMan, RandEventSystem, Game...
+        // The world's scene: its components wake in the order added (ZNet, ZNetScene, ObjectDB, ZoneSystem, EnvMan,
+        // RandEventSystem, Game...), and its database takes the menu's.
         Root.SetActive(true);
+        db.CopyOtherDB(menuDb);
+        UnityEngine.Object.DestroyImmediate(menu);
         zs.SetupLocations();
         Content.PlaceStartTemple(zs);
         events.Start();

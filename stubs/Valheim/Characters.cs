@@ -431,8 +431,18 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     {
         m_dead = true;
         if (!string.IsNullOrEmpty(m_defeatSetGlobalKey)) ZoneSystem.instance?.SetGlobalKey(m_defeatSetGlobalKey);
-        m_deathEffects?.Create(transform.position, transform.rotation, transform);
-        GetComponent<CharacterDrop>()?.OnDeath();
+        var drop = GetComponent<CharacterDrop>();
+        bool ragdoll = false;
+        foreach (var go in m_deathEffects?.Create(transform.position, transform.rotation, transform) ?? Array.Empty<GameObject>())
+        {
+            var r = go.GetComponent<Ragdoll>();
+            if (r == null) continue;
+            go.transform.localScale = transform.localScale;
+            r.Setup(m_body != null ? m_body.velocity : Vector3.zero, 0f, 0f, 0f, drop, m_level, IsTamed());
+            ragdoll = true;
+        }
+        // With a corpse the loot waits in it; without one it drops at once.
+        if (!ragdoll) drop?.OnDeath();
         m_onDeath?.Invoke();
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
     }
@@ -655,13 +665,30 @@ public class Ragdoll : MonoBehaviour
     public ZNetView m_nview;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
     public void Start() { Invoke(nameof(DestroyNow), m_ttl); }
-    /// <summary>The dying character hands on its place, speed, health ratio and its loot's owner.</summary>
+    /// <summary>The dying character hands on its speed, colour and loot: the loot is rolled now and kept in the corpse's ZDO.</summary>
     public void Setup(Vector3 velocity, float hue, float saturation, float value, CharacterDrop characterDrop, int level = 1, bool tamed = false)
     {
-        if (characterDrop != null && m_nview?.GetZDO() != null) m_nview.GetZDO().Set("drops", characterDrop.m_drops.Count);
+        if (characterDrop == null || m_nview?.GetZDO() == null) return;
+        var loot = characterDrop.GenerateDropList();
+        var zdo = m_nview.GetZDO();
+        zdo.Set("drops", loot.Count);
+        for (int i = 0; i < loot.Count; i++) { zdo.Set("drop_hash" + i, loot[i].Key.name.GetStableHashCode()); zdo.Set("drop_amount" + i, loot[i].Value); }
     }
+    /// <summary>The corpse goes: its loot drops where it lies.</summary>
     public void DestroyNow()
     {
+        var zdo = m_nview?.GetZDO();
+        if (zdo != null && ZNetScene.instance != null)
+        {
+            var loot = new List<KeyValuePair<GameObject, int>>();
+            for (int i = 0; i < zdo.GetInt("drops", 0); i++)
+            {
+                var prefab = ZNetScene.instance.GetPrefab(zdo.GetInt("drop_hash" + i, 0));
+                if (prefab != null) loot.Add(new KeyValuePair<GameObject, int>(prefab, zdo.GetInt("drop_amount" + i, 1)));
+            }
+            zdo.Set("drops", 0);
+            CharacterDrop.DropItems(loot, transform.position + Vector3.up * 0.5f, 0.5f, false);
+        }
         m_removeEffect?.Create(transform.position, transform.rotation);
         if (ZNetScene.instance != null && GetComponent<ZNetView>() != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);

@@ -105,6 +105,9 @@ public static class Content
         var vis = go.GetComponent<VisEquipment>();
         vis.m_helmet = head.transform; vis.m_rightHand = Child(s3, "RightHand").transform; vis.m_leftHand = Child(s3, "LeftHand").transform;
         if (weapon != null) go.GetComponent<Humanoid>().m_defaultItems = new[] { Items.First(i => i.name == weapon) };
+        var corpse = Prefab(name + "_ragdoll", true, typeof(Ragdoll));
+        Model(corpse, "body", new Color(0.4f, 0.4f, 0.4f), 2f);
+        c.m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = corpse }, new EffectList.EffectData { m_prefab = Prefab("vfx_" + name + "_death", false) } };
         return go;
     }
 

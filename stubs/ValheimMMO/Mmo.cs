@@ -383,14 +383,21 @@ namespace ValheimMMO.Quests
 
 namespace ValheimMMO.Dungeons
 {
-    /// <summary>Boss scaling: a boss gets more health for each player nearby beyond the first.</summary>
+    /// <summary>Boss scaling: half again the health for each player nearby beyond the first, and 1% for each level of
+    /// their average above the first; once per boss (kept in its ZDO).</summary>
     public static class BossScaling
     {
         public static void Attach(Character c)
         {
-            if (c == null || !c.IsBoss()) return;
-            int players = Math.Max(1, Player.GetAllPlayers().Count(p => Vector3.Distance(p.transform.position, c.transform.position) < 100f));
-            if (players > 1) c.SetMaxHealth(c.GetMaxHealth() * (1f + 0.5f * (players - 1)));
+            var zdo = c != null ? c.m_nview?.GetZDO() : null;
+            if (zdo == null || !c.IsBoss() || zdo.GetBool("mmo_scaled", false)) return;
+            var near = Player.GetAllPlayers().Where(p => Vector3.Distance(p.transform.position, c.transform.position) < 100f).ToList();
+            int players = Math.Max(1, near.Count);
+            float level = near.Count > 0 ? (float)near.Average(p => PlayerProgress.Get(p).Level) : 1f;
+            float max = c.GetMaxHealth() * (1f + 0.5f * (players - 1)) * (1f + 0.01f * (level - 1f));
+            c.SetMaxHealth(max);
+            c.SetHealth(max);
+            zdo.Set("mmo_scaled", true);
         }
     }
 }

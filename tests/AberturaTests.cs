@@ -90,6 +90,7 @@ namespace LorviRo.Tests
         public void Abertura_garante_os_objetos_e_resetar_os_remove()
         {
             Jogo.Inicia();
+            Jogo.Comando("helheim resetar");
             Jogo.Comando("helheim abrir");
             GameHost.Run(3f);
             var tipos = Marcados().Select(Marca.De).ToList();

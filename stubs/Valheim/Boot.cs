@@ -31,10 +31,20 @@ public class Game : MonoBehaviour
         if (afterDeath || Player.m_localPlayer != null) m_respawnAfterDeath = true;
         if (delay <= 0f) _RequestRespawn(); else Invoke(nameof(_RequestRespawn), delay);
     }
+    /// <summary>The player's profile: what the local player saved, loaded into the next one that spawns.</summary>
+    public byte[] m_playerProfile;
     public void _RequestRespawn()
     {
         m_respawnWait = 0f;
-        if (Player.m_localPlayer != null && Player.m_localPlayer.IsDead()) ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject);
+        var p = Player.m_localPlayer;
+        if (p != null && p.IsDead())
+        {
+            var pkg = new ZPackage();
+            p.Save(pkg);
+            m_playerProfile = pkg.GetArray();
+            ZNetScene.instance.Destroy(p.gameObject);
+            Player.m_localPlayer = null;
+        }
         m_requestRespawn = true;
     }
     private bool m_requestRespawn;
@@ -64,6 +74,7 @@ public class Game : MonoBehaviour
         var go = Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity);
         var p = go.GetComponent<Player>();
         p.SetLocalPlayer();
+        if (m_playerProfile != null) p.Load(new ZPackage(m_playerProfile));
         m_firstSpawn = false;
         return p;
     }

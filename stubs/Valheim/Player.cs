@@ -211,16 +211,28 @@ public class Player : Humanoid
         m_tombstone = go;
     }
 
+    /// <summary>The player's saved data: custom data, the inventory's items and the skills.</summary>
     public void Load(ZPackage pkg)
     {
         int n = pkg.ReadInt();
         m_customData.Clear();
         for (int i = 0; i < n; i++) m_customData[pkg.ReadString()] = pkg.ReadString();
+        m_inventory.RemoveAll();
+        n = pkg.ReadInt();
+        for (int i = 0; i < n; i++) m_inventory.AddItem(pkg.ReadString(), pkg.ReadInt(), pkg.ReadInt());
+        n = pkg.ReadInt();
+        for (int i = 0; i < n; i++) { var t = (Skills.SkillType)pkg.ReadInt(); float level = pkg.ReadSingle(); if (m_skills != null) m_skills.GetSkill(t).m_level = level; }
     }
     public void Save(ZPackage pkg)
     {
         pkg.Write(m_customData.Count);
         foreach (var kv in m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        var items = m_inventory.GetAllItems().Where(i => i.m_dropPrefab != null).ToList();
+        pkg.Write(items.Count);
+        foreach (var it in items) { pkg.Write(it.m_dropPrefab.name); pkg.Write(it.m_stack); pkg.Write(it.m_quality); }
+        var skills = m_skills != null ? m_skills.GetSkillList() : new List<Skills.Skill>();
+        pkg.Write(skills.Count);
+        foreach (var s in skills) { pkg.Write((int)s.m_type); pkg.Write(s.m_level); }
     }
 }
 

@@ -44,7 +44,8 @@ namespace LorviRo.Tests
             finally { Player.m_localPlayer = eu; }
         }
 
-        // S3: "helheim teste" starts the in-game suite through ValheimMMO's runner.
+        // S3 and T1: "helheim teste <filter>" starts the selected in-game cases on ValheimMMO's runner, which reports
+        // them in the log down to the totals.
         [Fact]
         public void Teste_inicia_a_suite_pelo_MmoTest()
         {

@@ -1,0 +1,43 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace LorviRo.Tests
+{
+    public class DiagnosticoTests
+    {
+        // T2: started with -mmotest, the program runs Vigia and Rastro; without the flag (this process) neither runs.
+        [Fact]
+        public void Com_mmotest_vigia_e_rastro_ligam()
+        {
+            Jogo.Inicia();
+            Assert.DoesNotContain(Jogo.Log, l => l.Contains("[Vigia] ligado") || l.Contains("[Rastro]"));
+            var raiz = Path.GetFullPath(Path.Combine(System.AppContext.BaseDirectory, "..", "..", "..", ".."));
+            var pasta = Directory.CreateTempSubdirectory("lorviro-t2").FullName;
+            var dll = Path.Combine(raiz, "example", "bin", "Debug", "net10.0", "Example.dll");
+            var psi = new ProcessStartInfo("dotnet", $"\"{dll}\" -mmotest") { WorkingDirectory = pasta, RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            using var programa = Process.Start(psi);
+            programa.StandardInput.WriteLine("helheim info");
+            programa.StandardInput.WriteLine("quit");
+            var saida = programa.StandardOutput.ReadToEnd();
+            Assert.True(programa.WaitForExit(120000));
+            Assert.Contains("[Vigia] ligado (modo de teste).", saida);
+            Assert.Matches(@"\[Rastro\] [1-9]\d* metodo\(s\) marcados", saida);
+        }
+
+        // T2: a photo of the in-game suites is the screen's size, written to BepInEx/helheim-prints.
+        [Fact]
+        public void Foto_vai_para_helheim_prints()
+        {
+            Jogo.Inicia();
+            var arquivo = Path.Combine(BepInEx.Paths.BepInExRootPath, "helheim-prints", "t2.png");
+            CysaNia.Plugin.Instance.StartCoroutine(CysaNia.Testing.TelaTests.Print("t2"));
+            Assert.True(Jogo.Espera(() => File.Exists(arquivo), 5f));
+            var png = File.ReadAllBytes(arquivo);
+            int Be(int o) => png[o] << 24 | png[o + 1] << 16 | png[o + 2] << 8 | png[o + 3];
+            Assert.Equal((Screen.width, Screen.height), (Be(16), Be(20)));
+        }
+    }
+}

@@ -82,7 +82,8 @@ namespace LorviRo.Tests
             finally { eu.transform.position = volta; }
         }
 
-        // W6: the map's scale reaches the ring, the ring is painted, the cache mark is written, and the saved
+        // W6: the map's scale reaches the ring, the ring is painted, the cache mark is written (another ring setting
+        // rejects the cache), and the saved
         // map keeps its explored points when read back at another scale.
         [Fact]
         public void Mapa_alcanca_o_anel_e_guarda_a_escala()
@@ -91,6 +92,10 @@ namespace LorviRo.Tests
             var m = Minimap.instance;
             Assert.True(m.m_textureSize * m.m_pixelSize / 2f >= Anel.Rout);
             Assert.True(File.Exists(m.m_cachedMinimapMetaPath + "_helheim"));
+            CysaNia.Cfg.RaioInterno.Value += 100f;
+            try { Assert.False(m.TryLoadMinimapTextureData()); }
+            finally { CysaNia.Cfg.RaioInterno.Value -= 100f; }
+            Assert.True(m.TryLoadMinimapTextureData());
             var anel = NoTier(11);
             m.WorldToPixel(anel, out int ax, out int ay);
             Assert.Equal((Color)Minimapa.Cor(11), m.m_mapTexture.GetPixel(ax, ay));

@@ -127,7 +127,7 @@ namespace LorviRo.Tests
         }
 
         // K2: the status effect shows the value; regen falls from 50 and food health from 75; at 100 the player
-        // bleeds; a Helheim creature's hit adds PorGolpe; death resets it.
+        // bleeds and the Eco comes; a Helheim creature's hit adds PorGolpe; death resets it.
         [Fact]
         public void Efeitos_por_estagio_golpe_e_morte()
         {
@@ -164,8 +164,9 @@ namespace LorviRo.Tests
                 eu.SetHealth(eu.GetMaxHealth());
                 Corrupcao.Define(eu, 100f);
                 float vida = eu.GetHealth();
-                GameHost.Run(1.1f);
+                GameHost.Run(21f);
                 Assert.True(eu.GetHealth() < vida);
+                Assert.NotNull(CysaNia.Corrupcao.Eco.Vivo(eu.transform.position));
                 eu.OnDeath();
                 Assert.Equal(0f, Corrupcao.Valor(eu));
             }

@@ -75,7 +75,7 @@ namespace LorviRo.Tests
         }
 
         // P4: the tier-9 emissary's quests are the expedition's three, the same all day, with their state kept;
-        // no hunt for tier 9; the window's title; tiers 9..12 are named Helheim.
+        // loading the player drops the cached ones; no hunt for tier 9; the window's title; tiers 9..12 are named Helheim.
         [Fact]
         public void Missoes_do_helheim_no_tier_9()
         {
@@ -90,6 +90,11 @@ namespace LorviRo.Tests
             Assert.True(QuestSystem.Accept(Eu, hoje[0], out _));
             Assert.True(QuestSystem.TodayFor(Eu, 9)[0].Accepted);
             QuestSystem.Abandon(Eu, hoje[0], out _);
+            Assert.Same(hoje[1], QuestSystem.TodayFor(Eu, 9)[1]);
+            var perfil = new ZPackage();
+            Eu.Save(perfil);
+            Eu.Load(new ZPackage(perfil.GetArray()));
+            Assert.NotSame(hoje[1], QuestSystem.TodayFor(Eu, 9)[1]);
             Assert.Null(ValheimMMO.Hunts.HuntSystem.For(9));
             Assert.NotNull(ValheimMMO.Hunts.HuntSystem.For(8));
             QuestNpcUI.Open(9);
@@ -130,7 +135,7 @@ namespace LorviRo.Tests
         }
 
         // E2: equipping the reins in Helheim calls the tier's mount at its speed and mounts the player; it takes no
-        // damage; it goes without the reins.
+        // damage; left too far behind it comes back beside the player; it goes without the reins.
         [Fact]
         public void Redeas_chamam_a_montaria_que_nao_apanha()
         {
@@ -150,6 +155,9 @@ namespace LorviRo.Tests
                 golpe.m_damage.m_slash = 500f;
                 c.Damage(golpe);
                 Assert.Equal(vida, c.GetHealth());
+                Eu.StopDoodadControl();
+                Eu.transform.position += Vector3.right * (CysaNia.Cfg.MontariaDistancia.Value + 20f);
+                Assert.True(Jogo.Espera(() => Montaria.DoJogador(Eu) is { } m && m != montaria && Vector3.Distance(m.transform.position, Eu.transform.position) < 10f, 5f));
                 Eu.UnequipItem(redeas);
                 Assert.True(Jogo.Espera(() => Montaria.DoJogador(Eu) == null, 5f));
             }

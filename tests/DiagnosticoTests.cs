@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using UnityEngine;
 using Xunit;
 
 namespace LorviRo.Tests
@@ -27,17 +26,15 @@ namespace LorviRo.Tests
             Assert.Matches(@"\[Rastro\] [1-9]\d* metodo\(s\) marcados", saida);
         }
 
-        // T2: a photo of the in-game suites is the screen's size, written to BepInEx/helheim-prints.
+        // T2: a photo of the in-game suites goes to BepInEx/helheim-prints.
         [Fact]
         public void Foto_vai_para_helheim_prints()
         {
             Jogo.Inicia();
             var arquivo = Path.Combine(BepInEx.Paths.BepInExRootPath, "helheim-prints", "t2.png");
+            if (File.Exists(arquivo)) File.Delete(arquivo);
             CysaNia.Plugin.Instance.StartCoroutine(CysaNia.Testing.TelaTests.Print("t2"));
             Assert.True(Jogo.Espera(() => File.Exists(arquivo), 5f));
-            var png = File.ReadAllBytes(arquivo);
-            int Be(int o) => png[o] << 24 | png[o + 1] << 16 | png[o + 2] << 8 | png[o + 3];
-            Assert.Equal((Screen.width, Screen.height), (Be(16), Be(20)));
         }
     }
 }

@@ -25,10 +25,13 @@ new Thread(() =>
 
 var clock = Stopwatch.StartNew();
 double last = 0;
+int settled = 0;
 while (true)
 {
-    // A typed line waits while the player is still on his way (a teleport lands after a short load).
-    bool busy = Player.m_localPlayer == null || Player.m_localPlayer.IsTeleporting();
+    // A typed line waits while the player is still on his way (a teleport lands after a short load)
+    // and for a few frames after he lands, as the world around him catches up.
+    settled = Player.m_localPlayer == null || Player.m_localPlayer.IsTeleporting() ? 0 : settled + 1;
+    bool busy = settled < 3;
     if (!busy && lines.TryTake(out var typed))
     {
         if (typed.Trim() == "quit") break;

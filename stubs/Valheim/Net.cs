@@ -483,12 +483,12 @@ public class ZNetScene : MonoBehaviour
     {
         if (ZDOMan.instance == null) return;
         var refPos = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
-        foreach (var kv in m_instances.ToList())
-            if (kv.Value == null || !kv.Key.IsValid())
-            {
-                m_instances.Remove(kv.Key);
-                if (kv.Value != null) UnityEngine.Object.Destroy(kv.Value.gameObject);
-            }
+        // A destroyed view takes itself out (OnDestroy); an entry without a view stays until its ZDO goes.
+        foreach (var kv in m_instances.Where(kv => !kv.Key.IsValid()).ToList())
+        {
+            m_instances.Remove(kv.Key);
+            if (kv.Value != null) UnityEngine.Object.Destroy(kv.Value.gameObject);
+        }
         foreach (var zdo in ZDOMan.instance.m_objectsByID.Values.ToList())
         {
             if (m_instances.ContainsKey(zdo)) continue;

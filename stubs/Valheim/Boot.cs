@@ -93,10 +93,7 @@ public static class GameHost
         // The main menu comes first, with its own database of the game's items.
         var menu = new GameObject("_Menu");
         menu.SetActive(false);
-        var menuDb = menu.AddComponent<ObjectDB>();
-        menuDb.m_items.AddRange(Content.Items);
-        menuDb.m_StatusEffects.AddRange(Content.StatusEffects);
-        menuDb.m_recipes.AddRange(Content.Recipes);
+        var menuDb = Database(menu);
         menu.SetActive(true);
 
         Root = new GameObject("_GameMain");
@@ -105,10 +102,7 @@ public static class GameHost
         var scene = Root.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(Content.NetPrefabs);
         scene.m_nonNetViewPrefabs.AddRange(Content.OtherPrefabs);
-        var db = Root.AddComponent<ObjectDB>();
-        db.m_items.AddRange(Content.Items);
-        db.m_StatusEffects.AddRange(Content.StatusEffects);
-        db.m_recipes.AddRange(Content.Recipes);
+        var db = Database(Root);
         var zs = Root.AddComponent<ZoneSystem>();
         zs.m_vegetation.AddRange(Content.Vegetation);
         zs.m_locations.AddRange(Content.Locations);
@@ -143,6 +137,16 @@ public static class GameHost
         game.Start();
         Terminal.InitTerminal();
         Frame(0.02f);
+    }
+
+    /// <summary>A database of the game's items, status effects and recipes, on an object not yet awake.</summary>
+    private static ObjectDB Database(GameObject go)
+    {
+        var db = go.AddComponent<ObjectDB>();
+        db.m_items.AddRange(Content.Items);
+        db.m_StatusEffects.AddRange(Content.StatusEffects);
+        db.m_recipes.AddRange(Content.Recipes);
+        return db;
     }
 
     /// <summary>Runs one frame of the game.</summary>

@@ -227,10 +227,12 @@ namespace LorviRo.Tests
                 Assert.True(Mathf.Abs(alturas[0] - alturas[1]) >= 40f);
 
                 var onde = rei.transform.position;
+                int antes = Jogo.Log.Count;
                 rei.SetHealth(0f);
                 GameHost.Run(1f);
+                Assert.Contains(Jogo.Log.Skip(antes), l => l.Contains("[Corpos] ") && l.Contains("de chefe ou gigante") && l.Contains("finalizado ao nascer"));
                 Assert.DoesNotContain(Object.FindObjectsByType<Ragdoll>(FindObjectsSortMode.None), r => Vector3.Distance(r.transform.position, onde) < 5f);
-                Assert.Contains(ItemDrop.s_instances, d => d != null && Vector3.Distance(d.transform.position, onde) < 5f);
+                Assert.Contains(ItemDrop.s_instances, d => d != null && d.name.StartsWith("Helheim_TrofeuRei") && Vector3.Distance(d.transform.position, onde) < 5f);
 
                 var velho = Object.Instantiate(ZNetScene.instance.GetPrefab("Draugr_ragdoll"), Eu.transform.position + Vector3.right * 6f, Quaternion.identity);
                 GameHost.Run(1f);

@@ -120,6 +120,7 @@ public class HitData
     public HitData Clone() => (HitData)MemberwiseClone();
 }
 
+[Serializable]
 public class EffectList
 {
     [Serializable]
@@ -474,6 +475,16 @@ public class Humanoid : Character
         base.Awake();
         m_visEquipment = GetComponent<VisEquipment>();
         if (m_inventory == null) m_inventory = new Inventory("Inventory", null, 8, 4);
+    }
+    /// <summary>The game's start of a creature: its owner gives it its default items, one random weapon, shield and set, and equips them.</summary>
+    public void Start()
+    {
+        if (IsPlayer() || !IsOwner()) return;
+        var give = new List<GameObject>(m_defaultItems ?? Array.Empty<GameObject>());
+        foreach (var pool in new[] { m_randomWeapon, m_randomShield })
+            if (pool != null && pool.Length > 0) give.Add(pool[UnityEngine.Random.Range(0, pool.Length)]);
+        if (m_randomSets != null && m_randomSets.Length > 0) give.AddRange(m_randomSets[UnityEngine.Random.Range(0, m_randomSets.Length)].m_items ?? Array.Empty<GameObject>());
+        foreach (var prefab in give) EquipItem(m_inventory.AddItem(prefab, 1));
     }
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem ?? m_unarmedWeapon;

@@ -283,6 +283,7 @@ public class Smelter : MonoBehaviour
     public void OnAddOre(Humanoid user, ItemDrop.ItemData item) => m_nview?.GetZDO()?.Set("ore", item.m_dropPrefab != null ? item.m_dropPrefab.name : "");
 }
 
+[Serializable]
 public class DropTable
 {
     [Serializable]
@@ -334,7 +335,23 @@ public class Destructible : MonoBehaviour, IDestructible
 }
 public class DropOnDestroyed : MonoBehaviour { public DropTable m_dropWhenDestroyed = new DropTable(); }
 public class MineRock : MonoBehaviour { public float m_health = 2f; public int m_minToolTier; public DropTable m_dropItems = new DropTable(); }
-public class MineRock5 : MonoBehaviour { public string m_name = ""; public float m_health = 2f; public int m_minToolTier; public DropTable m_dropItems = new DropTable(); public HitData.DamageModifiers m_damageModifiers; }
+public class MineRock5 : MonoBehaviour
+{
+    public string m_name = ""; public float m_health = 2f; public int m_minToolTier; public DropTable m_dropItems = new DropTable(); public HitData.DamageModifiers m_damageModifiers;
+    /// <summary>The game's mining: hits wear the rock down, and when it breaks its drop table falls where it stood.</summary>
+    public void Damage(HitData hit)
+    {
+        var zdo = GetComponent<ZNetView>()?.GetZDO();
+        if (zdo == null || hit.m_toolTier < m_minToolTier) return;
+        var d = hit.m_damage;
+        m_damageModifiers.ApplyTo(ref d);
+        float h = zdo.GetFloat(ZDOVars.s_health, m_health) - d.GetTotalDamage();
+        zdo.Set(ZDOVars.s_health, h);
+        if (h > 0f) return;
+        foreach (var item in m_dropItems.GetDropList()) Instantiate(item, transform.position + Vector3.up, Quaternion.identity);
+        ZNetScene.instance?.Destroy(gameObject);
+    }
+}
 public class Pickable : MonoBehaviour { public GameObject m_itemPrefab; public int m_amount = 1; }
 public class Chair : MonoBehaviour { public string m_name = "Chair"; public Transform m_attachPoint; }
 public class LodFadeInOut : MonoBehaviour { }

@@ -25,13 +25,13 @@ new Thread(() =>
 
 var clock = Stopwatch.StartNew();
 double last = 0;
-int settled = 0;
+float landed = 0f;
 while (true)
 {
     // A typed line waits while the player is still on his way (a teleport lands after a short load)
-    // and for a few frames after he lands, as the world around him catches up.
-    settled = Player.m_localPlayer == null || Player.m_localPlayer.IsTeleporting() ? 0 : settled + 1;
-    bool busy = settled < 3;
+    // and for two seconds after he lands, as the world around him catches up and the game lets him teleport again.
+    if (Player.m_localPlayer == null || Player.m_localPlayer.IsTeleporting()) landed = Time.time;
+    bool busy = Time.time - landed < 2f;
     if (!busy && lines.TryTake(out var typed))
     {
         if (typed.Trim() == "quit") break;

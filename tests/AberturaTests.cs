@@ -135,7 +135,7 @@ namespace LorviRo.Tests
                 templo.Teleport(eu);
                 Jogo.Espera(() => !eu.IsTeleporting());
                 Assert.True(Vector3.Distance(eu.transform.position, CysaNia.Mundo.Anel.Acampamento()) < 30f);
-                GameHost.Run(1f);
+                GameHost.Run(2f);
                 Instancia<TeleportWorld>(TipoObjeto.PortalAcampamento).Teleport(eu);
                 Jogo.Espera(() => !eu.IsTeleporting());
                 Assert.True(Vector3.Distance(eu.transform.position, templo.transform.position) < 30f);
@@ -148,24 +148,26 @@ namespace LorviRo.Tests
             }
         }
 
-        // A4: an ordinary portal pair with ends on the two sides of radius 10,500 refuses.
+        // A4: an ordinary portal pair that the game links, with ends on the two sides of radius 10,500, refuses the walk in.
         [Fact]
         public void Portais_comuns_nao_atravessam_o_abismo()
         {
             Jogo.Inicia();
             var eu = Player.m_localPlayer;
+            var volta = eu.transform.position;
             var prefab = ZNetScene.instance.GetPrefab("portal_wood");
             var aqui = Object.Instantiate(prefab, eu.transform.position + Vector3.forward * 8f, Quaternion.identity).GetComponent<TeleportWorld>();
             var la = Object.Instantiate(prefab, CysaNia.Mundo.Anel.PontoNoMeio(90f), Quaternion.identity).GetComponent<TeleportWorld>();
             try
             {
                 aqui.SetText("casa"); la.SetText("casa");
-                Assert.True(aqui.TargetFound());
-                aqui.Teleport(eu);
-                Assert.False(eu.IsTeleporting());
+                GameHost.Run(2f);
+                eu.transform.position = aqui.transform.position;
+                GameHost.Run(1f);
+                Assert.True(Vector3.Distance(eu.transform.position, aqui.transform.position) < 1f);
                 Assert.Contains("Portais comuns não atravessam o abismo. Use o portal do templo.", MessageHud.instance.m_messages);
             }
-            finally { ZNetScene.instance.Destroy(aqui.gameObject); ZNetScene.instance.Destroy(la.gameObject); }
+            finally { ZNetScene.instance.Destroy(aqui.gameObject); ZNetScene.instance.Destroy(la.gameObject); eu.transform.position = volta; }
         }
 
         // A5: a marked object takes no damage and cannot be removed; the camp fire never runs out, the arena braziers do.

@@ -40,9 +40,11 @@ namespace LorviRo.Tests
             return Console.Skip(antes).ToList();
         }
 
-        /// <summary>Types a command and runs frames until the local player has landed from any teleport it started.</summary>
+        /// <summary>Types a command, once the game lets the player teleport again (two seconds after a landing), and runs frames until
+        /// the local player has landed from any teleport it started.</summary>
         public static List<string> Viaja(string linha)
         {
+            GameHost.Run(2f);
             var saida = Comando(linha);
             Espera(() => Player.m_localPlayer != null && !Player.m_localPlayer.IsTeleporting());
             return saida;

@@ -220,10 +220,14 @@ public class ZNet : MonoBehaviour
         m_peers.Remove(peer);
     }
 
-    /// <summary>The server's frame tick: time advances with the frame.</summary>
+    private float _portalTimer;
+    /// <summary>The server's frame tick: time advances with the frame; portals are linked when a tag changed, else every few seconds.</summary>
     public void Update()
     {
         m_netTime += Time.deltaTime;
+        if (!m_isServer || ZDOMan.instance == null || ((_portalTimer += Time.deltaTime) < 5f && ZDOMan.instance.m_dirtyPortals == 0)) return;
+        _portalTimer = 0f;
+        ZDOMan.instance.ConnectPortals();
     }
 
     public void OnDestroy()
@@ -374,7 +378,22 @@ public class ZDOMan
     }
     public int m_dirtyPortals;
     public void SetDirtyPortals() => m_dirtyPortals++;
-    public List<ZDO> GetPortals() => m_objectsByID.Values.Where(z => z.GetPrefab() == "portal_wood".GetStableHashCode()).ToList();
+    public List<ZDO> GetPortals() => m_objectsByID.Values.Where(z => ZNetScene.instance?.GetPrefab(z.GetPrefab())?.GetComponent<TeleportWorld>() != null).ToList();
+    /// <summary>The server's portal links: a portal whose partner is gone or has another tag takes the unlinked portal of its kind and tag.</summary>
+    public void ConnectPortals()
+    {
+        m_dirtyPortals = 0;
+        var portals = GetPortals();
+        bool Linked(ZDO z) => GetZDO(z.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal)) is ZDO o && o.GetString(ZDOVars.s_tag, "") == z.GetString(ZDOVars.s_tag, "");
+        foreach (var z in portals.Where(z => !Linked(z)))
+        {
+            z.SetConnection(ZDOExtraData.ConnectionType.Portal, ZDOID.None);
+            var other = portals.FirstOrDefault(o => o != z && o.GetPrefab() == z.GetPrefab() && o.GetString(ZDOVars.s_tag, "") == z.GetString(ZDOVars.s_tag, "") && !Linked(o));
+            if (other == null) continue;
+            z.SetConnection(ZDOExtraData.ConnectionType.Portal, other.m_uid);
+            other.SetConnection(ZDOExtraData.ConnectionType.Portal, z.m_uid);
+        }
+    }
 }
 
 public class ZNetView : MonoBehaviour

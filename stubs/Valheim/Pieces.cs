@@ -203,19 +203,12 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable
     }
     public string GetText() => m_nview?.GetZDO()?.GetString(ZDOVars.s_tag, "") ?? "";
     public void SetText(string text) { m_nview?.GetZDO()?.Set(ZDOVars.s_tag, text); ZDOMan.instance?.SetDirtyPortals(); }
-    /// <summary>The game's link: the other portal with the same tag.</summary>
+    /// <summary>The link that the server made (ZDOMan.ConnectPortals): the other portal with the same tag.</summary>
     public bool HaveTarget() => TargetFound();
     public bool TargetFound()
     {
         var me = m_nview?.GetZDO();
-        if (me == null) return false;
-        var other = ZDOMan.instance.GetZDO(me.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
-        if (other == null)
-        {
-            other = ZDOMan.instance.m_objectsByID.Values.FirstOrDefault(z => z != me && z.GetPrefab() == me.GetPrefab() && z.GetString(ZDOVars.s_tag, "") == GetText());
-            if (other != null) { me.SetConnection(ZDOExtraData.ConnectionType.Portal, other.m_uid); other.SetConnection(ZDOExtraData.ConnectionType.Portal, me.m_uid); }
-        }
-        return other != null;
+        return me != null && ZDOMan.instance.GetZDO(me.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal)) != null;
     }
     public string GetHoverText() => "Portal \"" + GetText() + "\"" + (HaveTarget() ? "" : " (no target)");
     public string GetHoverName() => "Portal";
@@ -231,10 +224,14 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable
         player.TeleportTo(other.GetPosition() + rot * Vector3.forward * m_exitDistance + Vector3.up, rot, true);
         Game.instance?.IncrementPlayerStat(PlayerStatType.PortalsUsed);
     }
+    private bool _playerInside;
+    /// <summary>The game's trigger: the local player stepping into the portal (not standing in it) is teleported.</summary>
     private void Update()
     {
         var p = Player.m_localPlayer;
-        if (p != null && !p.IsTeleporting() && Vector3.Distance(p.transform.position, m_proximityRoot.position) < 1.5f) Teleport(p);
+        bool inside = p != null && !p.IsTeleporting() && Vector3.Distance(p.transform.position, m_proximityRoot.position) < 1.5f;
+        if (inside && !_playerInside) Teleport(p);
+        _playerInside = inside;
     }
 }
 

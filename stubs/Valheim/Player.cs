@@ -78,10 +78,11 @@ public class Player : Humanoid
     public bool IsTeleporting() => _teleporting;
     public bool InInterior() => transform.position.y > 4000f;
 
-    /// <summary>The game's teleport: the player lands at the target after the area is loaded (a short wait here).</summary>
+    private float _landedAt = float.NegativeInfinity;
+    /// <summary>The game's teleport: refused until two seconds after the last landing; the player lands at the target after the area is loaded (a short wait here).</summary>
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
-        if (IsTeleporting()) return false;
+        if (IsTeleporting() || Time.time - _landedAt < 2f) return false;
         _teleporting = true;
         _teleportTimer = 0f;
         _teleportTarget = pos;
@@ -98,6 +99,7 @@ public class Player : Humanoid
         transform.rotation = _teleportRot;
         if (m_body != null) m_body.velocity = Vector3.zero;
         _teleporting = false;
+        _landedAt = Time.time;
     }
 
     public bool IsRiding() => m_doodadController is Sadle;

@@ -173,7 +173,8 @@ public class ZoneSystem : MonoBehaviour
     public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
     public readonly Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
-    public readonly HashSet<string> m_globalKeys = new HashSet<string>();
+    /// <summary>The world's keys by name (the part before a space), each with its value ("" for a plain key).</summary>
+    public readonly Dictionary<string, string> m_globalKeys = new Dictionary<string, string>();
     public readonly HashSet<Vector2i> m_generatedZones = new HashSet<Vector2i>();
     public Action<string> m_onGlobalKeyChanged;
 
@@ -181,18 +182,30 @@ public class ZoneSystem : MonoBehaviour
     public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
     public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * 64f, 0f, id.y * 64f);
 
-    public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
+    private static string KeyName(string key, out string value)
+    {
+        var parts = key.ToLowerInvariant().Split(' ', 2);
+        value = parts.Length > 1 ? parts[1] : "";
+        return parts[0];
+    }
+    public bool GetGlobalKey(string name) => m_globalKeys.ContainsKey(KeyName(name, out _));
     /// <summary>A key "name value": true with its value when set.</summary>
     public bool GetGlobalKey(string name, out string value)
     {
-        var prefix = name.ToLowerInvariant() + " ";
-        var k = m_globalKeys.FirstOrDefault(g => g.StartsWith(prefix) || g == name.ToLowerInvariant());
-        value = k != null && k.Length > prefix.Length ? k.Substring(prefix.Length) : "";
-        return k != null;
+        if (m_globalKeys.TryGetValue(KeyName(name, out _), out value)) return true;
+        value = "";
+        return false;
     }
-    public void SetGlobalKey(string name) { if (m_globalKeys.Add(name.ToLowerInvariant())) m_onGlobalKeyChanged?.Invoke(name); }
-    public void RemoveGlobalKey(string name) { if (m_globalKeys.Remove(name.ToLowerInvariant())) m_onGlobalKeyChanged?.Invoke(name); }
-    public List<string> GetGlobalKeys() => m_globalKeys.ToList();
+    /// <summary>Setting "name value" replaces that name's value.</summary>
+    public void SetGlobalKey(string name)
+    {
+        var key = KeyName(name, out var value);
+        if (m_globalKeys.TryGetValue(key, out var had) && had == value) return;
+        m_globalKeys[key] = value;
+        m_onGlobalKeyChanged?.Invoke(name);
+    }
+    public void RemoveGlobalKey(string name) { if (m_globalKeys.Remove(KeyName(name, out _))) m_onGlobalKeyChanged?.Invoke(name); }
+    public List<string> GetGlobalKeys() => m_globalKeys.Select(k => k.Value == "" ? k.Key : k.Key + " " + k.Value).ToList();
     public void ResetGlobalKeys() => m_globalKeys.Clear();
 
     /// <summary>The game's location setup: each location's name and prefab known, ready for placement.</summary>

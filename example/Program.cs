@@ -29,9 +29,9 @@ float landed = 0f;
 while (true)
 {
     // A typed line waits while the player is still on his way (a teleport lands after a short load)
-    // and for two seconds after he lands, as the world around him catches up and the game lets him teleport again.
+    // and for a little over two seconds after he lands, as the world around him catches up and the game lets him teleport again.
     if (Player.m_localPlayer == null || Player.m_localPlayer.IsTeleporting()) landed = Time.time;
-    bool busy = Time.time - landed < 2f;
+    bool busy = Time.time - landed < 2.5f;
     if (!busy && lines.TryTake(out var typed))
     {
         if (typed.Trim() == "quit") break;

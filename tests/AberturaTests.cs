@@ -135,7 +135,7 @@ namespace LorviRo.Tests
                 templo.Teleport(eu);
                 Jogo.Espera(() => !eu.IsTeleporting());
                 Assert.True(Vector3.Distance(eu.transform.position, CysaNia.Mundo.Anel.Acampamento()) < 30f);
-                GameHost.Run(2f);
+                GameHost.Run(2.5f);
                 Instancia<TeleportWorld>(TipoObjeto.PortalAcampamento).Teleport(eu);
                 Jogo.Espera(() => !eu.IsTeleporting());
                 Assert.True(Vector3.Distance(eu.transform.position, templo.transform.position) < 30f);
@@ -161,7 +161,7 @@ namespace LorviRo.Tests
             try
             {
                 aqui.SetText("casa"); la.SetText("casa");
-                GameHost.Run(2f);
+                GameHost.Run(2.5f);
                 eu.transform.position = aqui.transform.position;
                 GameHost.Run(1f);
                 Assert.True(Vector3.Distance(eu.transform.position, aqui.transform.position) < 1f);

@@ -40,11 +40,11 @@ namespace LorviRo.Tests
             return Console.Skip(antes).ToList();
         }
 
-        /// <summary>Types a command, once the game lets the player teleport again (two seconds after a landing), and runs frames until
+        /// <summary>Types a command, once the game lets the player teleport again (two seconds after a landing, with some room), and runs frames until
         /// the local player has landed from any teleport it started.</summary>
         public static List<string> Viaja(string linha)
         {
-            GameHost.Run(2f);
+            GameHost.Run(2.5f);
             var saida = Comando(linha);
             Espera(() => Player.m_localPlayer != null && !Player.m_localPlayer.IsTeleporting());
             return saida;

@@ -58,8 +58,9 @@ namespace LorviRo.Tests
             finally { foreach (var c in new[] { alvo, carnical, draugr }) ZNetScene.instance.Destroy(c.gameObject); }
         }
 
-        // C3: a Helheim creature wakes with its heat aura, a ghost does not; a Sepulcral chest burns on the bones
-        // it covers and the flames go when it comes off.
+        // C3: a Helheim creature wakes with its heat aura, a ghost does not; a tier 11 creature holds its recoloured
+        // weapon copy in hand, in its style's tone; a Sepulcral chest burns on the bones it covers and the flames go
+        // when it comes off.
         [Fact]
         public void Aura_de_calor_e_chama_negra_no_equipamento()
         {
@@ -67,11 +68,21 @@ namespace LorviRo.Tests
             var perto = Player.m_localPlayer.transform.position + Vector3.back * 20f;
             var carnical = Nasce("Helheim_Carnical", perto);
             var espectro = Nasce("Helheim_Espectro", perto);
+            var mineiro = Nasce("Helheim_Mineiro", perto);
             bool Aura(GameObject g) => g.GetComponentsInChildren<Transform>(true).Any(t => t.name == CysaNia.Criaturas.AuraDeCalor.Nome);
             try
             {
                 Assert.True(Aura(carnical));
                 Assert.False(Aura(espectro));
+
+                GameHost.Run(0.3f);
+                var vis = mineiro.GetComponent<VisEquipment>();
+                Assert.Equal("HelheimT11_Draugr_claws", vis.m_rightItem);
+                Assert.NotNull(vis.m_rightItemInstance);
+                var cor = vis.m_rightItemInstance.GetComponentInChildren<MeshRenderer>().material.color;
+                var tom = CysaNia.Criaturas.Visual.De("Helheim_Mineiro").TomDoEquipamento;
+                Assert.Equal(Color.gray.r * tom.r, cor.r, 3);
+                Assert.Equal(Color.gray.b * tom.b, cor.b, 3);
 
                 var eu = Player.m_localPlayer;
                 var peito = eu.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Helheim_PeitoralSepulcral"), 1);
@@ -83,7 +94,7 @@ namespace LorviRo.Tests
                 Assert.Null(spine1.Find(CysaNia.Criaturas.AuraDeCalor.Nome));
                 eu.GetInventory().RemoveAll();
             }
-            finally { ZNetScene.instance.Destroy(carnical); ZNetScene.instance.Destroy(espectro); }
+            finally { ZNetScene.instance.Destroy(carnical); ZNetScene.instance.Destroy(espectro); ZNetScene.instance.Destroy(mineiro); }
         }
     }
 

@@ -137,9 +137,17 @@ internal static class EfeitosDoChefe
         return novo;
     }
 
-    /// <summary>Registra a cópia na cena de rede quando ela tem ZNetView.</summary>
+    /// <summary>Registra a cópia na cena de rede quando ela tem ZNetView, e no banco de itens quando é item.</summary>
     private static void Registra(GameObject go, ZNetScene cena)
     {
+        // VisEquipment draws a held item by looking its prefab up in ObjectDB; the world's database
+        // takes this one's items with CopyOtherDB.
+        var db = ObjectDB.instance;
+        if (db != null && go.GetComponent<ItemDrop>() != null)
+        {
+            if (!db.m_items.Contains(go)) db.m_items.Add(go);
+            db.m_itemByHash[go.name.GetStableHashCode()] = go;
+        }
         if (cena == null || go.GetComponent<ZNetView>() == null) return;
         if (!cena.m_prefabs.Contains(go)) cena.m_prefabs.Add(go);
         // Keyed by the name hash, so the prefix keeps copies from overwriting the original entry;

@@ -15,14 +15,17 @@ namespace LorviRo.Tests
         {
             Jogo.Inicia();
             Jogo.Comando("helheim resetar");
+            Jogo.Viaja("helheim voltar");
             var pedras = Templo.ZdosDasPedras();
             Assert.Equal(8, pedras.Count);
             try
             {
-                foreach (var z in pedras.Take(7)) z.Set(ZDOVars.s_item, "TrophyDeer".GetStableHashCode());
+                foreach (var z in pedras.Take(7)) z.Set(ZDOVars.s_item, "TrophyDeer");
                 GameHost.Run(3f);
                 Assert.False(Chave("helheim_invasao"));
-                pedras[7].Set(ZDOVars.s_item, "TrophyDeer".GetStableHashCode());
+                // The eighth trophy is offered by the player, so the stone keeps it as the game does.
+                var eu = Player.m_localPlayer;
+                Assert.True(ZNetScene.instance.FindInstance(pedras[7]).GetComponentInChildren<ItemStand>().UseItem(eu, eu.GetInventory().AddItem("TrophyFader", 1)));
                 Assert.Contains("Pedras do templo: 8 de 8 acesas (8 encontradas).", Jogo.Comando("helheim estado"));
                 Assert.True(Jogo.Espera(() => Chave("helheim_invasao"), 5f));
                 Assert.True(Chaves.PortalDoTemplo(out _, out _));
@@ -31,7 +34,7 @@ namespace LorviRo.Tests
             }
             finally
             {
-                foreach (var z in pedras) z.Set(ZDOVars.s_item, 0);
+                foreach (var z in pedras) z.Set(ZDOVars.s_item, "");
                 RandEventSystem.instance.ResetRandomEvent();
                 Jogo.Comando("helheim resetar");
             }

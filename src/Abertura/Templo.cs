@@ -83,7 +83,7 @@ internal static class Templo
         encontradas = zdos.Count;
         int acesas = 0;
         foreach (var zdo in zdos)
-            if (zdo.GetInt(ZDOVars.s_item, 0) != 0) acesas++;
+            if (!string.IsNullOrEmpty(zdo.GetString(ZDOVars.s_item, ""))) acesas++;
         return acesas;
     }
 

@@ -96,13 +96,13 @@ namespace CysaNia.Testing
             T.Igual(8, pedras.Count, "pedras do templo encontradas");
             // The original item on each stone is kept here and written back at the end, so the
             // test leaves the temple's stones as it found them.
-            var antes = new System.Collections.Generic.Dictionary<ZDO, int>();
+            var antes = new System.Collections.Generic.Dictionary<ZDO, string>();
             foreach (var z in pedras)
             {
-                antes[z] = z.GetInt(ZDOVars.s_item);
-                // Every stone starts at zero, so a stone that was already lit in this world cannot
+                antes[z] = z.GetString(ZDOVars.s_item);
+                // Every stone starts empty, so a stone that was already lit in this world cannot
                 // make the raid start before the eighth one.
-                z.Set(ZDOVars.s_item, 0);
+                z.Set(ZDOVars.s_item, "");
             }
             // Only the first seven are lit here; the last one is held back to show that the
             // invasion needs all eight.
@@ -314,9 +314,8 @@ namespace CysaNia.Testing
             // A stone with no entry in the table gets the first trophy, so any prefab still counts
             // as lit.
             if (!ItemDaPedra.TryGetValue(prefab, out var item)) item = "TrophyEikthyr";
-            // The stone stores the item's stable hash, not its name, so that is what is written
-            // here.
-            z.Set(ZDOVars.s_item, item.GetStableHashCode());
+            // The stone stores the item's prefab name, so that is what is written here.
+            z.Set(ZDOVars.s_item, item);
         }
 
         /// <summary>

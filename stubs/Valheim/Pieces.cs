@@ -363,16 +363,16 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
     public StatusEffect m_guardianPower;
     public ZNetView m_nview;
     private void Awake() { m_nview = GetComponent<ZNetView>() ?? GetComponentInParent<ZNetView>(); }
-    /// <summary>The offered item is kept in the ZDO as the hash of its prefab's name.</summary>
-    public bool HaveAttachment() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_item, 0) != 0;
-    public string GetAttachedItem() { var g = ObjectDB.instance?.GetItemPrefab(m_nview?.GetZDO()?.GetInt(ZDOVars.s_item, 0) ?? 0); return g != null ? g.name : ""; }
+    /// <summary>The offered item is kept in the ZDO as its prefab's name.</summary>
+    public bool HaveAttachment() => m_nview != null && m_nview.IsValid() && GetAttachedItem() != "";
+    public string GetAttachedItem() => m_nview?.GetZDO()?.GetString(ZDOVars.s_item, "") ?? "";
     public bool CanAttach(ItemDrop.ItemData item) => m_supportedItems.Count == 0 || m_supportedItems.Any(s => s != null && s.m_itemData.m_shared.m_name == item.m_shared.m_name);
     /// <summary>Offering an item: a supported one is taken from the inventory and its name stored in the ZDO.</summary>
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
         if (HaveAttachment() || !CanAttach(item) || item.m_dropPrefab == null) return false;
         user.GetInventory().RemoveItem(item, 1);
-        m_nview.GetZDO().Set(ZDOVars.s_item, item.m_dropPrefab.name.GetStableHashCode());
+        m_nview.GetZDO().Set(ZDOVars.s_item, item.m_dropPrefab.name);
         GetComponentInParent<BossStone>()?.UpdateVisual();
         return true;
     }

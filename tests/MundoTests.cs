@@ -28,6 +28,9 @@ namespace LorviRo.Tests
             Assert.Equal("helheim_t10", setor.GetAltBiome().m_name);
             Assert.Equal(Heightmap.Biome.Ocean, wg.GetBiome(0f, 13500f, 0.02f, false));
             Assert.Null(wg.GetBiomeSector(AltBiomeWorldData.WorldSpaceToMapSpace(500f), AltBiomeWorldData.WorldSpaceToMapSpace(500f), false).GetAltBiome());
+            // Either side of north, where the angle wraps, the ground meets: no step along the seam.
+            for (float r = Anel.Rin + 100f; r < Anel.Rout - 100f; r += 50f)
+                Assert.True(Mathf.Abs(wg.GetHeight(-0.05f, r) - wg.GetHeight(0.05f, r)) < 0.5f, $"r = {r}");
         }
 
         // W1's branch: the main menu's world never gets the ring.

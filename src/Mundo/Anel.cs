@@ -125,9 +125,10 @@ namespace CysaNia.Mundo
             float raio = Raio(x, z);
             float a = Angulo(x, z);
             // Perlin returns [0,1]. Subtracting 0.5 and multiplying by 8 gives a shift of up to ±4
-            // degrees. The noise uses _ox, so Semente must run first.
-            float onda = (Mathf.PerlinNoise(raio * 0.0012f + _ox * 0.0001f,
-                          a * 0.080f + 0.37f) - 0.5f) * 8f;
+            // degrees. The noise uses _ox, so Semente must run first. The sample is blended with
+            // the one a full turn back (360 × 0.080 = 28.8), so the wave meets itself at north.
+            float u = raio * 0.0012f + _ox * 0.0001f, v = a * 0.080f + 0.37f;
+            float onda = (Mathf.Lerp(Mathf.PerlinNoise(u, v), Mathf.PerlinNoise(u, v - 28.8f), a / 360f) - 0.5f) * 8f;
             a += onda;
             if (a < 0) a += 360f;
             if (a >= 360f) a -= 360f;

@@ -184,10 +184,10 @@ internal static class Raid
         foreach (var onda in Ondas) chaves.Add(onda.Prefab.GetStableHashCode());
 
         var lista = new List<ZDO>();
-        // Searches the portal's zone plus two rings around it, wider than the count in Vivos, so
-        // it reaches the default 150 m radius.
+        // Searches the portal's zone plus three rings around it, wider than the count in Vivos, so
+        // it reaches the default 150 m radius from anywhere in the zone (at least 192 m out).
         ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(perto),
-            new SimulationDistance(2, 0, true), lista, null);
+            new SimulationDistance(3, 0, true), lista, null);
 
         int recolhidos = 0;
         foreach (var zdo in lista)

@@ -391,7 +391,7 @@ namespace CysaNia.Chefes
         public string GetHoverText()
         {
             if (ForjadorVivoPerto()) return "Bigorna Primordial\n<color=#e73>O Forjador está desperto</color>";
-            return $"Bigorna Primordial\n[<color=yellow><b>$KEY_Use</b></color>] Oferecer {Forjador.NucleosParaChamar} Núcleos Fundidos";
+            return Localization.instance.Localize($"Bigorna Primordial\n[<color=yellow><b>$KEY_Use</b></color>] Oferecer {Forjador.NucleosParaChamar} Núcleos Fundidos");
         }
         /// Um Forjador VIVO a menos de 120 m impede uma nova invocação.
         private bool ForjadorVivoPerto()

@@ -294,7 +294,7 @@ namespace CysaNia.Chefes
         public string GetHoverText()
         {
             if (CasalPerto()) return "Trono de Hel\n<color=#c22>Hel e Níðhöggr estão despertos</color>";
-            return $"Trono de Hel\n[<color=yellow><b>$KEY_Use</b></color>] Oferecer {Hel.SelosParaChamar} Selos de Hel";
+            return Localization.instance.Localize($"Trono de Hel\n[<color=yellow><b>$KEY_Use</b></color>] Oferecer {Hel.SelosParaChamar} Selos de Hel");
         }
 
         private bool CasalPerto()

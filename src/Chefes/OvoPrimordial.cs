@@ -13,7 +13,7 @@ internal sealed class OvoPrimordial : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText()
     {
         if (MaeVivaPerto()) return "Ovo Primordial\n<color=#a3a>A Mãe está desperta</color>";
-        return $"Ovo Primordial\n[<color=yellow><b>$KEY_Use</b></color>] Oferecer {MaeDaNinhada.GeleiasParaChamar} Geleias da Ninhada";
+        return Localization.instance.Localize($"Ovo Primordial\n[<color=yellow><b>$KEY_Use</b></color>] Oferecer {MaeDaNinhada.GeleiasParaChamar} Geleias da Ninhada");
     }
 
     /// <summary>Estando a Mãe viva por perto, o Ovo não chama outra.</summary>

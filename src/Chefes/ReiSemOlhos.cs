@@ -379,7 +379,7 @@ namespace CysaNia.Chefes
         public string GetHoverText()
         {
             if (ReiVivoPerto()) return "Trono Vazio\n<color=#a33>O Rei está desperto</color>";
-            return $"Trono Vazio\n[<color=yellow><b>$KEY_Use</b></color>] Oferecer {ReiSemOlhos.OlhosParaChamar} Olhos Vazios";
+            return Localization.instance.Localize($"Trono Vazio\n[<color=yellow><b>$KEY_Use</b></color>] Oferecer {ReiSemOlhos.OlhosParaChamar} Olhos Vazios");
         }
 
         private bool ReiVivoPerto()

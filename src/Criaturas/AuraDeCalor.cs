@@ -360,7 +360,7 @@ internal static partial class AuraDeCalor
         GameObject raiz = new GameObject(Nome);
         raiz.transform.SetParent(pai, false);
 
-        Camada(raiz, "chamas", CysaNia.Itens.ChamaNegra.PintaChamas, forma, dose, mundo);
+        Camada(raiz, "chamas", CysaNia.Itens.ChamaNegra.PintaChamas, forma, dose, mundo, tamanhoNegro);
         // On a body in world space the ember layer gets a fifth of the dose, e.g. 1 gives 0.2, so
         // it sits over the flames without covering them.
         Camada(raiz, "brasa", CysaNia.Itens.ChamaNegra.PintaBrasa, forma,
@@ -369,7 +369,7 @@ internal static partial class AuraDeCalor
     }
 
     private static void Camada(GameObject raiz, string nome, Action<GameObject> pinta,
-        Action<ParticleSystem> forma, float dose, bool mundo)
+        Action<ParticleSystem> forma, float dose, bool mundo, float tamanho = 1f)
     {
         GameObject fogo = Copia(CysaNia.Itens.ChamaNegra.ChamasDoFogogelo(), raiz.transform, nome);
 
@@ -397,7 +397,7 @@ internal static partial class AuraDeCalor
             ParticleSystem.MainModule main = ps.main;
 
             // No mundo, queimando o corpo inteiro, as chamas crescem.
-            main.startSizeMultiplier *= TamanhoDasChamas * (mundo ? 1.2f : 1f);
+            main.startSizeMultiplier *= TamanhoDasChamas * (mundo ? 1.2f : 1f) * tamanho;
 
             if (mundo)
             {

@@ -148,6 +148,7 @@ internal static class CorrupcaoTests
         Corrupcao.Corrupcao.Define(Eu, 0f);
         yield return T.EsperaAte(() => Eu.GetMaxHealth() >= vidaCheia - 0.5f, 8f, "vida maxima volta quando a barra cai");
         Eu.SetHealth(Eu.GetMaxHealth());
+        EnvMan.instance.m_debugTimeOfDay = false;
     }
 
     // Um golpe de corrompido soma à barra.

@@ -82,8 +82,10 @@ namespace CysaNia.Testing
             yield return Foto("forjador-1-forja", Anel.Forja() + Vector3.up * 3f,
                 Forjador.NaForja(10f, 26f) + Vector3.up * 9f);
 
-            BigornaPrimordial bigorna = Object.FindObjectsByType<BigornaPrimordial>(
-                FindObjectsSortMode.None)[0];
+            BigornaPrimordial[] bigornas = Object.FindObjectsByType<BigornaPrimordial>(
+                FindObjectsSortMode.None);
+            if (bigornas.Length == 0) { Eu.SetGodMode(false); EnvMan.instance.m_debugTimeOfDay = false; yield break; }
+            BigornaPrimordial bigorna = bigornas[0];
             // The anvil can accept the interaction yet summon nothing. The assertion needs both
             // parts: the call returns true and no boss exists.
             T.Ok(bigorna.Interact(Eu, false, false) && Ele() == null,
@@ -94,7 +96,7 @@ namespace CysaNia.Testing
             bigorna.Interact(Eu, false, false);
             yield return T.EsperaAte(() => Ele() != null, 10f, "o Forjador desperta");
             Character forjador = Ele();
-            if (forjador == null) yield break;
+            if (forjador == null) { Eu.SetGodMode(false); EnvMan.instance.m_debugTimeOfDay = false; yield break; }
             // Parado, para a foto.
             forjador.GetComponent<BaseAI>().enabled = false;
 

@@ -172,6 +172,7 @@ internal static class GaleriaTests
         yield return TelaTests.Print("pedras-3-fila-das-cinzas");
         foreach (GameObject go in feitos)
             if (go != null) { ZNetView? zv = go.GetComponent<ZNetView>(); if (zv != null) { zv.ClaimOwnership(); ZNetScene.instance.Destroy(go); } else UnityEngine.Object.Destroy(go); }
+        EnvMan.instance.m_debugTimeOfDay = false;
         Eu!.SetGodMode(false);
     }
 

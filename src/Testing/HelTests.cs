@@ -283,7 +283,11 @@ internal static class HelTests
 
         TronoDeHel[] tronos = Object.FindObjectsByType<TronoDeHel>(FindObjectsSortMode.None);
         if (tronos.Length == 0)
+        {
+            Eu.SetGodMode(false);
+            EnvMan.instance.m_debugTimeOfDay = false;
             yield break;
+        }
         TronoDeHel trono = tronos[0];
 
         // Sem selos, nada acontece; com três, o casal desperta.
@@ -296,7 +300,11 @@ internal static class HelTests
         Character hel = Um("Helheim_Hel");
         Character dragao = Um("Helheim_Nidhogg");
         if (hel == null || dragao == null)
+        {
+            Eu.SetGodMode(false);
+            EnvMan.instance.m_debugTimeOfDay = false;
             yield break;
+        }
         // The bosses' AI is turned off, so they stay put for the photos and the health checks.
         hel.GetComponent<BaseAI>().enabled = false;
         dragao.GetComponent<BaseAI>().enabled = false;

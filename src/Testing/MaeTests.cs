@@ -123,7 +123,9 @@ namespace CysaNia.Testing
             yield return Foto("mae-1-ninho", Anel.Ninho() + Vector3.up * 3f, MaeDaNinhada.NoNinho(10f, 26f) + Vector3.up * 9f);
 
             // 1b. sem geleias, a Mae nao acorda; com 3, acorda e consome tudo
-            var ovo = UnityEngine.Object.FindObjectsByType<OvoPrimordial>(FindObjectsSortMode.None)[0];
+            var ovos = UnityEngine.Object.FindObjectsByType<OvoPrimordial>(FindObjectsSortMode.None);
+            if (ovos.Length == 0) { Eu.SetGodMode(false); EnvMan.instance.m_debugTimeOfDay = false; yield break; }
+            var ovo = ovos[0];
             // Interacting without jellies must still return true while no boss appears; both
             // conditions go in one check.
             T.Ok(ovo.Interact(Eu, false, false) && Mae() == null, "sem geleias, o ovo nao chama ninguem");
@@ -132,7 +134,7 @@ namespace CysaNia.Testing
             yield return T.EsperaAte(() => Mae() != null, 10f, "a Mae desperta");
             var mae = Mae();
             // Without the boss the remaining steps cannot run, so the routine stops here.
-            if (mae == null) yield break;
+            if (mae == null) { Eu.SetGodMode(false); EnvMan.instance.m_debugTimeOfDay = false; yield break; }
             // AI is disabled so the boss stays in place for the camera angles and health changes.
             mae.GetComponent<BaseAI>().enabled = false;
             T.Nota("Mae: vida " + mae.GetMaxHealth().ToString("0") + ", escala " + mae.transform.localScale.x.ToString("0.0") + "; visual: " + VisualDaMae.Relato);

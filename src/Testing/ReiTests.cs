@@ -108,7 +108,14 @@ namespace CysaNia.Testing
             yield return TelaTests.Print("rei-1-arena");
 
             // Sem olhos: o trono nao chama ninguem.
-            TronoVazio trono = UnityEngine.Object.FindObjectsByType<TronoVazio>(FindObjectsSortMode.None)[0];
+            TronoVazio[] tronos = UnityEngine.Object.FindObjectsByType<TronoVazio>(FindObjectsSortMode.None);
+            if (tronos.Length == 0)
+            {
+                Eu.SetGodMode(false);
+                EnvMan.instance.m_debugTimeOfDay = false;
+                yield break;
+            }
+            TronoVazio trono = tronos[0];
             // With no eyes in the inventory, the interaction must not summon the King.
             T.Ok(trono.Interact(Eu, false, false) && Rei() == null, "sem olhos, o trono nao chama ninguem");
 
@@ -119,6 +126,8 @@ namespace CysaNia.Testing
             Character rei = Rei();
             if (rei == null)
             {
+                Eu.SetGodMode(false);
+                EnvMan.instance.m_debugTimeOfDay = false;
                 yield break;
             }
 

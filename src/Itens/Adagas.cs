@@ -49,10 +49,10 @@ namespace CysaNia.Itens
             int n = 0;
             // Each hook is patched only if its method exists, so a missing one just lowers the
             // count stored in Ganchos.
-            var semDado = HarmonyLib.AccessTools.Method(t, "IsDualDagger", new[] { typeof(ItemDrop.ItemData) });
-            var semHash = HarmonyLib.AccessTools.Method(t, "IsDualDaggerHash", new[] { typeof(int) });
-            if (semDado != null) { harmony.Patch(semDado, postfix: new HarmonyLib.HarmonyMethod(typeof(Adagas), nameof(PorItem))); n++; }
-            if (semHash != null) { harmony.Patch(semHash, postfix: new HarmonyLib.HarmonyMethod(typeof(Adagas), nameof(PorHash))); n++; }
+            var metodoPorItem = HarmonyLib.AccessTools.Method(t, "IsDualDagger", new[] { typeof(ItemDrop.ItemData) });
+            var metodoPorHash = HarmonyLib.AccessTools.Method(t, "IsDualDaggerHash", new[] { typeof(int) });
+            if (metodoPorItem != null) { harmony.Patch(metodoPorItem, postfix: new HarmonyLib.HarmonyMethod(typeof(Adagas), nameof(PorItem))); n++; }
+            if (metodoPorHash != null) { harmony.Patch(metodoPorHash, postfix: new HarmonyLib.HarmonyMethod(typeof(Adagas), nameof(PorHash))); n++; }
             Plugin.Log.LogInfo($"[Adagas] lista das Adagas Cruzadas reconhece as do Helheim ({n}/2 ganchos).");
             Ganchos = n;
         }

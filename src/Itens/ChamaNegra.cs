@@ -123,7 +123,7 @@ namespace CysaNia.Itens
                     }
                 }
                 // Set after the first system, so the custom data per system is logged only for the
-                // first item handled.
+                // first particle system handled.
                 _logouCd = true;
 
                 // A white start colour and white keys leave the colour to the custom data and
@@ -197,14 +197,14 @@ namespace CysaNia.Itens
         /// Copia as chamas e o brilho do Fogogelo para o item, nos mesmos caminhos, em versão negra,
         /// e acrescenta a brasa na cor dada. Devolve quantos componentes foram copiados.
         /// </summary>
-        internal static int Copia(ObjectDB db, GameObject sepulcral, string baseItem, Color? brasa = null)
+        internal static int Copia(ObjectDB db, GameObject item, string baseItem, Color? brasa = null)
         {
             // CorDaBrasa is shared static state; the finally block resets it even if copying
             // throws, so one colour does not leak into the next item.
             CorDaBrasa = brasa;
             try
             {
-                return CopiaComCor(db, sepulcral, baseItem);
+                return CopiaComCor(db, item, baseItem);
             }
             finally
             {
@@ -212,17 +212,17 @@ namespace CysaNia.Itens
             }
         }
 
-        private static int CopiaComCor(ObjectDB db, GameObject sepulcral, string baseItem)
+        private static int CopiaComCor(ObjectDB db, GameObject item, string baseItem)
         {
             // For "X_Dual" the source is "X_FrostFire_Dual", since the suffix goes before "_Dual";
             // otherwise it is "X_FrostFire".
-            string pren = baseItem.EndsWith("_Dual")
+            string nomeFogogelo = baseItem.EndsWith("_Dual")
                 ? baseItem.Substring(0, baseItem.Length - 5) + "_FrostFire_Dual"
                 : baseItem + Sufixo;
-            GameObject fogogelo = db.GetItemPrefab(pren);
+            GameObject fogogelo = db.GetItemPrefab(nomeFogogelo);
             // Returns 0 if the FrostFire version is missing or the item already has flames, so a
             // second call adds nothing.
-            if (fogogelo == null || Tem(sepulcral)) return 0;
+            if (fogogelo == null || Tem(item)) return 0;
 
             int n = 0;
             foreach (var t in fogogelo.GetComponentsInChildren<Transform>(true))
@@ -233,10 +233,10 @@ namespace CysaNia.Itens
                     ? Caminho(t.parent, fogogelo.transform) : "";
                 // Children go on the same relative path in the target; if that path is missing,
                 // the child is skipped with a warning.
-                Transform pai = caminho.Length > 0 ? sepulcral.transform.Find(caminho) : sepulcral.transform;
+                Transform pai = caminho.Length > 0 ? item.transform.Find(caminho) : item.transform;
                 if (pai == null)
                 {
-                    Plugin.Log.LogWarning($"[Chamas] {sepulcral.name}: sem '{caminho}' para receber '{t.name}'.");
+                    Plugin.Log.LogWarning($"[Chamas] {item.name}: sem '{caminho}' para receber '{t.name}'.");
                     continue;
                 }
                 var clone = Object.Instantiate(t.gameObject, pai);

@@ -57,15 +57,15 @@ internal static class Conjuntos
             _hashes.Add(se.name.GetStableHashCode());
             // This value appears only in the tooltips here; the Corruption reduction itself is not
             // applied in this method.
-            float mago = Cfg.SetCorrupcao.Value;                // menos Corrupção ganha
+            float menosCorrupcao = Cfg.SetCorrupcao.Value;      // menos Corrupção ganha
             // Example: with a 0.20 config value, tier 11 gives 0.20 × 1.5 = 0.30 and tier 7 gives
             // 0.20 × 0.5 = 0.10.
             float f = Forca(tier);                              // de quanto o tier escala o bônus
-            string s = Equipamento.LinhaDo(tier).Sufixo;        // desambigua o nome na UI
+            string sufixo = Equipamento.LinhaDo(tier).Sufixo;   // desambigua o nome na UI
             switch (c)
             {
                 case Conjunto.Pesado: // dano de corte/perfuração/impacto — só os físicos, não o elemental
-                    se.m_name = "Bastião " + s;
+                    se.m_name = "Bastião " + sufixo;
                     se.m_mods = new List<HitData.DamageModPair>
                     {
                         new() { m_type = HitData.DamageType.Blunt, m_modifier = HitData.DamageModifier.SlightlyResistant },
@@ -74,10 +74,10 @@ internal static class Conjuntos
                     };
                     float regen = Cfg.SetPesadoRegen.Value * f;
                     se.m_healthRegenMultiplier = 1f + regen;    // regeneração de vida
-                    se.m_tooltip = $"Resistência a dano físico (corte, perfuração, impacto).\n+{regen:P0} de regeneração de vida.\n{mago:P0} a menos de Corrupção ganha.";
+                    se.m_tooltip = $"Resistência a dano físico (corte, perfuração, impacto).\n+{regen:P0} de regeneração de vida.\n{menosCorrupcao:P0} a menos de Corrupção ganha.";
                     break;
                 case Conjunto.Agil:
-                    se.m_name = "Passo " + s;
+                    se.m_name = "Passo " + sufixo;
                     float speed = Cfg.SetAgilVelocidade.Value * f;
                     // Capped at 0.6 so the scaled reduction never removes more than 60% of run and
                     // dodge stamina; attack stays at most 0.36.
@@ -86,16 +86,16 @@ internal static class Conjuntos
                     se.m_runStaminaDrainModifier = -st;
                     se.m_dodgeStaminaUseModifier = -st;
                     se.m_attackStaminaUseModifier = -st * 0.6f; // um pouco menos no ataque
-                    se.m_tooltip = $"+{speed:P0} de velocidade.\n{st:P0} a menos de stamina para correr e esquivar; {(st * 0.6f):P0} a menos para atacar.\n{mago:P0} a menos de Corrupção ganha.";
+                    se.m_tooltip = $"+{speed:P0} de velocidade.\n{st:P0} a menos de stamina para correr e esquivar; {(st * 0.6f):P0} a menos para atacar.\n{menosCorrupcao:P0} a menos de Corrupção ganha.";
                     break;
                 case Conjunto.Mago:
-                    se.m_name = "Véu " + s;
+                    se.m_name = "Véu " + sufixo;
                     float eitr = Cfg.SetMagoEitr.Value * f;
                     float dm = Cfg.SetMagoDano.Value * f;
                     se.m_eitrRegenMultiplier = 1f + eitr;
                     se.m_modifyAttackSkill = Skills.SkillType.ElementalMagic;
                     se.m_damageModifier = 1f + dm;
-                    se.m_tooltip = $"+{eitr:P0} de regeneração de eitr.\n+{dm:P0} de dano de magia elemental.\n{mago:P0} a menos de Corrupção ganha.";
+                    se.m_tooltip = $"+{eitr:P0} de regeneração de eitr.\n+{dm:P0} de dano de magia elemental.\n{menosCorrupcao:P0} a menos de Corrupção ganha.";
                     break;
             }
             // Config values are read only when the effect is built, so later config changes do not

@@ -15,9 +15,9 @@ internal sealed class DefEquip
     /// <summary>Modelo próprio do item; <c>null</c> quando se usa o de <see cref="Base"/>.</summary>
     public string Modelo;
     /// <summary>
-    /// Nome and Chave are not assigned by the constructor and stay null unless set afterwards.
+    /// Chave and Modelo are not assigned by the constructor and stay null unless set afterwards.
     /// </summary>
-    public string Nome;                 // nome base (T2)
+    public string Nome;                 // nome base
     public string Chave;                // chave do nome localizado
     public TipoReceita Tipo;
     /// <summary>
@@ -30,12 +30,11 @@ internal sealed class DefEquip
     public string ModeloOuBase => Modelo ?? Base;
 
     /// <summary>
-    /// Parameters map by position: p → Prefab, b → Base, n → Nome, t → Tipo; Modelo stays null, so
-    /// ModeloOuBase falls back to Base.
+    /// Modelo stays null, so ModeloOuBase falls back to Base.
     /// </summary>
-    public DefEquip(string p, string b, string n,
-                    TipoReceita t, Conjunto c = Conjunto.Nenhum, int tier = 9)
-    { Prefab = p; Base = b; Nome = n; Tipo = t; Conjunto = c; Tier = tier; }
+    public DefEquip(string prefab, string itemBase, string nome,
+                    TipoReceita tipo, Conjunto conjunto = Conjunto.Nenhum, int tier = 9)
+    { Prefab = prefab; Base = itemBase; Nome = nome; Tipo = tipo; Conjunto = conjunto; Tier = tier; }
 
     /// <summary>É uma arma (uma ou duas mãos, à distância, cajado).</summary>
     public bool EhArma => Tipo == TipoReceita.Arma1M || Tipo == TipoReceita.Arma2M || Tipo == TipoReceita.Distancia || Tipo == TipoReceita.Cajado;

@@ -101,14 +101,14 @@ namespace CysaNia.Itens
         };
 
         // molde das peças: chave, nome, item-base, tipo de receita e conjunto.
-        private static readonly (string Chave, string Prefab, string Nome, TipoReceita Tipo, Conjunto Conjunto)[] Molde =
+        private static readonly (string Chave, string Nome, string Base, TipoReceita Tipo, Conjunto Conjunto)[] Molde =
         {
             ("Espada", "Espada", "SwordGold", TipoReceita.Arma1M, Conjunto.Nenhum),
             ("Machado", "Machado", "AxeGold", TipoReceita.Arma1M, Conjunto.Nenhum),
             ("Maca", "Maça", "MaceGold", TipoReceita.Arma1M, Conjunto.Nenhum),
             ("Lanca", "Lança", "SpearGold", TipoReceita.Arma1M, Conjunto.Nenhum),
             ("Faca", "Faca", "KnifeGold", TipoReceita.Arma1M, Conjunto.Nenhum),
-            ("Adagas", "Adagas Cruzadas", "AdagasCruzadas_KnifeGold_Dual", TipoReceita.Arma2M, Conjunto.Nenhum),
+            ("Adagas", "Adagas Cruzadas", Adagas.BaseNordica, TipoReceita.Arma2M, Conjunto.Nenhum),
             ("Atgeir", "Atgeir", "AtgeirGold", TipoReceita.Arma2M, Conjunto.Nenhum),
             ("Montante", "Montante", "THSwordGold", TipoReceita.Arma2M, Conjunto.Nenhum),
             ("Marreta", "Marreta", "SledgeGold", TipoReceita.Arma2M, Conjunto.Nenhum),
@@ -152,7 +152,7 @@ namespace CysaNia.Itens
         {
             var lista = new List<DefEquip>();
             foreach (Linha linha in Linhas)
-                foreach ((string chave, string molde, string ferro, TipoReceita tipo, Conjunto conjunto) in Molde)
+                foreach ((string chave, string nomeDaPeca, string itemBase, TipoReceita tipo, Conjunto conjunto) in Molde)
                 {
                     // Every key in Molde must also be a key in Sepulcral. PrefabDe and the name
                     // lookup for tier 9 index it directly and would throw on a missing key.
@@ -160,8 +160,8 @@ namespace CysaNia.Itens
                     // Tier 9 uses its own hand-written name from Sepulcral, for example "Grevas
                     // Sepulcrais" with its plural agreement. The other tiers take the piece name
                     // plus the line suffix, for example "Grevas" + " " + "de Hel".
-                    string nome = linha.Tier == 9 ? Sepulcral[chave].Nome : molde + " " + linha.Sufixo;
-                    lista.Add(new DefEquip(prefab, ferro, nome, tipo, conjunto, linha.Tier)
+                    string nome = linha.Tier == 9 ? Sepulcral[chave].Nome : nomeDaPeca + " " + linha.Sufixo;
+                    lista.Add(new DefEquip(prefab, itemBase, nome, tipo, conjunto, linha.Tier)
                     { Chave = chave, Modelo = linha.Modelos.TryGetValue(chave, out var m) ? m : null });
                 }
             return lista.ToArray();
@@ -233,9 +233,9 @@ namespace CysaNia.Itens
         private static readonly Dictionary<string, GameObject> _prefabs = new();
 
         /// <summary>
-        /// The static constructor body runs after every field initializer, including Defs at 147
-        /// and the empty _porNome at 213. So the name index can be filled here but not from a field
-        /// initializer placed above 213.
+        /// The static constructor body runs after every field initializer, including Defs and the
+        /// empty _porNome. So the name index can be filled here but not from a field initializer
+        /// placed above _porNome.
         /// </summary>
         static Equipamento()
         {
@@ -252,7 +252,7 @@ namespace CysaNia.Itens
 
         // Custo de receita por tipo de item: (Ferro sepulcral, material da linha, Essência Sombria),
         // e o mesmo por nível.
-        private static (int Ferro, int Mat, int Sombria, int FerroAlt, int MatAlt, int SomAlt) Custo(TipoReceita t) => t switch
+        private static (int Ferro, int Mat, int Sombria, int FerroNivel, int MatNivel, int SombriaNivel) Custo(TipoReceita t) => t switch
         {
             TipoReceita.Arma2M => (18, 14, 3, 9, 7, 1),
             TipoReceita.Distancia => (8, 16, 2, 4, 8, 1),
@@ -312,7 +312,7 @@ namespace CysaNia.Itens
             {
                 FieldInfo f = AccessTools.Field(typeof(ItemDrop.ItemData.SharedData), campo);
                 // The fields are copied by reference, so arrays such as m_icons are still the
-                // model's own. The icons are replaced with a new array at 331 for exactly this
+                // model's own. The icons are replaced with a new array in Cria for exactly this
                 // reason, so the model's icon array is never written to.
                 if (f != null) f.SetValue(shared, f.GetValue(doModelo));
             }
@@ -334,7 +334,7 @@ namespace CysaNia.Itens
             {
                 // A missing dual-dagger base is expected when that mod is absent. A warning is
                 // logged only when the mod is present or when the base is anything else.
-                if (!d.Base.StartsWith("AdagasCruzadas_") || Adagas.ModPresente)
+                if (!d.Base.StartsWith(Adagas.Prefixo) || Adagas.ModPresente)
                     Plugin.Log.LogWarning($"[Equip] base '{d.Base}' nao existe; {d.Prefab} nao criado.");
                 return null;
             }
@@ -342,7 +342,7 @@ namespace CysaNia.Itens
             Linha linha = d.Linha;
             GameObject modelo = ModeloValido(db, d, fonte);
             // The clone is made from the model when one is valid, so the mesh and effects come
-            // from the model. The numbers are then taken back from the base at 309.
+            // from the model. The numbers are then taken back from the base in NumerosDaBase.
             GameObject clone = UnityEngine.Object.Instantiate(modelo ?? fonte, Criaturas.Criaturas.Raiz);
             clone.name = d.Prefab;
             ItemDrop drop = clone.GetComponent<ItemDrop>();
@@ -439,9 +439,9 @@ namespace CysaNia.Itens
                 var requisitos = new List<Piece.Requirement>();
                 foreach (Piece.Requirement req in new[]
                 {
-                    Req("Helheim_FerroSepulcral", custo.Ferro, custo.FerroAlt),
-                    Req(d.Linha.Material, custo.Mat, custo.MatAlt),
-                    Req("Helheim_EssenciaSombria", custo.Sombria, custo.SomAlt)
+                    Req("Helheim_FerroSepulcral", custo.Ferro, custo.FerroNivel),
+                    Req(d.Linha.Material, custo.Mat, custo.MatNivel),
+                    Req("Helheim_EssenciaSombria", custo.Sombria, custo.SombriaNivel)
                 })
                     if (req != null) requisitos.Add(req);
 
@@ -519,11 +519,11 @@ namespace CysaNia.Itens
                 }
             }
 
-            int togadas = 0;
+            int tingidos = 0;
             foreach (Light luz in go.GetComponentsInChildren<Light>(true))
             {
                 luz.color = Tinge(luz.color);
-                togadas++;
+                tingidos++;
             }
             foreach (Renderer r in go.GetComponentsInChildren<Renderer>(true))
             {
@@ -536,12 +536,12 @@ namespace CysaNia.Itens
                 {
                     if (m == null) continue;
                     if (m.shader.name.Contains("Unlit") && m.HasProperty("_Color"))
-                    { m.color = Tinge(m.color); togadas++; }
+                    { m.color = Tinge(m.color); tingidos++; }
                     else if (m.HasProperty("_EmissionColor") && m.IsKeywordEnabled("_EMISSION"))
                     {
                         // com mapa de emissão a cor fica como está
                         if (m.HasProperty("_EmissionMap") && m.GetTexture("_EmissionMap") != null) continue;
-                        m.SetColor("_EmissionColor", Tinge(m.GetColor("_EmissionColor"))); if (m.HasProperty("_Color")) m.color = Tinge(m.color); togadas++;
+                        m.SetColor("_EmissionColor", Tinge(m.GetColor("_EmissionColor"))); if (m.HasProperty("_Color")) m.color = Tinge(m.color); tingidos++;
                     }
                 }
             }
@@ -567,11 +567,11 @@ namespace CysaNia.Itens
                         if (cp.HasProperty(q)) cp.SetColor(q, Tinge(cp.GetColor(q)));
                     r.sharedMaterial = cp;
                 }
-                togadas++;
+                tingidos++;
             }
             // A count of zero means the model had no lights, tinted materials or particles, and
             // nothing is logged.
-            if (togadas > 0) Plugin.Log.LogInfo($"[Equip] {go.name}: {togadas} efeito(s) do modelo na cor da linha.");
+            if (tingidos > 0) Plugin.Log.LogInfo($"[Equip] {go.name}: {tingidos} efeito(s) do modelo na cor da linha.");
         }
 
     }

@@ -5,8 +5,8 @@ using UnityEngine;
 namespace CysaNia.Itens
 {
     /// <summary>
-    /// Sprite corrompido: a textura original, passada para cinza na GPU
-    /// (Blit de rendering), cacheada por textura.
+    /// Sprite corrompido: a textura original, copiada na GPU (Blit) e passada para cinza
+    /// pixel a pixel, cacheada por textura.
     /// </summary>
     internal static class Icone
     {
@@ -32,17 +32,17 @@ namespace CysaNia.Itens
                 Graphics.Blit(origem, temp);
 
                 RenderTexture.active = temp;
-                Texture2D valido = new Texture2D(origem.width, origem.height, TextureFormat.RGBA32, true)
+                Texture2D cinza = new Texture2D(origem.width, origem.height, TextureFormat.RGBA32, true)
                 {
                     name = origem.name + "_cinza"
                 };
-                valido.ReadPixels(new Rect(0, 0, origem.width, origem.height), 0, 0);
+                cinza.ReadPixels(new Rect(0, 0, origem.width, origem.height), 0, 0);
 
                 RenderTexture.active = anterior;
                 RenderTexture.ReleaseTemporary(temp);
 
                 // Cinza pelo canal mais forte: profundidade e corrupção, não lavagem de cor.
-                Color[] pixels = valido.GetPixels();
+                Color[] pixels = cinza.GetPixels();
                 for (int i = 0; i < pixels.Length; i++)
                 {
                     // Taking the brightest channel keeps dark tones dark; pure red (1,0,0) becomes
@@ -50,13 +50,13 @@ namespace CysaNia.Itens
                     float v = Mathf.Max(pixels[i].r, Mathf.Max(pixels[i].g, pixels[i].b));
                     pixels[i] = new Color(v, v, v, pixels[i].a);
                 }
-                valido.SetPixels(pixels);
+                cinza.SetPixels(pixels);
                 // The texture is left unreadable after Apply, so the cached copy can't be edited
                 // again.
-                valido.Apply(updateMipmaps: true, makeNoLongerReadable: true);
+                cinza.Apply(updateMipmaps: true, makeNoLongerReadable: true);
 
-                _cinzas[origem] = valido;
-                return valido;
+                _cinzas[origem] = cinza;
+                return cinza;
             }
             catch (Exception ex)
             {

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace CysaNia.Itens;
 
 /// <summary>
-/// Uma linha de equipamento Helheim: um tier, o sufixo dos nomes, as cores, o material, as receitas por tipo de
+/// Uma linha de equipamento Helheim: um tier, o sufixo dos nomes, as cores, o material, as descrições por tipo de
 /// peça e os modelos próprios das vanillas desta linha.
 /// </summary>
 internal sealed class Linha
@@ -25,6 +25,6 @@ internal sealed class Linha
     public string Pesada;
     public string Leve;
     public string Mago;
-    /// <summary>Modelo próprio das vanillas desta linha (nome vanilla → prefab de renderização).</summary>
+    /// <summary>Modelo próprio das vanillas desta linha (chave da peça → prefab do modelo).</summary>
     public Dictionary<string, string> Modelos = new();
 }

@@ -86,12 +86,12 @@ namespace CysaNia.Itens
             float tirou = antes - m_character.GetHealth();
             if (tirou > 0f)
             {
-                // When no health is lost, the tick is still taken off, so the burn always ends
-                // instead of stalling.
                 _aproveita = tirou / pedido;
                 _resta -= tirou;
             }
             else
+                // When no health is lost, the tick is still taken off, so the burn always ends
+                // instead of stalling.
                 _resta -= tique;
             if (_resta < 0.01f) _resta = 0f;
 

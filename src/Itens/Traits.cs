@@ -149,7 +149,7 @@ namespace CysaNia.Itens
             if (_larvas == null)
             {
                 _larvas = ScriptableObject.CreateInstance<SE_Larvas>();
-                _larvas.name = "Helheim_Larvas";
+                _larvas.name = SE_Larvas.NomeSE;
                 _larvas.m_name = "Larvas da Ninhada";
                 _larvas.m_tooltip = "Larvas corroem por dentro.";
             }
@@ -166,7 +166,7 @@ namespace CysaNia.Itens
             if (_sobrecarga == null)
             {
                 _sobrecarga = ScriptableObject.CreateInstance<SE_Sobrecarga>();
-                _sobrecarga.name = "Helheim_Sobrecarga";
+                _sobrecarga.name = SE_Sobrecarga.NomeSE;
                 _sobrecarga.m_name = "Sobrecarga";
                 _sobrecarga.m_tooltip = "A arma de Brasa Negra acumula carga a cada golpe.";
                 // A ttl of 0 keeps the icon until it is removed by hand.
@@ -404,10 +404,10 @@ namespace CysaNia.Itens
 
             if (tem && !tinha)
             {
-                StatusEffect se2 = se.AddStatusEffect(SE_Sobrecarga.Hash);
+                StatusEffect efeito = se.AddStatusEffect(SE_Sobrecarga.Hash);
                 // The icon is the weapon's first icon, when it has one.
-                if (se2 != null && arma?.m_shared?.m_icons != null && arma.m_shared.m_icons.Length > 0)
-                    se2.m_icon = arma.m_shared.m_icons[0];
+                if (efeito != null && arma?.m_shared?.m_icons != null && arma.m_shared.m_icons.Length > 0)
+                    efeito.m_icon = arma.m_shared.m_icons[0];
             }
             else if (!tem && tinha) se.RemoveStatusEffect(SE_Sobrecarga.Hash, true);
         }

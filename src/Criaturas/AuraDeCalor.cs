@@ -284,9 +284,8 @@ internal static partial class AuraDeCalor
                 cor.color = new ParticleSystem.MinMaxGradient(g);
             }
 
-            ParticleSystem.MainModule mm = ps.main;
             // This multiplies, so calling it twice on the same object compounds the size.
-            mm.startSizeMultiplier *= tamanho;
+            main.startSizeMultiplier *= tamanho;
         }
     }
 
@@ -522,13 +521,13 @@ internal static partial class AuraDeCalor
 
             if (cor.enabled)
             {
-                Gradient raiva = new Gradient();
+                Gradient gradiente = new Gradient();
 
-                raiva.SetKeys(
+                gradiente.SetKeys(
                     new[] { new GradientColorKey(Negro, 0f), new GradientColorKey(Negro, 1f) },
                     new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0f, 1f) });
 
-                cor.color = new ParticleSystem.MinMaxGradient(raiva);
+                cor.color = new ParticleSystem.MinMaxGradient(gradiente);
             }
         }
     }
@@ -537,7 +536,7 @@ internal static partial class AuraDeCalor
     private static Action<ParticleSystem> VolumeDoCorpo(GameObject criatura)
     {
         CapsuleCollider cap = criatura.GetComponent<CapsuleCollider>();
-        // Without a capsule the defaults are a body 2 tall, 0.5 wide, centred 1 up.
+        // Without a capsule the defaults are a body 2 tall, 0.5 in radius, centred 1 up.
         Vector3 centro = cap != null ? cap.center : Vector3.up;
         float altura = cap != null ? cap.height : 2f;
         float raio = cap != null ? cap.radius : 0.5f;
@@ -679,13 +678,13 @@ internal static partial class AuraDeCalor
             }
 
             // Só a malha da própria peça: a malha com pele presa a ossos de fora dela fica sem aura.
-            bool malhaDoJogador = r is MeshRenderer
+            bool malhaDaPeca = r is MeshRenderer
                 || (r is SkinnedMeshRenderer skinned
                     && (skinned.rootBone == null || skinned.rootBone.IsChildOf(peca.transform)));
 
-            if (malhaDoJogador && r.transform.Find(Nome) == null)
+            if (malhaDaPeca && r.transform.Find(Nome) == null)
             {
-                // Pieces worn on the body get a lower dose than those held or worn on the head,
+                // Pieces worn on the body or head get a lower dose than those held in the hands,
                 // 0.25 against 0.4.
                 DaMalha(r, presaAoCorpo ? 0.25f : 0.4f, false, true);
             }

@@ -19,12 +19,12 @@ internal static class CharacterDrop_GenerateDropList_HelheimPatch
         foreach (var (prefab, min, max, chance) in def.Loot)
         {
             // primeiro os materiais do mod, depois os itens do jogo
-            var so = Itens.Materiais.Prefab(prefab) ?? ObjectDB.instance?.GetItemPrefab(prefab);
+            var prefabDoLoot = Itens.Materiais.Prefab(prefab) ?? ObjectDB.instance?.GetItemPrefab(prefab);
             // Loot names found in neither the mod's materials nor the ObjectDB are silently
             // skipped.
-            if (so == null) continue;
+            if (prefabDoLoot == null) continue;
             // Level multiplier on: higher-level creatures drop proportionally more.
-            gerados.Add(new CharacterDrop.Drop { m_prefab = so, m_amountMin = min, m_amountMax = max, m_chance = chance, m_levelMultiplier = true });
+            gerados.Add(new CharacterDrop.Drop { m_prefab = prefabDoLoot, m_amountMin = min, m_amountMax = max, m_chance = chance, m_levelMultiplier = true });
         }
         __instance.m_drops = gerados;
     }

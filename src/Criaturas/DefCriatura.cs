@@ -23,11 +23,11 @@ internal sealed class DefCriatura
     /// </summary>
     public float Brilho = 0.55f;
     public Color Veias = new Color(0.85f, 0.8f, 0.7f);
+    public int Tier = 9;
+
     /// <summary>
     /// The loot entries read as prefab name, minimum and maximum count, and drop chance.
     /// </summary>
-    public int Tier = 9;
-
     // (prefab do item, de, até, chance)
     public (string, int, int, float)[] Loot = Array.Empty<(string, int, int, float)>();
 }

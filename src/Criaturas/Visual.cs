@@ -104,11 +104,11 @@ namespace CysaNia.Criaturas
             TomDoEquipamento = Ferrugem, EquipamentoSemCor = 0.5f,
         };
 
-        private static Estilo DaMata(float veias, float brilho, float valor = -0.15f) => new Estilo
+        private static Estilo DaMata(float veias, float olhos, float valor = -0.15f) => new Estilo
         {
             Saturacao = -0.25f, Valor = valor, Clareia = 1f,
             Veias = Violeta, ForcaDasVeias = veias, TamanhoDasVeias = 2.5f,
-            Olhos = Violeta, ForcaDosOlhos = brilho, BrilhoDoCorpo = 0.04f,
+            Olhos = Violeta, ForcaDosOlhos = olhos, BrilhoDoCorpo = 0.04f,
         };
 
         private static Estilo DasMinas(float veias, float olhos) => new Estilo
@@ -233,10 +233,10 @@ namespace CysaNia.Criaturas
             Dictionary<string, Texture> brilhos = new Dictionary<string, Texture>();
             if (!string.IsNullOrEmpty(estilo.EmissaoDe))
             {
-                GameObject fonteDas = cena.GetPrefab(estilo.EmissaoDe);
-                if (fonteDas != null)
+                GameObject fonteDaEmissao = cena.GetPrefab(estilo.EmissaoDe);
+                if (fonteDaEmissao != null)
                 {
-                    foreach (Renderer r in fonteDas.GetComponentsInChildren<Renderer>(true))
+                    foreach (Renderer r in fonteDaEmissao.GetComponentsInChildren<Renderer>(true))
                         if (r.sharedMaterial != null && r.sharedMaterial.HasProperty("_EmissionMap")
                             && r.sharedMaterial.GetTexture("_EmissionMap") != null)
                             brilhos[r.name] = r.sharedMaterial.GetTexture("_EmissionMap");
@@ -244,9 +244,9 @@ namespace CysaNia.Criaturas
             }
             if (brilhos.Count > 0) foi.Add($"emissao de {estilo.EmissaoDe} ({brilhos.Count})");
 
-            // The vein source is looked up only when veins are wanted. If none is found, da stays
-            // null and the vein step is skipped for every material.
-            Material da = estilo.ForcaDasVeias > 0f ? FonteDasVeias(out string nomeFonte) : null;
+            // The vein source is looked up only when veins are wanted. If none is found,
+            // materialDasVeias stays null and the vein step is skipped for every material.
+            Material materialDasVeias = estilo.ForcaDasVeias > 0f ? FonteDasVeias(out _) : null;
             int hsv = 0, vei = 0, olh = 0;
             foreach (Renderer r in go.GetComponentsInChildren<Renderer>(true))
             {
@@ -352,9 +352,9 @@ namespace CysaNia.Criaturas
                     }
 
                     // As veias: a textura de ruído de outro material, tingida com a cor das veias.
-                    if (da != null && m.HasProperty("_NoiseGlowTex"))
+                    if (materialDasVeias != null && m.HasProperty("_NoiseGlowTex"))
                     {
-                        Veias(m, da, estilo.Veias * estilo.ForcaDasVeias, estilo.TamanhoDasVeias);
+                        Veias(m, materialDasVeias, estilo.Veias * estilo.ForcaDasVeias, estilo.TamanhoDasVeias);
                         vei++;
                     }
 
@@ -589,9 +589,9 @@ namespace CysaNia.Criaturas
                     // Weighted luminance (0.3/0.59/0.11). With EquipamentoSemCor 0.5, a colour
                     // moves halfway toward its own grey before the tone multiply.
                     float cinza = c.r * 0.3f + c.g * 0.59f + c.b * 0.11f;
-                    Color igual = Color.Lerp(c, new Color(cinza, cinza, cinza, c.a), estilo.EquipamentoSemCor);
-                    m.color = new Color(igual.r * estilo.TomDoEquipamento.r,
-                        igual.g * estilo.TomDoEquipamento.g, igual.b * estilo.TomDoEquipamento.b, c.a);
+                    Color dessaturada = Color.Lerp(c, new Color(cinza, cinza, cinza, c.a), estilo.EquipamentoSemCor);
+                    m.color = new Color(dessaturada.r * estilo.TomDoEquipamento.r,
+                        dessaturada.g * estilo.TomDoEquipamento.g, dessaturada.b * estilo.TomDoEquipamento.b, c.a);
                     if (m.HasProperty("_Hue"))
                         m.SetFloat("_Saturation", Mathf.Min(m.GetFloat("_Saturation"), -estilo.EquipamentoSemCor));
                     // Os detalhes que já brilham tomam a cor dos olhos.

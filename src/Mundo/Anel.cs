@@ -203,7 +203,7 @@ namespace CysaNia.Mundo
         /// desloc is added on x and subtracted on z, so each layer samples a different part of the
         /// noise field.
         /// </summary>
-        private static float P(float x, float z, float escala, float desloc = 0f) =>
+        private static float Ruido(float x, float z, float escala, float desloc = 0f) =>
             Mathf.PerlinNoise((x + _ox + desloc) * escala, (z + _oz - desloc) * escala);
 
         /// <summary>
@@ -211,9 +211,9 @@ namespace CysaNia.Mundo
         /// </summary>
         private static float RelevoDoTier(int tier, float x, float z)
         {
-            float lento = P(x, z, 0.0015f);
-            float medio = P(x, z, 0.006f, 1000f);
-            float miudo = P(x, z, 0.030f, 2000f);
+            float lento = Ruido(x, z, 0.0015f);
+            float medio = Ruido(x, z, 0.006f, 1000f);
+            float miudo = Ruido(x, z, 0.030f, 2000f);
             switch (tier)
             {
                 case 10:
@@ -221,7 +221,7 @@ namespace CysaNia.Mundo
 
                 case 11:
                     // A crista dobrada põe rachadura por cima.
-                    float fenda = 1f - Mathf.Abs(P(x, z, 0.004f, 3000f) * 2f - 1f);
+                    float fenda = 1f - Mathf.Abs(Ruido(x, z, 0.004f, 3000f) * 2f - 1f);
                     return 0.33f + lento * 0.14f + fenda * fenda * 0.35f + miudo * 0.02f;
 
                 case 12:
@@ -231,7 +231,7 @@ namespace CysaNia.Mundo
                 default:
                     // Relevo baixo, com veios cavados.
                     float h = 0.30f + lento * 0.10f + medio * 0.04f + miudo * 0.01f;
-                    float veio = Mathf.Abs(P(x, z, 0.0025f, 4000f) * 2f - 1f);
+                    float veio = Mathf.Abs(Ruido(x, z, 0.0025f, 4000f) * 2f - 1f);
                     // Inside a thin band where veio < 0.04 the ground sinks by up to 0.12, the
                     // full 0.12 at veio = 0. That is 24 m at 200 m per unit.
                     if (veio < 0.04f) h -= (0.04f - veio) / 0.04f * 0.12f;

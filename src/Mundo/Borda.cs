@@ -73,10 +73,10 @@ namespace CysaNia.Mundo
             if (env == null) return;
             // A direção gira um radiano a cada 15 minutos do relógio do servidor.
             double agora = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
-            double janela = agora / 900.0;
+            double radianos = agora / 900.0;
             // The angle in radians is time/900 wrapped to 2π, so one radian every 900 s and a full
             // turn in about 94 minutes.
-            float ang = (float)(janela % (Mathf.PI * 2f));
+            float ang = (float)(radianos % (Mathf.PI * 2f));
             dir = new Vector3(Mathf.Sin(ang), 0f, Mathf.Cos(ang));
             intensity = Mathf.Lerp(env.m_windMin, env.m_windMax, 0.5f);
         }

@@ -42,14 +42,14 @@ namespace CysaNia.Mundo
                     // Example: 250 units with stack 100 give piles of 100, 100 and 50.
                     int n = Mathf.Min(pilha, sobra);
                     sobra -= n;
-                    GameObject obj = UnityEngine.Object.Instantiate(go,
+                    GameObject copia = UnityEngine.Object.Instantiate(go,
                         centerPos + UnityEngine.Random.insideUnitSphere * dropArea,
                         Quaternion.Euler(0f, UnityEngine.Random.Range(0, 360), 0f));
-                    ItemDrop drop = obj.GetComponent<ItemDrop>();
+                    ItemDrop drop = copia.GetComponent<ItemDrop>();
                     drop.m_itemData.m_worldLevel = (byte)Game.m_worldLevel;
                     drop.m_itemData.m_cheated = cheated;
                     drop.SetStack(n);
-                    Rigidbody rb = obj.GetComponent<Rigidbody>();
+                    Rigidbody rb = copia.GetComponent<Rigidbody>();
                     if (rb != null)
                     {
                         Vector3 dir = UnityEngine.Random.insideUnitSphere;

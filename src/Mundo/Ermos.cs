@@ -18,8 +18,8 @@ namespace CysaNia.Mundo
             public string Prefab; public int Min, Max;
             public float EscMin, EscMax;          // escala
             public float Inclinacao;               // graus
-            public Veg(string p, int min, int max, float e0, float e1, float incl = 35f)
-            { Prefab = p; Min = min; Max = max; EscMin = e0; EscMax = e1; Inclinacao = incl; }
+            public Veg(string prefab, int min, int max, float escMin, float escMax, float inclinacao = 35f)
+            { Prefab = prefab; Min = min; Max = max; EscMin = escMin; EscMax = escMax; Inclinacao = inclinacao; }
         }
 
         /// <summary>
@@ -167,20 +167,20 @@ namespace CysaNia.Mundo
                     if (v == null || v.m_prefab == null || !v.m_enable) continue;
                     // Skips entries that already belong to a tier, including ones just made for
                     // lower tiers, so copies are never copied again.
-                    if (v.AltBiomeParent != null) continue;            // ja e licenca de outro tema
+                    if (v.AltBiomeParent != null) continue;            // ja e de outro tier
                     if ((v.m_biome & fonte) == 0) continue;
                     // Entries valid in every biome are skipped; they would otherwise show up in
                     // every tier.
                     if (v.m_biome == Heightmap.Biome.All) continue;
-                    string n = v.m_prefab.name;
-                    string low = n.ToLowerInvariant();
+                    string nome = v.m_prefab.name;
+                    string low = nome.ToLowerInvariant();
                     bool deFora = false;
                     foreach (string p in Fora) if (low.Contains(p)) { deFora = true; break; }
                     if (deFora) continue;
                     if (v.m_prefab.GetComponentInChildren<Pickable>(true) != null) continue; // pega
                     // Only the first native entry per prefab name is kept, and its max is capped
                     // at 2 per zone.
-                    if (!jaFeito.Add(n)) continue;                     // uma entrada por prefab
+                    if (!jaFeito.Add(nome)) continue;                  // uma entrada por prefab
                     novos.Add(Copia(v, tier, pai, Mathf.Min(v.m_max, 2f)));
                 }
                 // Tier 12 also receives bones and skulls; jaFeito stops a second entry when the

@@ -28,18 +28,18 @@ namespace CysaNia.Mundo
             float raio = Anel.Rout + 150f;
             // 10500 is the radius the original scale covers. Example: with Rout 12000 the scale
             // becomes original * 12150/10500, about 1.157x; never smaller than the original.
-            return Mathf.Max(_escalaOriginal, _escalaOriginal * raio / 10500f);
+            return Mathf.Max(_escalaOriginal, _escalaOriginal * raio / Anel.BordaDoJogo);
         }
 
         internal static float RaioVisivel(Minimap m)
-            => 10500f * m.m_pixelSize / (_escalaOriginal > 0f ? _escalaOriginal : 12f);
+            => Anel.BordaDoJogo * m.m_pixelSize / (_escalaOriginal > 0f ? _escalaOriginal : 12f);
 
         internal static void AjustaEscala(Minimap m)
         {
             float escala = EscalaDesejada(m);
             if (Mathf.Approximately(escala, m.m_pixelSize)) return;
             Plugin.Log.LogInfo(string.Format("[Mapa] escala {0:0.##} -> {1:0.##} m por pixel (o mapa passa a mostrar ate {2:0} m).",
-                m.m_pixelSize, escala, 10500f * escala / _escalaOriginal));
+                m.m_pixelSize, escala, Anel.BordaDoJogo * escala / _escalaOriginal));
             m.m_pixelSize = escala;
         }
 
@@ -120,7 +120,7 @@ namespace CysaNia.Mundo
         {
             if (!Estado.Ativo) return null;
             return string.Format("helheim2|{0:0}|{1:0}|{2:0}|{3}|{4}",
-                Anel.Rin, Anel.Rout, Cfg.Penhasco.Value, Cfg.Setores.Value, "0.14.0");
+                Anel.Rin, Anel.Rout, Cfg.Penhasco.Value, Cfg.Setores.Value, Plugin.PluginVersion);
         }
 
         // O cache do mapa so serve se foi gravado com o mesmo anel.

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace CysaNia.Mundo
 {
     /// <summary>
-    /// Setores da Fase 2: um bioma alternativo por tier, guardado e reaproveitado.
+    /// Setores: um bioma alternativo por tier, guardado e reaproveitado.
     /// </summary>
     internal static class Setores
     {
@@ -48,9 +48,9 @@ namespace CysaNia.Mundo
         /// </summary>
         internal static BiomeSector De(int tier)
         {
-            if (_setores.TryGetValue(tier, out var s)) return s;
+            if (_setores.TryGetValue(tier, out var setor)) return setor;
 
-            var a = new AltBiome
+            var alt = new AltBiome
             {
                 m_name               = $"helheim_t{tier}",
                 m_biome              = BiomaDeMotor(tier),
@@ -62,19 +62,19 @@ namespace CysaNia.Mundo
 
             // The sector's base biome must match the AltBiome's m_biome, both taken from
             // BiomaDeMotor.
-            s = new BiomeSector(null, BiomaDeMotor(tier));
-            s.AddModifier(a);
+            setor = new BiomeSector(null, BiomaDeMotor(tier));
+            setor.AddModifier(alt);
             // A distancia fica no meio do anel.
-            s.DistanceFromCenter = (Anel.Rin + Anel.Rout) * 0.5f;
+            setor.DistanceFromCenter = (Anel.Rin + Anel.Rout) * 0.5f;
             // Both dictionaries are filled together, which is what lets Alt and Modificadores
             // index _alts right after calling De.
-            _alts[tier] = a;
-            _setores[tier] = s;
+            _alts[tier] = alt;
+            _setores[tier] = setor;
 
             // Estruturas do jogo base ficam bloqueadas no setor.
             if (_bloqueioLoc != null)
-                a.m_blockLocationNames = new List<string>(_bloqueioLoc);
-            return s;
+                alt.m_blockLocationNames = new List<string>(_bloqueioLoc);
+            return setor;
         }
 
         internal static AltBiome Alt(int tier)
@@ -118,9 +118,9 @@ namespace CysaNia.Mundo
                 { lista.Add(v); continue; }
                 // Null names become empty strings so Contains does not throw; an empty string
                 // matches no non-empty fragment.
-                string nomP = v.m_name ?? "";
+                string nome = v.m_name ?? "";
                 string prefab = v.m_prefab != null ? v.m_prefab.name : "";
-                if (Tem(perm, nomP, prefab) && !Tem(veto, nomP, prefab)) lista.Add(v);
+                if (Tem(perm, nome, prefab) && !Tem(veto, nome, prefab)) lista.Add(v);
             }
             VegetacaoDoAnel = lista;
 
@@ -163,10 +163,10 @@ namespace CysaNia.Mundo
         /// Substring match on either the entry name or the prefab name, so "Pine" also matches
         /// "PineCone".
         /// </summary>
-        static bool Tem(List<string> trechos, string a, string b)
+        static bool Tem(List<string> trechos, string nome, string prefab)
         {
             foreach (var t in trechos)
-                if (a.Contains(t) || b.Contains(t)) return true;
+                if (nome.Contains(t) || prefab.Contains(t)) return true;
             return false;
         }
     }

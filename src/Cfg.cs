@@ -218,7 +218,7 @@ namespace CysaNia
                 "Quanto desce por segundo no acampamento da expedicao.");
             CorrupcaoFora = cfg.Bind("5 - Corrupcao", "DesceForaDoHelheim", 2.0f,
                 "Quanto desce por segundo fora do Helheim.");
-            // Tiers missing from this list fall outside what is written here.
+            // Tiers missing from this list use a multiplier of 1.
             CorrupcaoPorTier = cfg.Bind("5 - Corrupcao", "MultiplicadorPorTier", "9=1,10=1.25,11=1.5,12=2",
                 "Multiplicador da subida em cada tier.");
             CorrupcaoDanoConsumido = cfg.Bind("5 - Corrupcao", "DanoConsumido", 0.02f,

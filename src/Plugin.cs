@@ -75,7 +75,7 @@ namespace CysaNia
         /// </summary>
         private void PatchIsolated()
         {
-            var apps = 0;
+            var aplicados = 0;
             // The list is cleared so a second run does not keep old failures.
             PatchesComFalha.Clear();
             foreach (var type in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly))
@@ -89,7 +89,7 @@ namespace CysaNia
                 try
                 {
                     _harmony.CreateClassProcessor(type).Patch();
-                    apps++;
+                    aplicados++;
                 }
                 catch (System.Exception e)
                 {
@@ -97,7 +97,7 @@ namespace CysaNia
                     Log.LogError("Falha ao aplicar patch " + type.FullName + ": " + e.Message);
                 }
             }
-            Log.LogInfo("Patches aplicados: " + apps + " classes" + (PatchesComFalha.Count > 0 ? ", " + PatchesComFalha.Count + " com falha." : "."));
+            Log.LogInfo("Patches aplicados: " + aplicados + " classes" + (PatchesComFalha.Count > 0 ? ", " + PatchesComFalha.Count + " com falha." : "."));
         }
 
         private void Update()

@@ -35,13 +35,12 @@ internal static class TeleportWorld_Awake_HelheimPatch
 
             if (c is SphereCollider sc)
             {
-                // sc.radius * escala is the world radius, compared against 4 m. The name
-                // "diametro" does not match what it holds.
-                float diametro = sc.radius * escala;
-                if (diametro <= 4.0f) { continue; }    // já está em 4 m ou menos
+                // sc.radius * escala is the world radius, compared against 4 m.
+                float raio = sc.radius * escala;
+                if (raio <= 4.0f) { continue; }    // já está em 4 m ou menos
 
                 sc.radius = 4f / escala;
-                Plugin.Log.LogInfo($"[Portal] calor do portal: {diametro:0.#} m -> {4f} m.");
+                Plugin.Log.LogInfo($"[Portal] calor do portal: {raio:0.#} m -> {4f} m.");
             }
             else if (c is BoxCollider bc)
             {

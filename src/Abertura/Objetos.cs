@@ -33,8 +33,8 @@ internal static class Objetos
 
         // The object search covers the centre's zone and the zones next to it, since
         // SimulationDistance(1, ...) reaches one zone out.
-        List<ZDO> mais = new();
-        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(centro), new SimulationDistance(1, 0, true), mais);
+        List<ZDO> encontrados = new();
+        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(centro), new SimulationDistance(1, 0, true), encontrados);
 
         // This fallback is only kept if every candidate is crowded by int.MaxValue objects or
         // more, which cannot happen, so the first direction (i = 0, straight ahead) wins ties
@@ -45,10 +45,10 @@ internal static class Objetos
         {
             // 12 steps of 30 degrees make a full circle. For example, i = 3 gives 90 degrees, a
             // point 21 m along +x.
-            float a = i * 30f * Mathf.Deg2Rad;
-            Vector3 cand = centro + new Vector3(Mathf.Sin(a), 0f, Mathf.Cos(a)) * DistanciaDoPortal;
+            float angulo = i * 30f * Mathf.Deg2Rad;
+            Vector3 cand = centro + new Vector3(Mathf.Sin(angulo), 0f, Mathf.Cos(angulo)) * DistanciaDoPortal;
             int ocupado = 0;
-            foreach (ZDO z in mais)
+            foreach (ZDO z in encontrados)
             {
                 if (z == null) { continue; }
                 // Only horizontal distance counts, so objects on other floors or heights still
@@ -125,7 +125,7 @@ internal static class Objetos
         Garante("piece_chest_blackmetal", Bau(), giro * Quaternion.Euler(0f, 180f, 0f), TipoObjeto.Bau);
         Garante("Helheim_Forja", Forja(), giro * Quaternion.Euler(0f, -90f, 0f), TipoObjeto.Forja);
         Garante("Helheim_Fornalha", Fornalha(), giro * Quaternion.Euler(0f, -90f, 0f), TipoObjeto.Fornalha);
-        Garante("Helheim_QuadroDaExpedicao", CysaNia.Acampamento.Quadro.Onde(), CysaNia.Acampamento.Quadro.Giro(), TipoObjeto.QuadroDaExpedicao, 3f);
+        Garante(CysaNia.Acampamento.Quadro.Prefab, CysaNia.Acampamento.Quadro.Onde(), CysaNia.Acampamento.Quadro.Giro(), TipoObjeto.QuadroDaExpedicao, 3f);
 
         // A cena do Rei: a pedra no acampamento, o trono na arena e os quatro braseiros ao redor.
         Garante("Helheim_PedraDoRei", CysaNia.Chefes.ReiSemOlhos.PedraDoRei(),
@@ -202,10 +202,10 @@ internal static class Objetos
                     giroDoTronoDeHel, TipoObjeto.PortalPosto12);
         }
 
-        Garante("Haldor", CysaNia.Acampamento.Moradores.Mercador(),
+        Garante(CysaNia.Acampamento.Moradores.PrefabMercador, CysaNia.Acampamento.Moradores.Mercador(),
                 CysaNia.Acampamento.Moradores.Giro(CysaNia.Acampamento.Moradores.Mercador()), TipoObjeto.Mercador,
                 extra: z => CysaNia.Acampamento.Moradores.Marca(z, "merchant"));
-        Garante("Hildir", CysaNia.Acampamento.Moradores.Emissario(),
+        Garante(CysaNia.Acampamento.Moradores.PrefabEmissario, CysaNia.Acampamento.Moradores.Emissario(),
                 CysaNia.Acampamento.Moradores.Giro(CysaNia.Acampamento.Moradores.Emissario()), TipoObjeto.Emissario,
                 extra: z => CysaNia.Acampamento.Moradores.Marca(z, "quests"));
 
@@ -332,7 +332,7 @@ internal static class Objetos
         // The object is persistent so it is saved with the world. "helheim_obj" is the mark that
         // Acha, Marca and the protection patches read.
         novo.Persistent = true;
-        novo.Set("helheim_obj", (int)tipo);
+        novo.Set(Marca.Chave, (int)tipo);
         extra?.Invoke(novo);
 
         // Fire objects start with full fuel, or 10 if the prefab has no Fireplace.

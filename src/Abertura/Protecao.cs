@@ -19,7 +19,7 @@ internal static class Protecao
     /// <summary>
     /// Helheim is everything more than 10500 m out on the ring's radius.
     /// </summary>
-    internal static bool NoHelheim(Vector3 p) => CysaNia.Mundo.Anel.Raio(p.x, p.z) > 10500f;
+    internal static bool NoHelheim(Vector3 p) => CysaNia.Mundo.Anel.Raio(p.x, p.z) > CysaNia.Mundo.Anel.BordaDoJogo;
 
     // Para onde cada portal leva: o do templo ao acampamento, o do acampamento de volta ao templo, e os
     // dos postos entre o posto e o acampamento.

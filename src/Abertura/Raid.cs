@@ -255,8 +255,8 @@ internal static class Raid
         for (int i = 0; i < quantos; i++)
         {
             /// 3-7 m do portal.
-            var raio = Random.insideUnitCircle.normalized * Random.Range(3f, 7f);
-            var local = portal + new Vector3(raio.x, 0f, raio.y);
+            var desvio = Random.insideUnitCircle.normalized * Random.Range(3f, 7f);
+            var local = portal + new Vector3(desvio.x, 0f, desvio.y);
             // The monster is placed half a metre above the ground so it does not spawn inside the
             // terrain.
             local.y = ZoneSystem.instance.GetGroundHeight(local) + 0.5f;

@@ -133,7 +133,7 @@ internal static class Templo
 
         // The flag is set before the event starts, so later ticks go to the raid branch rather
         // than starting it twice.
-        Chaves.Liga("helheim_invasao");
+        Chaves.Liga(Chaves.Invasao);
         Objetos.EscolhePosicaoDoPortal(centro);
         Objetos.GarantePortalDoTemplo();
 
@@ -176,8 +176,8 @@ internal static class Templo
 
     internal static void Abre()
     {
-        Chaves.Liga("helheim_aberto");
-        Chaves.Desliga("helheim_invasao");
+        Chaves.Liga(Chaves.Aberto);
+        Chaves.Desliga(Chaves.Invasao);
         // Reset so a later check cannot open the portal a second time.
         _ultimoTempoDaRaid = -1f;
         if (Chaves.PortalDoTemplo(out var portal, out _))

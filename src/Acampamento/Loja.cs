@@ -59,12 +59,12 @@ namespace CysaNia.Acampamento
                 int eq = l.IndexOf('=');
                 // The colon is searched only after the '=', so "a=9:40" gives tier 9 and price 40
                 // and any colon inside the prefab part is ignored.
-                int dois = eq > 0 ? l.IndexOf(':', eq + 1) : -1;
+                int doisPontos = eq > 0 ? l.IndexOf(':', eq + 1) : -1;
                 // An entry is rejected if it has no name before '=', no colon after it, a tier
                 // that isn't an integer, or a price of zero or less; the tier itself is not
                 // range-checked.
-                if (eq <= 0 || dois <= eq || !int.TryParse(l.Substring(eq + 1, dois - eq - 1).Trim(), out int tier)
-                                         || !int.TryParse(l.Substring(dois + 1).Trim(), out int ouro) || ouro <= 0)
+                if (eq <= 0 || doisPontos <= eq || !int.TryParse(l.Substring(eq + 1, doisPontos - eq - 1).Trim(), out int tier)
+                                         || !int.TryParse(l.Substring(doisPontos + 1).Trim(), out int ouro) || ouro <= 0)
                 {
                     // Only the user's text produces warnings; the default catalogue is parsed
                     // quietly.

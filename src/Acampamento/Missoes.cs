@@ -73,10 +73,10 @@ namespace CysaNia.Acampamento
         // a fronteira da expedição, ou o tier mais alto abaixo dela que tenha conteúdo
         internal static int TierDoConteudo()
         {
-            int a = Progresso.Fronteira();
+            int fronteira = Progresso.Fronteira();
             // Goes down from the frontier to the nearest tier that has content, with 9 as the
             // floor.
-            for (int t = a; t >= 9; t--) { if (PorTier.ContainsKey(t)) { return t; } }
+            for (int t = fronteira; t >= 9; t--) { if (PorTier.ContainsKey(t)) { return t; } }
             return 9;
         }
 
@@ -178,27 +178,27 @@ namespace CysaNia.Acampamento
                 // Kill count 6..11. Reward example: 1000 health gives about 63 × 8 × 1.5 ≈ 756
                 // before the multiplier.
                 int killReq = 6 + rng.Next(0, 6);
-                int goldReq = Mathf.CeilToInt(
+                int goldReward = Mathf.CeilToInt(
                     Mathf.Pow(Mathf.Max(1f, comum.m_health), 0.6f) * killReq * 1.5f * mult);
                 lista.Add(Nova(tier, dia, baseIdx, QuestKind.Kill, prefabComum,
-                               Localization.instance.Localize(comum.m_name), killReq, goldReq));
+                               Localization.instance.Localize(comum.m_name), killReq, goldReward));
             }
 
             // entrega: material do tier, ou do tier abaixo mais próximo que tenha algum
-            List<(string prefab, int ouro)> doPerc = Entregas(tier);
+            List<(string prefab, int ouro)> entregas = Entregas(tier);
             // Moves down the tiers until it finds one with materials, stopping at 9.
-            for (int t = tier - 1; doPerc.Count == 0 && t >= 9; t--) { doPerc = Entregas(t); }
-            if (doPerc.Count > 0)
+            for (int t = tier - 1; entregas.Count == 0 && t >= 9; t--) { entregas = Entregas(t); }
+            if (entregas.Count > 0)
             {
-                (string matPrefab, int valMat) = doPerc[rng.Next(doPerc.Count)];
+                (string matPrefab, int valMat) = entregas[rng.Next(entregas.Count)];
                 // Needs 10..20 units; reward is value × count × 1.5 × multiplier, e.g. 5 × 10 ×
                 // 1.5 = 75.
                 int needs = 10 + rng.Next(0, 11);
-                int goldReq = Mathf.CeilToInt(valMat * needs * 1.5f * mult);
+                int goldReward = Mathf.CeilToInt(valMat * needs * 1.5f * mult);
                 string matName = Localization.instance.Localize(
                     ObjectDB.instance.GetItemPrefab(matPrefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
                 lista.Add(Nova(tier, dia, baseIdx + 1, QuestKind.Delivery, matPrefab,
-                               matName, needs, goldReq));
+                               matName, needs, goldReward));
             }
 
             string prefabElite = Escolhe(rng, setor.Elites);
@@ -207,10 +207,10 @@ namespace CysaNia.Acampamento
                 Character elite = Criatura(prefabElite);
                 // The elite asks for 1 or 2 kills, with a 6× factor on the reward.
                 int killReq = 1 + rng.Next(0, 2);
-                int goldReq = Mathf.CeilToInt(
+                int goldReward = Mathf.CeilToInt(
                     Mathf.Pow(Mathf.Max(1f, elite.m_health), 0.6f) * killReq * 6f * mult);
                 lista.Add(Nova(tier, dia, baseIdx + 2, QuestKind.Kill, prefabElite,
-                               Localization.instance.Localize(elite.m_name), killReq, goldReq));
+                               Localization.instance.Localize(elite.m_name), killReq, goldReward));
             }
 
             return lista;

@@ -44,15 +44,15 @@ namespace CysaNia.Acampamento
             if (cena == null) { return; }
             if (_prefab == null)
             {
-                GameObject basec = null;
+                GameObject modelo = null;
                 for (int i = 0; i < Bases.Length; i++)
                 {
-                    basec = cena.GetPrefab(Bases[i]);
-                    if (basec != null) { break; }
+                    modelo = cena.GetPrefab(Bases[i]);
+                    if (modelo != null) { break; }
                 }
-                if (basec == null) { Plugin.Log.LogWarning("[Quadro] nenhuma runa do jogo para o desenho."); return; }
+                if (modelo == null) { Plugin.Log.LogWarning("[Quadro] nenhuma runa do jogo para o desenho."); return; }
                 // The clone is parented under a root object and not placed as a free scene object.
-                _prefab = Object.Instantiate(basec, Criaturas.Criaturas.Raiz);
+                _prefab = Object.Instantiate(modelo, Criaturas.Criaturas.Raiz);
                 _prefab.name = Prefab;
                 // tira do clone todo script que não seja de rede ou de LOD:
                 // o que restar fica como peça do cenário
@@ -66,7 +66,7 @@ namespace CysaNia.Acampamento
                 }
 
                 _prefab.AddComponent<QuadroDaExpedicao>();
-                Plugin.Log.LogInfo("[Quadro] quadro da expedicao a partir de '" + basec.name + "'.");
+                Plugin.Log.LogInfo("[Quadro] quadro da expedicao a partir de '" + modelo.name + "'.");
             }
 
             // registra o prefab na cena

@@ -27,7 +27,7 @@ namespace CysaNia.Net
             peer.m_rpc.Register<string>(RpcVersao, AoReceberVersao);
 
             if (ZNet.instance != null && !ZNet.instance.IsServer())
-                peer.m_rpc.Invoke(RpcVersao, "0.14.0");
+                peer.m_rpc.Invoke(RpcVersao, Plugin.PluginVersion);
         }
 
         private static void AoReceberVersao(ZRpc rpc, string versao)
@@ -40,17 +40,17 @@ namespace CysaNia.Net
             {
                 // O server tambem devolve a dele, para o cliente
                 // saber cedo.
-                rpc.Invoke(RpcVersao, "0.14.0");
+                rpc.Invoke(RpcVersao, Plugin.PluginVersion);
                 return;
             }
 
             // Exact string comparison: any other version, including a newer one, turns the ring
             // off on this client.
-            Estado.ServidorTemHelheim = versao == "0.14.0";
+            Estado.ServidorTemHelheim = versao == Plugin.PluginVersion;
             if (Estado.ServidorTemHelheim)
                 Plugin.Log.LogInfo($"[Rede] servidor com Helheim {versao}: anel ligado.");
             else
-                Plugin.Log.LogWarning($"[Rede] servidor tem Helheim {versao}, voce tem 0.14.0: anel desligado.");
+                Plugin.Log.LogWarning($"[Rede] servidor tem Helheim {versao}, voce tem {Plugin.PluginVersion}: anel desligado.");
         }
 
         internal static bool Permite(ZRpc rpc, out string motivo)
@@ -68,9 +68,9 @@ namespace CysaNia.Net
                 motivo = "cliente sem o mod LorviRo";
                 return false;
             }
-            if (versao != "0.14.0")
+            if (versao != Plugin.PluginVersion)
             {
-                motivo = $"versao do LorviRo diferente (cliente {versao}, servidor 0.14.0)";
+                motivo = $"versao do LorviRo diferente (cliente {versao}, servidor {Plugin.PluginVersion})";
                 return false;
             }
             return true;

@@ -22,11 +22,11 @@ namespace CysaNia.Viagem
                 return Objetos.Saida(Objetos.PortalDoAcampamento(), giro) + Vector3.up;
             }
 
-            float a = Anel.InicioDoTier(tier);
-            float b = Anel.FimDoTier(tier);
+            float inicio = Anel.InicioDoTier(tier);
+            float fim = Anel.FimDoTier(tier);
             // The spawn is offset 6 degrees into the slice, or 10% of its width if that is
             // smaller, so a 100-degree slice gets 6 and a 40-degree one gets 4.
-            Vector3 p = Anel.PontoNoMeio(a + Mathf.Min(6f, (b - a) * 0.1f));
+            Vector3 p = Anel.PontoNoMeio(inicio + Mathf.Min(6f, (fim - inicio) * 0.1f));
             p.y += 2f;
             return p;
         }
@@ -36,7 +36,7 @@ namespace CysaNia.Viagem
         {
             // Without a zone system or a start-location icon, the fallback is the world origin at
             // 40 m height.
-            if ((Object)ZoneSystem.instance != null
+            if (ZoneSystem.instance != null
                 && ZoneSystem.instance.GetLocationIcon(Game.instance.m_StartLocation, out Vector3 porta))
             {
                 return porta + Vector3.up * 2f;
@@ -48,7 +48,7 @@ namespace CysaNia.Viagem
         internal static bool Leva(Player p, Vector3 destino)
         {
             // TeleportTo can refuse, and the caller reports false as a refusal.
-            if ((Object)p == null)
+            if (p == null)
             {
                 return false;
             }
@@ -92,7 +92,7 @@ namespace CysaNia.Viagem
                 }
 
                 Player p = Player.m_localPlayer;
-                if ((Object)p == null)
+                if (p == null)
                 {
                     t.AddString("Entre em um mundo primeiro.");
                     return;
@@ -108,7 +108,7 @@ namespace CysaNia.Viagem
                     {
                         t.AddString($"Voce esta no tier {Anel.Tier(w)}: {Setores.Nome(Anel.Tier(w))} (ambiente {EnvMan.instance?.GetCurrentEnvironment()?.m_name}).");
                     }
-                    if ((Object)Minimap.instance != null)
+                    if (Minimap.instance != null)
                     {
                         t.AddString($"Mapa: {Minimap.instance.m_textureSize} px x {Minimap.instance.m_pixelSize} m = raio {(Minimap.instance.m_textureSize * Minimap.instance.m_pixelSize / 2f):0} m.");
                     }
@@ -121,7 +121,7 @@ namespace CysaNia.Viagem
                     return;
                 }
                 // Travel and the opening commands run only on the server or in a local world.
-                if ((Object)ZNet.instance == null || !ZNet.instance.IsServer())
+                if (ZNet.instance == null || !ZNet.instance.IsServer())
                 {
                     t.AddString("Na prova de conceito, a viagem por comando e so no mundo local.");
                     return;
@@ -154,7 +154,7 @@ namespace CysaNia.Viagem
                     RandomEvent raid = RandEventSystem.instance?.GetCurrentRandomEvent();
                     t.AddString($"Pedras do templo: {acesas} de {Templo.Pedras.Length} acesas ({achadas} encontradas).");
                     t.AddString($"Invasao: {(Chaves.EmInvasao ? "SIM" : "nao")} · Portal aberto: {(Chaves.EstaAberto ? "SIM" : "nao")}"
-                        + (raid != null && raid.m_name == "helheim_invasao" ? $" · raid {raid.m_time / 60f:0.0} de {raid.m_duration / 60f:0} min" : ""));
+                        + (raid != null && raid.m_name == Raid.Nome ? $" · raid {raid.m_time / 60f:0.0} de {raid.m_duration / 60f:0} min" : ""));
                     return;
                 }
                 if (sub == "invasao")
@@ -175,13 +175,13 @@ namespace CysaNia.Viagem
                     // apaga as chaves (a raid passa a poder comecar de novo).
                     RandomEvent raid = RandEventSystem.instance?.GetCurrentRandomEvent();
                     // Only the Helheim raid is stopped; any other active event is left alone.
-                    if (raid != null && raid.m_name == "helheim_invasao")
+                    if (raid != null && raid.m_name == Raid.Nome)
                     {
                         RandEventSystem.instance.ResetRandomEvent();
                     }
-                    if (Templo.Centro(out Vector3 aldeia))
+                    if (Templo.Centro(out Vector3 centro))
                     {
-                        Raid.Recolhe(aldeia, 250f);
+                        Raid.Recolhe(centro, 250f);
                     }
                     // Removal runs before the keys are cleared, and clearing the keys lets the
                     // raid start again.

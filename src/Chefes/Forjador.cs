@@ -191,14 +191,14 @@ namespace CysaNia.Chefes
                             if (mats[m] == null) continue;
                             // Each material is cloned so the tint and emission never alter the
                             // source prefab's shared materials.
-                            var nv = new Material(mats[m]) { name = mats[m].name + "_molde" };
-                            if (nv.HasProperty("_Color")) nv.color *= new Color(0.35f, 0.3f, 0.28f, 1f);
-                            if (nv.HasProperty("_EmissionColor"))
+                            var novo = new Material(mats[m]) { name = mats[m].name + "_molde" };
+                            if (novo.HasProperty("_Color")) novo.color *= new Color(0.35f, 0.3f, 0.28f, 1f);
+                            if (novo.HasProperty("_EmissionColor"))
                             {
-                                nv.EnableKeyword("_EMISSION");
-                                nv.SetColor("_EmissionColor", Fundido * 1.6f);
+                                novo.EnableKeyword("_EMISSION");
+                                novo.SetColor("_EmissionColor", Fundido * 1.6f);
                             }
-                            mats[m] = nv;
+                            mats[m] = novo;
                         }
                         ren.sharedMaterials = mats;
                     }
@@ -271,16 +271,16 @@ namespace CysaNia.Chefes
             // todo cliente lê o estado, não só o dono.
             Temperado = HaMolde();
             if (_c == null || _c.m_nview == null || !_c.m_nview.IsValid() || !_c.m_nview.IsOwner() || _c.IsDead()) return;
-            var z = _c.m_nview.GetZDO();
+            var zdo = _c.m_nview.GetZDO();
             // A boss with no stored phase is treated as phase 1.
-            int fase = z.GetInt(ChaveFase, 1);
+            int fase = zdo.GetInt(ChaveFase, 1);
             // The Max with 1 prevents a division by zero. For example, 600 of 1000 health gives
             // 0.6, which triggers phase 2.
             float hp = _c.GetHealth() / Mathf.Max(1f, _c.GetMaxHealth());
             // Both ifs can pass in one tick if health drops from above 66% to 33% or below at
             // once. In that case the apprentices and molds spawn together.
-            if (fase < 2 && hp <= 0.66f) { z.Set(ChaveFase, 2); Aprendizes(); }
-            if (fase < 3 && hp <= 0.33f) { z.Set(ChaveFase, 3); Tempera(); }
+            if (fase < 2 && hp <= 0.66f) { zdo.Set(ChaveFase, 2); Aprendizes(); }
+            if (fase < 3 && hp <= 0.33f) { zdo.Set(ChaveFase, 3); Tempera(); }
         }
 
         /// Há um molde queimando a menos de 80 m do Forjador.
@@ -300,8 +300,8 @@ namespace CysaNia.Chefes
             string[] aprs = { "Helheim_Mineiro", "Helheim_Mineiro", "Helheim_Fundidor", "Helheim_Mineiro" };
             for (int i = 0; i < aprs.Length; i++)
             {
-                var pa = ZNetScene.instance.GetPrefab(aprs[i]);
-                if (pa == null) continue;
+                var prefab = ZNetScene.instance.GetPrefab(aprs[i]);
+                if (prefab == null) continue;
                 Vector3 spawn;
                 // Inside the Forja each apprentice appears 3 m inward from its pillar, toward the
                 // centre. Elsewhere the apprentices form a 10 m ring around the boss.
@@ -310,7 +310,7 @@ namespace CysaNia.Chefes
                 // The spawn point is lifted 0.5 m above the ground so the creature does not start
                 // inside the terrain.
                 spawn.y = ZoneSystem.instance.GetGroundHeight(spawn) + 0.5f;
-                var go = Object.Instantiate(pa, spawn, Quaternion.identity);
+                var go = Object.Instantiate(prefab, spawn, Quaternion.identity);
                 go.GetComponent<MonsterAI>()?.SetHuntPlayer(true);
                 var fx = ZNetScene.instance.GetPrefab("fx_seeker_spawn");
                 if (fx != null) Object.Instantiate(fx, spawn, Quaternion.identity);
@@ -321,10 +321,10 @@ namespace CysaNia.Chefes
 
         internal void Tempera()
         {
-            var pf = ZNetScene.instance.GetPrefab("Helheim_MoldeIncandescente");
+            var prefab = ZNetScene.instance.GetPrefab(Forjador.PrefabMolde);
             // If the mold prefab was never registered, the loop spawns nothing but the message
             // still shows.
-            for (int i = 0; pf != null && i < Forjador.MoldesNaTempera; i++)
+            for (int i = 0; prefab != null && i < Forjador.MoldesNaTempera; i++)
             {
                 Vector3 p;
                 // Moldes erguem na FORJA (ao redor da bigorna); longe dela, em volta do corpo.
@@ -333,7 +333,7 @@ namespace CysaNia.Chefes
                 // Molds sit exactly on the ground height. The angles match Forjador.Molde, at 12 m
                 // instead of 14 m.
                 p.y = ZoneSystem.instance.GetGroundHeight(p);
-                Object.Instantiate(pf, p, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
+                Object.Instantiate(prefab, p, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
                 var fx = ZNetScene.instance.GetPrefab("fx_QueenPierceGround");
                 if (fx != null) Object.Instantiate(fx, p, Quaternion.identity);
             }

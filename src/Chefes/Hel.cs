@@ -268,17 +268,17 @@ namespace CysaNia.Chefes
             // itself. Five spawns are spaced 72° apart on a 16 m radius and placed 0.5 m above the
             // ground.
             bool noTrono = Vector3.Distance(transform.position, Anel.Trono()) < 60f;
-            string[] hope = { "Helheim_Condenado", "Helheim_Condenado", "Helheim_Alma", "Helheim_Condenado", "Helheim_Alma" };
-            for (int i = 0; i < hope.Length; i++)
+            string[] mortos = { "Helheim_Condenado", "Helheim_Condenado", "Helheim_Alma", "Helheim_Condenado", "Helheim_Alma" };
+            for (int i = 0; i < mortos.Length; i++)
             {
-                GameObject prefab = ZNetScene.instance.GetPrefab(hope[i]);
+                GameObject prefab = ZNetScene.instance.GetPrefab(mortos[i]);
                 if (prefab == null) continue;
-                float a = i * (360f / hope.Length) * Mathf.Deg2Rad;
+                float a = i * (360f / mortos.Length) * Mathf.Deg2Rad;
                 Vector3 pos = (noTrono ? Anel.Trono() : transform.position)
                     + new Vector3(Mathf.Sin(a), 0f, Mathf.Cos(a)) * 16f;
                 pos.y = ZoneSystem.instance.GetGroundHeight(pos) + 0.5f;
                 GameObject go = Object.Instantiate(prefab, pos, Quaternion.identity);
-                (go.GetComponent<MonsterAI>() as BaseAI)?.SetHuntPlayer(true);
+                go.GetComponent<MonsterAI>()?.SetHuntPlayer(true);
                 var fx = ZNetScene.instance.GetPrefab("fx_QueenPierceGround");
                 if (fx != null) Object.Instantiate(fx, pos, Quaternion.identity);
             }
@@ -333,13 +333,13 @@ namespace CysaNia.Chefes
             Quaternion frenteParaOCentro = Hel.GiroDoTrono() * Quaternion.Euler(0f, 180f, 0f);
             var casal = new[]
             {
-                ("Helheim_Hel", Hel.OndeNasceHel()),
-                ("Helheim_Nidhogg", Hel.OndeNasceNidhogg())
+                (Hel.PrefabHel, Hel.OndeNasceHel()),
+                (Hel.PrefabNidhogg, Hel.OndeNasceNidhogg())
             };
             foreach ((string prefab, Vector3 pos) in casal)
             {
                 GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), pos, frenteParaOCentro);
-                (go.GetComponent<MonsterAI>() as BaseAI)?.SetHuntPlayer(true);
+                go.GetComponent<MonsterAI>()?.SetHuntPlayer(true);
                 var chegada = ZNetScene.instance.GetPrefab("fx_Queen_Death");
                 if (chegada != null) Object.Instantiate(chegada, pos, Quaternion.identity);
             }
@@ -380,7 +380,7 @@ namespace CysaNia.Chefes
                 Plugin.Log.LogInfo("[Hel] um do casal caiu; o outro segue.");
                 return;   // ainda há luta: não desbloqueia nada
             }
-            Chaves.Liga("helheim_hel_derrotada");
+            Chaves.Liga(Hel.ChaveDerrotada);
             Player.MessageAllInRange(__instance.transform.position, 150f, MessageHud.MessageType.Center,
                 "O Coração de Helheim silencia.");
             Plugin.Log.LogInfo("[Hel] o casal caiu: Helheim vencido.");

@@ -180,9 +180,9 @@ internal static class MaeDaNinhada
         }
 
         // A costela — puro ornamento, tingida de roxo.
-        if (_costela == null && cena.GetPrefab("giant_ribs") is { } skylitch)
+        if (_costela == null && cena.GetPrefab("giant_ribs") is { } costelaFonte)
         {
-            _costela = Copia(skylitch, PrefabCostela, new[] { "Destructible", "HoverText" });
+            _costela = Copia(costelaFonte, PrefabCostela, new[] { "Destructible", "HoverText" });
             Criaturas.Criaturas.Corrompe(_costela, Violeta, 0f, 0.55f, soOndeTemMapa: true);
         }
 
@@ -282,22 +282,22 @@ internal sealed class LutaDaMae : MonoBehaviour
         // by every client in range.
         if (!_c.m_nview.IsOwner() || _c.IsDead()) return;
 
-        var z = _c.m_nview.GetZDO();
+        var zdo = _c.m_nview.GetZDO();
         // The phase is kept in the ZDO, so a new owner after a handoff resumes at the same phase
         // instead of laying eggs again.
-        var fase = z.GetInt(ChaveFase, 1);
+        var fase = zdo.GetInt(ChaveFase, 1);
         // Max(1, ...) keeps the fraction finite if max health reads zero.
         var pct = _c.GetHealth() / Mathf.Max(1f, _c.GetMaxHealth());
 
         // Each threshold runs once: the phase is raised before acting, so later ticks fail the
         // "fase < n" test. A big hit can pass both in one tick, giving eggs and the start of the
         // pools together.
-        if (fase < 2 && pct <= 0.66f) { z.Set(ChaveFase, 2); Postura(); }
-        // Starting at 7 with a 9 s interval makes the first pools fall about 2 s after phase 3
-        // begins, not a full interval later.
-        if (fase < 3 && pct <= 0.33f) { z.Set(ChaveFase, 3); _seiva = 7f; }
+        if (fase < 2 && pct <= 0.66f) { zdo.Set(ChaveFase, 2); Postura(); }
+        // Starting at 7 with a 9 s interval makes the first pool warning appear about 2 s after
+        // phase 3 begins, not a full interval later; the pools fall AvisoDaSeiva after it.
+        if (fase < 3 && pct <= 0.33f) { zdo.Set(ChaveFase, 3); _seiva = 7f; }
 
-        if (z.GetInt(ChaveFase, 1) >= 3)
+        if (zdo.GetInt(ChaveFase, 1) >= 3)
         {
             _seiva += dt;
             if (_seiva >= MaeDaNinhada.IntervaloDaSeiva)
@@ -312,11 +312,11 @@ internal sealed class LutaDaMae : MonoBehaviour
 
     internal void Postura()
     {
-        var ninho = ZNetScene.instance.GetPrefab(MaeDaNinhada.PrefabOvo);
+        var ovo = ZNetScene.instance.GetPrefab(MaeDaNinhada.PrefabOvo);
         // Within 50 m of the Ninho the fixed diamond is used; elsewhere the eggs circle the boss
         // at 14 m, turned 45°.
         var aoNinho = Vector3.Distance(transform.position, Anel.Ninho()) < 50f;
-        for (var i = 0; ninho != null && i < MaeDaNinhada.OvosNaPostura; i++)
+        for (var i = 0; ovo != null && i < MaeDaNinhada.OvosNaPostura; i++)
         {
             Vector3 p;
             if (aoNinho)
@@ -333,7 +333,7 @@ internal sealed class LutaDaMae : MonoBehaviour
             // Ground height is taken per egg so eggs sit on uneven terrain instead of at the
             // boss's height.
             p.y = ZoneSystem.instance.GetGroundHeight(p);
-            UnityEngine.Object.Instantiate(ninho, p, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
+            UnityEngine.Object.Instantiate(ovo, p, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
             if (ZNetScene.instance.GetPrefab("fx_seeker_spawn") is { } fx)
                 UnityEngine.Object.Instantiate(fx, p, Quaternion.identity);
         }

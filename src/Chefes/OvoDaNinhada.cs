@@ -57,9 +57,9 @@ internal sealed class OvoDaNinhada : MonoBehaviour
         var pos = transform.position + UnityEngine.Random.insideUnitSphere * 2f;
         // Ground height plus 0.3 m keeps the creature from spawning inside the terrain.
         pos.y = ZoneSystem.instance.GetGroundHeight(pos) + 0.3f;
-        var obj = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.identity);
-        if (obj.GetComponent<MonsterAI>() is { } ai) ai.SetHuntPlayer(true);
-        if (obj.GetComponent<Character>() is { } c) _filhos.Add(c);
+        var carrapato = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.identity);
+        if (carrapato.GetComponent<MonsterAI>() is { } ai) ai.SetHuntPlayer(true);
+        if (carrapato.GetComponent<Character>() is { } c) _filhos.Add(c);
     }
 
     private bool MaeViva()

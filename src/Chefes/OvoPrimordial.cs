@@ -48,8 +48,8 @@ internal sealed class OvoPrimordial : MonoBehaviour, Hoverable, Interactable
         var mae = ZNetScene.instance.GetPrefab(MaeDaNinhada.Prefab);
         var pos = MaeDaNinhada.OndeNasce();
         // Turned 180° from the Ninho direction so the boss faces back toward the center.
-        var obj = UnityEngine.Object.Instantiate(mae, pos, MaeDaNinhada.GiroDoNinho() * Quaternion.Euler(0f, 180f, 0f));
-        if (obj.GetComponent<MonsterAI>() is { } ai) ai.SetHuntPlayer(true);
+        var chefe = UnityEngine.Object.Instantiate(mae, pos, MaeDaNinhada.GiroDoNinho() * Quaternion.Euler(0f, 180f, 0f));
+        if (chefe.GetComponent<MonsterAI>() is { } ai) ai.SetHuntPlayer(true);
         if (ZNetScene.instance.GetPrefab("fx_Queen_Death") is { } fx)
             UnityEngine.Object.Instantiate(fx, pos, Quaternion.identity);
         Player.MessageAllInRange(transform.position, 90f, MessageHud.MessageType.Center,

@@ -47,7 +47,7 @@ namespace CysaNia.Chefes
         /// O molde do Trono Vazio. Os Chair dele são removidos: o Trono Vazio
         /// não senta, então não precisa do componente.
         /// </summary>
-        private const string TronoSeguroPrefab = "piece_bone_throne";
+        private const string PrefabMoldeDoTrono = "piece_bone_throne";
 
         /// <summary>
         /// O braseiro no ângulo i da arena.
@@ -66,11 +66,11 @@ namespace CysaNia.Chefes
         /// <summary>O giro da arena, voltado contra o centro dela.</summary>
         internal static Quaternion GiroDoTrono()
         {
-            Vector2 para = Anel.CentroDaArena();
+            Vector2 centro = Anel.CentroDaArena();
             // The direction is the negated arena centre, flattened to the XZ plane. Facing points
             // from the arena back toward the world origin. A centre at (0, 0) normalizes to zero,
             // and LookRotation then gets a zero vector.
-            return Quaternion.LookRotation(new Vector3(-para.x, 0f, -para.y).normalized);
+            return Quaternion.LookRotation(new Vector3(-centro.x, 0f, -centro.y).normalized);
         }
 
         /// <summary>O portal de volta, DENTRO da arena.</summary>
@@ -125,7 +125,7 @@ namespace CysaNia.Chefes
 
             if (_trono == null)
             {
-                GameObject cadeira = cena.GetPrefab(TronoSeguroPrefab);
+                GameObject cadeira = cena.GetPrefab(PrefabMoldeDoTrono);
                 if (cadeira != null)
                 {
                     // The clone is parented under Criaturas.Raiz rather than left loose in the
@@ -415,7 +415,7 @@ namespace CysaNia.Chefes
             // The king spawns 10 m in front of the arena centre and is turned 180° to face back
             // toward the throne side.
             GameObject rei = Object.Instantiate(prefab, ReiSemOlhos.OndeNasce(), ReiSemOlhos.GiroDoTrono() * Quaternion.Euler(0f, 180f, 0f));
-            (rei.GetComponent<MonsterAI>() as BaseAI)?.SetHuntPlayer(true);
+            rei.GetComponent<MonsterAI>()?.SetHuntPlayer(true);
             Player.MessageAllInRange(transform.position, 80f, MessageHud.MessageType.Center,
                 "O Rei Sem Olhos desperta.");
             Plugin.Log.LogInfo("[Rei] invocado no Trono Vazio.");

@@ -28,8 +28,8 @@ namespace CysaNia.Corrupcao
         static string _porTierDe;
         static float _acumulado;
 
-        static readonly int HashVisao = StringExtensionMethods.GetStableHashCode("GP_Helheim_VisaoDoRei");
-        static readonly int HashGraca = StringExtensionMethods.GetStableHashCode("GP_Helheim_GracaDeHel");
+        static readonly int HashVisao = StringExtensionMethods.GetStableHashCode(Chefes.ReiSemOlhos.NomePoder);
+        static readonly int HashGraca = StringExtensionMethods.GetStableHashCode(Chefes.Hel.NomePoder);
 
         internal static float Valor(Player p)
         {

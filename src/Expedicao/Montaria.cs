@@ -170,38 +170,38 @@ namespace CysaNia.Expedicao
         /// </summary>
         private static GameObject CriaCriatura(ZNetScene cena, DefMontaria d, GameObject fonte)
         {
-            GameObject o = UnityEngine.Object.Instantiate(fonte, Criaturas.Criaturas.Raiz);
-            o.name = d.Prefab;
+            GameObject criatura = UnityEngine.Object.Instantiate(fonte, Criaturas.Criaturas.Raiz);
+            criatura.name = d.Prefab;
 
-            var nv = o.GetComponent<ZNetView>();
+            var nv = criatura.GetComponent<ZNetView>();
             // Efemera: nao grava em disco entre sessoes
             if (nv != null)
                 nv.m_persistent = false;
 
-            var c = o.GetComponent<Character>();
+            var c = criatura.GetComponent<Character>();
             c.m_name = d.Nome;
             // Speeds are rescaled so that running matches Velocidade(tier), and walking and base
             // speed keep their ratio to running. Example: with m_runSpeed 8 and a target of 12,
             // the factor is 1.5. The 0.1 floor keeps a zero run speed from causing a division by
             // zero.
-            float medio = Velocidade(d.Tier);
-            float ajuste = Mathf.Max(0.1f, c.m_runSpeed);
-            c.m_speed *= medio / ajuste;
-            c.m_walkSpeed *= medio / ajuste;
-            c.m_runSpeed = medio;
+            float corridaAlvo = Velocidade(d.Tier);
+            float corridaBase = Mathf.Max(0.1f, c.m_runSpeed);
+            c.m_speed *= corridaAlvo / corridaBase;
+            c.m_walkSpeed *= corridaAlvo / corridaBase;
+            c.m_runSpeed = corridaAlvo;
             c.m_health = 10000f;
 
             // Removes breeding, growing and loot drops. DestroyImmediate is used because this is a
             // prefab template that is never in play, so the components must be gone before the
             // first instance is created.
             foreach (System.Type t in new[] { typeof(Procreation), typeof(Growup), typeof(CharacterDrop) })
-                foreach (Component comp in o.GetComponentsInChildren(t, true))
+                foreach (Component comp in criatura.GetComponentsInChildren(t, true))
                     Object.DestroyImmediate(comp);
 
             // The creature is tamed from the start and cannot take commands. Its saddle has no
             // item, so nothing is dropped or recovered. A feeding time of 1e9 seconds means it
             // never becomes hungry.
-            var tam = o.GetComponent<Tameable>();
+            var tam = criatura.GetComponent<Tameable>();
             if (tam != null)
             {
                 tam.m_startsTamed = true;
@@ -213,7 +213,7 @@ namespace CysaNia.Expedicao
             }
 
             // sem comida, e nao busca inimigo: so responde ao dono
-            var ai = o.GetComponent<MonsterAI>();
+            var ai = criatura.GetComponent<MonsterAI>();
             if (ai != null)
             {
                 ai.m_consumeItems = new List<ItemDrop>();
@@ -224,7 +224,7 @@ namespace CysaNia.Expedicao
 
             // stamina da sela de 1 a 1,75 vezes conforme o anel
             float escala = 1f + 0.25f * (d.Tier - 9);
-            foreach (var sela in o.GetComponentsInChildren<Sadle>(true))
+            foreach (var sela in criatura.GetComponentsInChildren<Sadle>(true))
             {
                 sela.m_maxStamina *= escala;
                 sela.m_staminaRegen *= escala;
@@ -234,15 +234,15 @@ namespace CysaNia.Expedicao
 
             // MontariaViva is put on the prefab, so every spawned copy registers in Todas on
             // Awake. Damage and alternate interaction are detected through this component.
-            o.AddComponent<MontariaViva>();
+            criatura.AddComponent<MontariaViva>();
 
             // The vein colour comes from the style registered in Estilos(). Because of that,
             // RegistraCriaturas calls Estilos() before it creates any creature.
             Color veia = Visual.De(d.Prefab)?.Veias ?? Color.white;
-            Criaturas.Criaturas.Corrompe(o, veia, 0.4f, 0.9f, true, false);
+            Criaturas.Criaturas.Corrompe(criatura, veia, 0.4f, 0.9f, true, false);
             // geometria exclusiva, depois das cores
-            Visual.Aplica(o, d.Prefab, cena);
-            return o;
+            Visual.Aplica(criatura, d.Prefab, cena);
+            return criatura;
         }
 
         // -------- itens e receitas --------
@@ -384,8 +384,8 @@ namespace CysaNia.Expedicao
             if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(pos, out float ground))
                 pos.y = Mathf.Max(ground, t.position.y - 2f) + 0.3f;
 
-            GameObject o = Object.Instantiate(prefab, pos, Quaternion.LookRotation(t.forward));
-            var nv = o.GetComponent<ZNetView>();
+            GameObject criatura = Object.Instantiate(prefab, pos, Quaternion.LookRotation(t.forward));
+            var nv = criatura.GetComponent<ZNetView>();
             if (nv == null || !nv.IsValid())
                 return null;
             // Owner and tier are kept in the ZDO so every client reads the same values through
@@ -397,7 +397,7 @@ namespace CysaNia.Expedicao
             // saddle has no item.
             nv.InvokeRPC(ZNetView.Everybody, "SetSaddle", true);
 
-            var mv = o.GetComponent<MontariaViva>();
+            var mv = criatura.GetComponent<MontariaViva>();
             Plugin.Log.LogInfo($"[Montaria] {p.GetPlayerName()} chamou o {d.Nome} (tier {d.Tier})" +
                                $"{(montar ? ", montando" : "")}.");
             if (montar && mv != null)

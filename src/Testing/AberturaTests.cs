@@ -271,20 +271,20 @@ namespace CysaNia.Testing
             if (lista == null) return;
             foreach (var sd in lista)
             {
-                bool base0 = proximo.FindBaseSpawnPoint(sd,
+                bool achouBase = proximo.FindBaseSpawnPoint(sd,
                     new System.Collections.Generic.List<Player> { Eu }, out var bp, out _);
-                T.Nota($"  {sd.m_prefab?.name}: ponto base " + (base0 ? $"achado em {bp:F0}" : "NAO achado"));
+                T.Nota($"  {sd.m_prefab?.name}: ponto base " + (achouBase ? $"achado em {bp:F0}" : "NAO achado"));
             }
 
-            var ex = lista[0];
+            var exemplo = lista[0];
             var p = Eu.transform.position + Eu.transform.forward * 15f;
             ZoneSystem.instance.GetGroundData(ref p, out var normal,
                 out var bioma, out var area, out var hm);
-            T.Nota($"  ponto de exemplo {p:F0}: bioma={bioma} (pede {ex.m_biome}), area={area}, "
+            T.Nota($"  ponto de exemplo {p:F0}: bioma={bioma} (pede {exemplo.m_biome}), area={area}, "
                 + $"bloqueado={ZoneSystem.instance.IsBlocked(p)}, "
                 + $"base={EffectArea.IsPointInsideArea(p, EffectArea.Type.PlayerBase, 0f) != null}, "
                 + $"inclinacao={normal.y:0.00}, lava={ZoneSystem.instance.IsLava(p)}, "
-                + $"ponto bom={proximo.IsSpawnPointGood(ex, ref p)}");
+                + $"ponto bom={proximo.IsSpawnPointGood(exemplo, ref p)}");
 
         }
 

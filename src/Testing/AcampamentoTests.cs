@@ -21,9 +21,9 @@ internal static class AcampamentoTests
 
     internal static void Registrar()
     {
-        T.Registrar(G, "acampamento: mercador e emissaria do Fenvelor no acampamento", Moradores_);
-        T.Registrar(G, "acampamento: catalogo liberado chefe a chefe, precos e venda", Loja_);
-        T.Registrar(G, "acampamento: missoes do Helheim (aceitar, abater, concluir)", Missoes_);
+        T.Registrar(G, "acampamento: mercador e emissaria do Fenvelor no acampamento", MoradoresDoAcampamento);
+        T.Registrar(G, "acampamento: catalogo liberado chefe a chefe, precos e venda", LojaDoAcampamento);
+        T.Registrar(G, "acampamento: missoes do Helheim (aceitar, abater, concluir)", MissoesDaEmissaria);
     }
 
     private static Player Eu => Player.m_localPlayer;
@@ -65,7 +65,7 @@ internal static class AcampamentoTests
             20f, "os dois moradores carregados");
     }
 
-    private static IEnumerator Moradores_()
+    private static IEnumerator MoradoresDoAcampamento()
     {
         if (Eu == null)
         {
@@ -123,7 +123,7 @@ internal static class AcampamentoTests
         EnvMan.instance.m_debugTimeOfDay = false;
     }
 
-    private static List<Trader.TradeItem> Catalogo(Trader m)
+    private static List<Trader.TradeItem> Catalogo(Trader mercador)
     {
         // The patch only treats the call as a store listing while InStore is true. The finally
         // block resets it even if GetAvailableItems throws, so later callers outside the shop are
@@ -131,7 +131,7 @@ internal static class AcampamentoTests
         Trader_GetAvailableItems_Patch.InStore = true;
         try
         {
-            return m.GetAvailableItems();
+            return mercador.GetAvailableItems();
         }
         finally
         {
@@ -142,7 +142,7 @@ internal static class AcampamentoTests
     // A loja do acampamento é o catálogo de tier 9: espada sepulcral,
     // hidromel de purificação em lote e os itens do Fenvelor. O tier 10 só
     // aparece depois que o Rei cai.
-    private static IEnumerator Loja_()
+    private static IEnumerator LojaDoAcampamento()
     {
         if (Eu == null)
         {
@@ -151,8 +151,8 @@ internal static class AcampamentoTests
         }
 
         yield return NoAcampamento();
-        Trader m = Npc(TipoObjeto.Mercador);
-        if (m == null)
+        Trader mercador = Npc(TipoObjeto.Mercador);
+        if (mercador == null)
         {
             yield break;
         }
@@ -174,7 +174,7 @@ internal static class AcampamentoTests
             Chaves.Desliga("helheim_mae_derrotada");
             Chaves.Desliga("helheim_forjador_derrotado");
             Chaves.Desliga("helheim_hel_derrotada");
-            var antes = Catalogo(m);
+            var antes = Catalogo(mercador);
             var espada = antes.Find(t => t.m_prefab.gameObject.name == "Helheim_EspadaSepulcral");
             T.Ok(espada != null, "tier 9 a venda desde o portal (espada sepulcral)");
             T.Igual(58000, espada?.m_price ?? 0, "espada sepulcral: 58.000 (SwordGold 45.000 x 1,3)");
@@ -193,7 +193,7 @@ internal static class AcampamentoTests
             // The unlock is polled for up to 5 s because the progression does not update within
             // the same frame as the key.
             yield return T.EsperaAte(() => Progresso.Liberado(10), 5f, "Rei morto libera o tier 10");
-            var depois = Catalogo(m);
+            var depois = Catalogo(mercador);
             var coroa = depois.Find(t => t.m_prefab.gameObject.name == "Helheim_CoroaPartida");
             T.Ok(coroa != null && coroa.m_price == 7777, "tier 10 a venda depois do Rei");
             T.Igual(10, Progresso.Fronteira(), "fronteira no tier 10");
@@ -228,17 +228,17 @@ internal static class AcampamentoTests
         T.Igual(300, MerchantSellUI.UnitBuyPrice(itemOsso), "osso corrompido: 300");
 
         // De frente ao mercador, a 2 m, ao meio-dia.
-        Vector3 perto = m.transform.position + m.transform.forward * 2.2f;
+        Vector3 perto = mercador.transform.position + mercador.transform.forward * 2.2f;
         perto.y = ZoneSystem.instance.GetGroundHeight(perto) + 0.2f;
         Eu.m_body.position = perto;
         Eu.m_body.velocity = Vector3.zero;
         Eu.transform.position = perto;
-        Eu.SetLookDir((m.transform.position - perto).normalized, 0f);
+        Eu.SetLookDir((mercador.transform.position - perto).normalized, 0f);
         EnvMan.instance.m_debugTimeOfDay = true;
         EnvMan.instance.m_debugTime = 0.5f;
         yield return T.Espera(1f);
 
-        m.Interact(Eu, false, false);
+        mercador.Interact(Eu, false, false);
         yield return T.EsperaAte(() => StoreGui.IsVisible(), 5f, "loja abre");
         // The extra 1.5 s lets the store window finish drawing before the screenshot.
         yield return T.Espera(1.5f);
@@ -253,7 +253,7 @@ internal static class AcampamentoTests
     }
 
     // A emissária do acampamento: três missões por dia, tudo de Helheim.
-    private static IEnumerator Missoes_()
+    private static IEnumerator MissoesDaEmissaria()
     {
         if (Eu == null)
         {

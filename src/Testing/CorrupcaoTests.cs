@@ -60,9 +60,9 @@ internal static class CorrupcaoTests
 
         // Sobe devagar de dia; no escuro a taxa é multiplicada.
         Corrupcao.Corrupcao.Define(Eu, 10f);
-        float a = Corrupcao.Corrupcao.Valor(Eu);
+        float inicial = Corrupcao.Corrupcao.Valor(Eu);
         yield return T.Espera(6f);
-        float dia = Corrupcao.Corrupcao.Valor(Eu) - a;
+        float dia = Corrupcao.Corrupcao.Valor(Eu) - inicial;
         T.Nota($"de dia no tier 9: +{dia:0.0} em 6 s (taxa agora {Corrupcao.Corrupcao.Taxa(Eu, out string noDia):0.00}/s, {noDia})");
         // A 0.5 to 3 rise in 6 s means a daytime rate of roughly 0.08 to 0.5 per second.
         T.Ok(dia > 0.5f && dia < 3f, "de dia, sobe devagar");
@@ -107,7 +107,7 @@ internal static class CorrupcaoTests
     }
 
     // Estágios: a barra em 60, 80 e 100 — regeneração a partir de 50, vida
-    // máxima a partir de 75, vinheta a partir de 50, perda de vida em 100.
+    // máxima a partir de 75, vinheta a partir de 25, perda de vida em 100.
     private static IEnumerator Estagios()
     {
         if (Eu == null)

@@ -171,7 +171,7 @@ internal static class DiagnosticoTests
         // travamento com Condenados ali, com o gerador natural desligado e depois ligado
         //
         yield return T.PersonagemPronto();
-        // Both flags stay set for all three rounds. Natural spawning is re-enabled only for the
+        // LogaNascimentos stays set for all three rounds; natural spawning stays off until the
         // last round.
         LogaNascimentos = true;
         SpawnSystem.m_nospawn = true;
@@ -189,21 +189,21 @@ internal static class DiagnosticoTests
         // throne.
         var t = Player.m_localPlayer.transform;
         // All layers, with triggers ignored, so only solid colliders within 64 m are counted.
-        var ao = Physics.OverlapSphere(t.position, 64f, ~0, QueryTriggerInteraction.Ignore);
+        var colisoresPerto = Physics.OverlapSphere(t.position, 64f, ~0, QueryTriggerInteraction.Ignore);
         var conta = new System.Collections.Generic.Dictionary<string, int>();
-        foreach (var c in ao)
+        foreach (var c in colisoresPerto)
         {
             // Grouping key is collider type, layer and the root object's prefab, so many pieces of
             // one object count together.
             string k = c.GetType().Name + "/" + LayerMask.LayerToName(c.gameObject.layer) + "/" + Utils.GetPrefabName(c.transform.root.gameObject);
-            conta.TryGetValue(k, out int a);
-            conta[k] = a + 1;
+            conta.TryGetValue(k, out int n);
+            conta[k] = n + 1;
         }
         var ordem = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, int>>(conta);
         // Sorted by count, largest first. At most 15 groups are logged, and fewer when there are
         // fewer.
         ordem.Sort((a, b) => b.Value.CompareTo(a.Value));
-        Plugin.Log.LogInfo($"[Trava] {ao.Length} colisores a 64 m: " + string.Join("; ",
+        Plugin.Log.LogInfo($"[Trava] {colisoresPerto.Length} colisores a 64 m: " + string.Join("; ",
             ordem.GetRange(0, Mathf.Min(15, ordem.Count)).ConvertAll(k => $"{k.Key} {k.Value}")));
         yield return new WaitForSecondsRealtime(3f);
         var criados = new System.Collections.Generic.List<GameObject>();
@@ -349,11 +349,11 @@ internal static class DiagnosticoTests
         }
 
         // Static local function, so it cannot see the spawned list. It only times, logs and notes.
-        static System.Collections.IEnumerator Mede(string passo, float s)
+        static System.Collections.IEnumerator Mede(string passo, float segundos)
         {
             int q0 = Time.frameCount; float t0 = Time.realtimeSinceStartup;
             Plugin.Log.LogInfo($"[Trava] {passo}: comeca");
-            yield return new WaitForSecondsRealtime(s);
+            yield return new WaitForSecondsRealtime(segundos);
             // Average fps over the wait, with a 0.01 s floor on the elapsed time to avoid division
             // by zero.
             float fps = (Time.frameCount - q0) / Mathf.Max(0.01f, Time.realtimeSinceStartup - t0);
@@ -469,10 +469,10 @@ internal static class DiagnosticoTests
         {
             ItemDrop.ItemData.SharedData sh = item != null ? item.GetComponent<ItemDrop>()?.m_itemData?.m_shared : null;
             if (sh == null) { continue; }
-            bool nome = item.name.ToLower().Contains("saddle");
+            bool nomeDeSela = item.name.ToLower().Contains("saddle");
             // Keeps utility items, trinkets and anything with "saddle" in its name, whatever its
             // type.
-            if (sh.m_itemType != ItemDrop.ItemData.ItemType.Utility && sh.m_itemType != ItemDrop.ItemData.ItemType.Trinket && !nome) { continue; }
+            if (sh.m_itemType != ItemDrop.ItemData.ItemType.Utility && sh.m_itemType != ItemDrop.ItemData.ItemType.Trinket && !nomeDeSela) { continue; }
             var filhos = new System.Collections.Generic.List<string>();
             foreach (Transform f in item.transform) { filhos.Add(f.name); }
             T.Nota($"item {item.name}: {sh.m_itemType} peso {sh.m_weight} efeito {sh.m_equipStatusEffect?.name} icone {(sh.m_icons != null && sh.m_icons.Length > 0 ? sh.m_icons[0].name : "-")} filhos [{string.Join(",", filhos)}]");
@@ -554,21 +554,21 @@ internal static class DiagnosticoTests
     static IEnumerator BasesDeHel()
     {
         var cena = ZNetScene.instance;
-        var dom = new System.Collections.Generic.List<string>();
-        foreach (var z in cena.m_prefabs)
+        var criaturas = new System.Collections.Generic.List<string>();
+        foreach (var prefab in cena.m_prefabs)
         {
-            if (z == null) { continue; }
+            if (prefab == null) { continue; }
             // Only prefabs with a Character count as creatures. The later prefab list takes the
             // ones without.
-            if ((z.name.Contains("FrozenKing") || z.name.Contains("Frozen_King") || z.name.Contains("Jotun") || z.name == "Fader") && z.GetComponent<Character>() != null) { dom.Add(z.name); }
+            if ((prefab.name.Contains("FrozenKing") || prefab.name.Contains("Frozen_King") || prefab.name.Contains("Jotun") || prefab.name == "Fader") && prefab.GetComponent<Character>() != null) { criaturas.Add(prefab.name); }
         }
-        T.Nota("criaturas: " + string.Join(", ", dom));
-        foreach (string prefabNome in dom)
+        T.Nota("criaturas: " + string.Join(", ", criaturas));
+        foreach (string prefabNome in criaturas)
         {
-            GameObject z = cena.GetPrefab(prefabNome);
-            Character c = z.GetComponent<Character>();
-            Humanoid h = z.GetComponent<Humanoid>();
-            var at = new System.Collections.Generic.List<string>();
+            GameObject prefab = cena.GetPrefab(prefabNome);
+            Character c = prefab.GetComponent<Character>();
+            Humanoid h = prefab.GetComponent<Humanoid>();
+            var ataques = new System.Collections.Generic.List<string>();
             if (h != null)
             {
                 var pool = new System.Collections.Generic.List<GameObject>();
@@ -581,14 +581,14 @@ internal static class DiagnosticoTests
                     ItemDrop.ItemData d = it != null ? it.GetComponent<ItemDrop>()?.m_itemData : null;
                     if (d == null) { continue; }
                     Attack a = d.m_shared.m_attack;
-                    at.Add($"{it.name}(dano {d.GetDamage().GetTotalDamage():0}, anim {a?.m_attackAnimation}, proj {a?.m_attackProjectile?.name}, int {d.m_shared.m_aiAttackInterval}, alc {d.m_shared.m_aiAttackRange})");
+                    ataques.Add($"{it.name}(dano {d.GetDamage().GetTotalDamage():0}, anim {a?.m_attackAnimation}, proj {a?.m_attackProjectile?.name}, int {d.m_shared.m_aiAttackInterval}, alc {d.m_shared.m_aiAttackRange})");
                 }
             }
             var comps = new System.Collections.Generic.List<string>();
             // Each component type name appears once, however many instances the prefab has.
-            foreach (var m in z.GetComponentsInChildren<MonoBehaviour>(true)) { if (m != null && !comps.Contains(m.GetType().Name)) { comps.Add(m.GetType().Name); } }
+            foreach (var m in prefab.GetComponentsInChildren<MonoBehaviour>(true)) { if (m != null && !comps.Contains(m.GetType().Name)) { comps.Add(m.GetType().Name); } }
             var rend = new System.Collections.Generic.List<string>();
-            foreach (var r in z.GetComponentsInChildren<Renderer>(true))
+            foreach (var r in prefab.GetComponentsInChildren<Renderer>(true))
             {
                 // Particle renderers are skipped so only model materials are listed.
                 if (r is ParticleSystemRenderer) { continue; }
@@ -597,28 +597,28 @@ internal static class DiagnosticoTests
                 rend.Add($"{r.name}[{m?.name}|{m?.shader?.name}|mapa {m != null && m.HasProperty("_EmissionMap") && m.GetTexture("_EmissionMap") != null}|ruido {(m != null && m.HasProperty("_NoiseGlowEnabled") ? m.GetFloat("_NoiseGlowEnabled") : -1f):0}]");
             }
             var ossos = new System.Collections.Generic.List<string>();
-            foreach (var t in z.GetComponentsInChildren<Transform>(true))
+            foreach (var t in prefab.GetComponentsInChildren<Transform>(true))
             {
                 string n = t.name.ToLowerInvariant();
                 // Name-based filter for bones where equipment or riders may attach. The scale
                 // shown is the world scale.
                 if (n.Contains("head") || n.Contains("spine") || n.Contains("neck") || n.Contains("back") || n.Contains("helmet") || n.Contains("hand") || n.Contains("saddle") || n.Contains("mount")) { ossos.Add($"{t.name}({t.lossyScale.x:0.##})"); }
             }
-            CapsuleCollider cap = z.GetComponent<CapsuleCollider>();
-            T.Nota($"{prefabNome}: vida {c?.m_health}, chefe {c?.m_boss}, voa {c?.m_flying}, chave '{c?.m_defeatSetGlobalKey}', faccao {c?.m_faction}, capsula {cap?.height:0.#}x{cap?.radius:0.#}, comps [{string.Join(",", comps)}], armas [{string.Join("; ", at)}], renderers [{string.Join("; ", rend)}], ossos [{string.Join(" ", ossos)}]");
+            CapsuleCollider cap = prefab.GetComponent<CapsuleCollider>();
+            T.Nota($"{prefabNome}: vida {c?.m_health}, chefe {c?.m_boss}, voa {c?.m_flying}, chave '{c?.m_defeatSetGlobalKey}', faccao {c?.m_faction}, capsula {cap?.height:0.#}x{cap?.radius:0.#}, comps [{string.Join(",", comps)}], armas [{string.Join("; ", ataques)}], renderers [{string.Join("; ", rend)}], ossos [{string.Join(" ", ossos)}]");
         }
         var itens = new System.Collections.Generic.List<string>();
-        foreach (var z in ObjectDB.instance.m_items)
+        foreach (var item in ObjectDB.instance.m_items)
         {
-            if (z == null) { continue; }
-            if (z.name.Contains("FrozenKing") || z.name.Contains("TrophyFader") || z.name.Contains("Jotun")) { itens.Add(z.name); }
+            if (item == null) { continue; }
+            if (item.name.Contains("FrozenKing") || item.name.Contains("TrophyFader") || item.name.Contains("Jotun")) { itens.Add(item.name); }
         }
         T.Nota("itens: " + string.Join(", ", itens));
         var prefs = new System.Collections.Generic.List<string>();
-        foreach (var z in cena.m_prefabs)
+        foreach (var prefab in cena.m_prefabs)
         {
-            if (z == null) { continue; }
-            if ((z.name.Contains("FrozenKing") || z.name.Contains("Fader")) && z.GetComponent<Character>() == null) { prefs.Add(z.name); }
+            if (prefab == null) { continue; }
+            if ((prefab.name.Contains("FrozenKing") || prefab.name.Contains("Fader")) && prefab.GetComponent<Character>() == null) { prefs.Add(prefab.name); }
         }
         T.Nota("prefabs: " + string.Join(", ", prefs));
         yield break;
@@ -629,12 +629,12 @@ internal static class DiagnosticoTests
         var cena = ZNetScene.instance;
         foreach (string nome in new[] { "Charred_Melee_Dyrnwyn", "Charred_Melee_Fader", "Charred_Melee", "Fader", "GoblinKing", "Dragon", "Troll_Summoned", "Charred_Mage" })
         {
-            GameObject z = cena.GetPrefab(nome);
+            GameObject prefab = cena.GetPrefab(nome);
             // A missing prefab is noted as "NAO" and the rest continue.
-            if (z == null) { T.Nota(nome + ": NAO"); continue; }
-            Character c = z.GetComponent<Character>();
-            Humanoid h = z.GetComponent<Humanoid>();
-            var at = new System.Collections.Generic.List<string>();
+            if (prefab == null) { T.Nota(nome + ": NAO"); continue; }
+            Character c = prefab.GetComponent<Character>();
+            Humanoid h = prefab.GetComponent<Humanoid>();
+            var ataques = new System.Collections.Generic.List<string>();
             if (h != null)
             {
                 var pool = new System.Collections.Generic.List<GameObject>();
@@ -645,29 +645,29 @@ internal static class DiagnosticoTests
                     ItemDrop.ItemData d = it != null ? it.GetComponent<ItemDrop>()?.m_itemData : null;
                     if (d == null) { continue; }
                     Attack a = d.m_shared.m_attack;
-                    at.Add($"{it.name}(dano {d.GetDamage().GetTotalDamage():0}, anim {a?.m_attackAnimation}, tipo {a?.m_attackType}, proj {a?.m_attackProjectile?.name}, intervalo {d.m_shared.m_aiAttackInterval}, alcance {d.m_shared.m_aiAttackRange})");
+                    ataques.Add($"{it.name}(dano {d.GetDamage().GetTotalDamage():0}, anim {a?.m_attackAnimation}, tipo {a?.m_attackType}, proj {a?.m_attackProjectile?.name}, intervalo {d.m_shared.m_aiAttackInterval}, alcance {d.m_shared.m_aiAttackRange})");
                 }
             }
-            CapsuleCollider cap = z.GetComponent<CapsuleCollider>();
-            T.Nota($"{nome}: vida {c?.m_health}, chefe {c?.m_boss}, voa {c?.m_flying}, escala {z.transform.localScale.x:0.##}, capsula {cap?.height:0.#}x{cap?.radius:0.#}, faccao {c?.m_faction}, armas [{string.Join("; ", at)}]");
+            CapsuleCollider cap = prefab.GetComponent<CapsuleCollider>();
+            T.Nota($"{nome}: vida {c?.m_health}, chefe {c?.m_boss}, voa {c?.m_flying}, escala {prefab.transform.localScale.x:0.##}, capsula {cap?.height:0.#}x{cap?.radius:0.#}, faccao {c?.m_faction}, armas [{string.Join("; ", ataques)}]");
         }
 
         var partes = new[] { "anvil", "Anvil", "forge", "Forge", "smelter", "furnace", "Furnace", "Charred", "charred", "lava", "Lava", "Grausten", "grausten", "Fader", "fader", "Dyrn", "MineRock_", "Morkhalla", "ashland", "Ashland", "volcan", "Volcan", "Meteor", "molten", "Molten", "Surtling", "Flametal" };
         var prefs = new System.Collections.Generic.List<string>();
-        foreach (var z in cena.m_prefabs)
+        foreach (var prefab in cena.m_prefabs)
         {
             // Sound and visual effect prefabs are skipped so only objects remain.
-            if (z == null || z.name.StartsWith("sfx_") || z.name.StartsWith("vfx_")) { continue; }
+            if (prefab == null || prefab.name.StartsWith("sfx_") || prefab.name.StartsWith("vfx_")) { continue; }
             // Stops at the first matching fragment so each prefab is listed once, even when
             // several fragments match.
-            foreach (var p in partes) { if (z.name.Contains(p)) { prefs.Add(z.name); break; } }
+            foreach (var p in partes) { if (prefab.name.Contains(p)) { prefs.Add(prefab.name); break; } }
         }
         T.Nota("prefabs: " + string.Join(", ", prefs));
 
         var itens = new System.Collections.Generic.List<string>();
-        foreach (var z in new[] { "SurtlingCore", "MoltenCore", "FlametalOreNew", "FlametalNew", "CharredBone", "TrophyCharredMelee", "TrophyFader", "CelestialFeather", "GemstoneRed", "SledgeDemolisher", "SledgeIron", "HelmetFlametal", "ArmorFlametalChest" })
+        foreach (var nome in new[] { "SurtlingCore", "MoltenCore", "FlametalOreNew", "FlametalNew", "CharredBone", "TrophyCharredMelee", "TrophyFader", "CelestialFeather", "GemstoneRed", "SledgeDemolisher", "SledgeIron", "HelmetFlametal", "ArmorFlametalChest" })
         {
-            itens.Add(z + "=" + (ObjectDB.instance.GetItemPrefab(z) != null ? "ok" : "NAO"));
+            itens.Add(nome + "=" + (ObjectDB.instance.GetItemPrefab(nome) != null ? "ok" : "NAO"));
         }
         T.Nota("itens: " + string.Join(", ", itens));
         yield break;
@@ -687,10 +687,10 @@ internal static class DiagnosticoTests
         var cena = ZNetScene.instance;
         foreach (string nome in bases)
         {
-            GameObject z = cena.GetPrefab(nome);
-            if (z == null) { T.Nota(nome + ": NAO"); continue; }
+            GameObject prefab = cena.GetPrefab(nome);
+            if (prefab == null) { T.Nota(nome + ": NAO"); continue; }
             var rend = new System.Collections.Generic.List<string>();
-            foreach (var r in z.GetComponentsInChildren<Renderer>(true))
+            foreach (var r in prefab.GetComponentsInChildren<Renderer>(true))
             {
                 if (r is ParticleSystemRenderer) { continue; }
                 Material m = r.sharedMaterial;
@@ -699,12 +699,12 @@ internal static class DiagnosticoTests
                 rend.Add($"{r.name}{(r.gameObject.activeSelf ? "" : "(off)")}[{m?.name}|{m?.shader?.name}|hsv {(m != null && m.HasProperty("_Hue"))}|veias {(m != null && m.HasProperty("_NoiseGlowTex"))}|emis {(m != null && m.HasProperty("_EmissionColor") ? m.GetColor("_EmissionColor").ToString("F2") : "-")}|mapa {(m != null && m.HasProperty("_EmissionMap") && m.GetTexture("_EmissionMap") != null)}|cor {(m != null && m.HasProperty("_Color") ? m.color.ToString("F2") : "-")}]");
             }
             var ossos = new System.Collections.Generic.List<string>();
-            foreach (var t in z.GetComponentsInChildren<Transform>(true))
+            foreach (var t in prefab.GetComponentsInChildren<Transform>(true))
             {
                 string n = t.name.ToLowerInvariant();
                 if (n.Contains("head") || n.Contains("spine") || n.Contains("neck") || n.Contains("chest") || n.Contains("back") || n.Contains("eye") || n.Contains("jaw")) { ossos.Add($"{t.name}({t.lossyScale.x:0.##})"); }
             }
-            var humanoid = z.GetComponent<Humanoid>();
+            var humanoid = prefab.GetComponent<Humanoid>();
             var equip = new System.Collections.Generic.List<string>();
             if (humanoid != null)
             {
@@ -715,7 +715,7 @@ internal static class DiagnosticoTests
                 // A set item that is null is printed as "?" so gaps stay visible.
                 if (humanoid.m_randomSets != null) { foreach (var s in humanoid.m_randomSets) { if (s?.m_items != null) { equip.Add("set:" + string.Join("+", System.Array.ConvertAll(s.m_items, x => x != null ? x.name : "?"))); } } }
             }
-            var luzes = z.GetComponentsInChildren<Light>(true);
+            var luzes = prefab.GetComponentsInChildren<Light>(true);
             // Only the first light's colour and name are shown. The rest are counted.
             T.Nota($"{nome}: renderers [{string.Join("; ", rend)}]; ossos [{string.Join(" ", ossos)}]; itens [{string.Join(", ", equip)}]; luzes {luzes.Length}{(luzes.Length>0? " "+ luzes[0].color.ToString("F2") + " em " + luzes[0].name : "")}");
         }
@@ -723,18 +723,18 @@ internal static class DiagnosticoTests
         {
             foreach (var nome in new[] { "HelmetCrownofValheim", "HelmetDrake", "HelmetDNHeavy", "TrophySkeleton", "TrophyDraugr", "BoneFragments", "TrophyGoblinKing", "HelmetRoot", "HelmetBerserkerUndead", "HelmetFenring", "HelmetCrown" })
             {
-                GameObject z = ObjectDB.instance.GetItemPrefab(nome);
-                if (z == null) { T.Nota("item " + nome + ": NAO"); continue; }
+                GameObject item = ObjectDB.instance.GetItemPrefab(nome);
+                if (item == null) { T.Nota("item " + nome + ": NAO"); continue; }
                 // Whether the item has a direct child named "attach", checked alongside
                 // "attach_skin".
-                Transform a = z.transform.Find("attach");
+                Transform a = item.transform.Find("attach");
                 var rend = new System.Collections.Generic.List<string>();
-                foreach (var r in z.GetComponentsInChildren<Renderer>(true))
+                foreach (var r in item.GetComponentsInChildren<Renderer>(true))
                 {
                     if (r is ParticleSystemRenderer) { continue; }
                     rend.Add(r.name + "[" + r.sharedMaterial?.name + "|" + r.bounds.size.ToString("F2") + "]");
                 }
-                T.Nota($"item {nome}: attach {(a != null ? "sim" : "nao")}, skin {z.transform.Find("attach_skin") != null}, renderers [{string.Join("; ", rend)}]");
+                T.Nota($"item {nome}: attach {(a != null ? "sim" : "nao")}, skin {item.transform.Find("attach_skin") != null}, renderers [{string.Join("; ", rend)}]");
             }
         }
         yield break;
@@ -784,31 +784,31 @@ internal static class DiagnosticoTests
         var prefs = new[] { "SeekerEgg", "SeekerEgg_alwayshatch", "CreepProp_egg_hanging01", "CreepProp_egg_hanging02", "Hive", "TheHive", "giant_ribs", "giant_skull", "YggaShoot_small1" };
         foreach (string nome in prefs)
         {
-            GameObject z = cena.GetPrefab(nome);
-            if (z == null) { T.Nota(nome + ": NAO"); continue; }
+            GameObject prefab = cena.GetPrefab(nome);
+            if (prefab == null) { T.Nota(nome + ": NAO"); continue; }
             var comps = new System.Collections.Generic.List<string>();
-            foreach (var m in z.GetComponentsInChildren<MonoBehaviour>(true)) { if (m != null && !comps.Contains(m.GetType().Name)) { comps.Add(m.GetType().Name); } }
+            foreach (var m in prefab.GetComponentsInChildren<MonoBehaviour>(true)) { if (m != null && !comps.Contains(m.GetType().Name)) { comps.Add(m.GetType().Name); } }
             var rend = new System.Collections.Generic.List<string>();
-            foreach (var r in z.GetComponentsInChildren<Renderer>(true))
+            foreach (var r in prefab.GetComponentsInChildren<Renderer>(true))
             {
                 if (r is ParticleSystemRenderer) { continue; }
                 Material mat = r.sharedMaterial;
                 rend.Add($"{r.name}[{mat?.name}|{mat?.shader?.name}|mapa {mat != null && mat.HasProperty("_EmissionMap") && mat.GetTexture("_EmissionMap") != null}|{r.bounds.size}]");
             }
-            Destructible d = z.GetComponent<Destructible>();
-            SpawnArea sa = z.GetComponentInChildren<SpawnArea>(true);
+            Destructible d = prefab.GetComponent<Destructible>();
+            SpawnArea sa = prefab.GetComponentInChildren<SpawnArea>(true);
             // The spawn area line shows the level-up chance after "a cada".
-            T.Nota($"{nome}: comps [{string.Join(",", comps)}], renderers [{string.Join("; ", rend)}], vida {d?.m_health}, spawnarea {(sa != null ? string.Join("/", sa.m_prefabs.ConvertAll(x => x.m_prefab?.name)) + $" a cada {sa.m_levelupChance}" : "-")}, luzes {z.GetComponentsInChildren<Light>(true).Length}, particulas {z.GetComponentsInChildren<ParticleSystem>(true).Length}");
+            T.Nota($"{nome}: comps [{string.Join(",", comps)}], renderers [{string.Join("; ", rend)}], vida {d?.m_health}, spawnarea {(sa != null ? string.Join("/", sa.m_prefabs.ConvertAll(x => x.m_prefab?.name)) + $" a cada {sa.m_levelupChance}" : "-")}, luzes {prefab.GetComponentsInChildren<Light>(true).Length}, particulas {prefab.GetComponentsInChildren<ParticleSystem>(true).Length}");
         }
         var fxs = new[] { "SeekerQueen_projectile_spit", "SeekerQueen_spithit", "fx_QueenPierceGround", "fx_seeker_spawn", "fx_Queen_Death" };
         foreach (string nome in fxs)
         {
-            GameObject z = cena.GetPrefab(nome);
+            GameObject prefab = cena.GetPrefab(nome);
             var comps = new System.Collections.Generic.List<string>();
-            if (z != null) { foreach (var m in z.GetComponentsInChildren<MonoBehaviour>(true)) { if (m != null && !comps.Contains(m.GetType().Name)) { comps.Add(m.GetType().Name); } } }
+            if (prefab != null) { foreach (var m in prefab.GetComponentsInChildren<MonoBehaviour>(true)) { if (m != null && !comps.Contains(m.GetType().Name)) { comps.Add(m.GetType().Name); } } }
             // Effects missing from the scene print "NAO" and get no damage info.
-            Aoe aoe = z != null ? z.GetComponentInChildren<Aoe>(true) : null;
-            T.Nota($"{nome}: {(z == null ? "NAO" : "[" + string.Join(",", comps) + "]")}{(aoe != null ? $" aoe raio {aoe.m_radius}, dano {aoe.m_damage.GetTotalDamage()}, veneno {aoe.m_damage.m_poison}, ttl {aoe.m_ttl}" : "")}");
+            Aoe aoe = prefab != null ? prefab.GetComponentInChildren<Aoe>(true) : null;
+            T.Nota($"{nome}: {(prefab == null ? "NAO" : "[" + string.Join(",", comps) + "]")}{(aoe != null ? $" aoe raio {aoe.m_radius}, dano {aoe.m_damage.GetTotalDamage()}, veneno {aoe.m_damage.m_poison}, ttl {aoe.m_ttl}" : "")}");
         }
         yield break;
     }
@@ -818,14 +818,14 @@ internal static class DiagnosticoTests
         var cena = ZNetScene.instance;
         foreach (string nome in new[] { "SeekerQueen", "Seeker", "SeekerBrute", "SeekerBrood", "Gjall", "Tick" })
         {
-            GameObject z = cena.GetPrefab(nome);
-            if (z == null) { T.Nota(nome + ": NAO"); continue; }
-            Character c = z.GetComponent<Character>();
-            Humanoid h = z.GetComponent<Humanoid>();
-            MonsterAI ai = z.GetComponent<MonsterAI>();
+            GameObject prefab = cena.GetPrefab(nome);
+            if (prefab == null) { T.Nota(nome + ": NAO"); continue; }
+            Character c = prefab.GetComponent<Character>();
+            Humanoid h = prefab.GetComponent<Humanoid>();
+            MonsterAI ai = prefab.GetComponent<MonsterAI>();
             var comps = new System.Collections.Generic.List<string>();
-            foreach (var m in z.GetComponentsInChildren<MonoBehaviour>(true)) { if (m != null && !comps.Contains(m.GetType().Name)) { comps.Add(m.GetType().Name); } }
-            var at = new System.Collections.Generic.List<string>();
+            foreach (var m in prefab.GetComponentsInChildren<MonoBehaviour>(true)) { if (m != null && !comps.Contains(m.GetType().Name)) { comps.Add(m.GetType().Name); } }
+            var ataques = new System.Collections.Generic.List<string>();
             if (h != null)
             {
                 var pool = new System.Collections.Generic.List<GameObject>();
@@ -836,31 +836,31 @@ internal static class DiagnosticoTests
                     ItemDrop.ItemData d = it != null ? it.GetComponent<ItemDrop>()?.m_itemData : null;
                     if (d == null) { continue; }
                     Attack a = d.m_shared.m_attack;
-                    at.Add($"{it.name}(dano {d.GetDamage().GetTotalDamage():0}, anim {a?.m_attackAnimation}, tipo {a?.m_attackType}, proj {a?.m_attackProjectile?.name}, spawn {a?.m_spawnOnTrigger?.name}, intervalo {d.m_shared.m_aiAttackInterval}, alcance {d.m_shared.m_aiAttackRange})");
+                    ataques.Add($"{it.name}(dano {d.GetDamage().GetTotalDamage():0}, anim {a?.m_attackAnimation}, tipo {a?.m_attackType}, proj {a?.m_attackProjectile?.name}, spawn {a?.m_spawnOnTrigger?.name}, intervalo {d.m_shared.m_aiAttackInterval}, alcance {d.m_shared.m_aiAttackRange})");
                 }
             }
             var rend = new System.Collections.Generic.List<string>();
-            foreach (var r in z.GetComponentsInChildren<Renderer>(true))
+            foreach (var r in prefab.GetComponentsInChildren<Renderer>(true))
             {
                 if (r is ParticleSystemRenderer) { continue; }
                 Material m = r.sharedMaterial;
                 rend.Add($"{r.name}[{m?.name}|{m?.shader?.name}|emis {(m != null && m.HasProperty("_EmissionColor") ? m.GetColor("_EmissionColor").ToString() : "-")}|mapa {(m != null && m.HasProperty("_EmissionMap") && m.GetTexture("_EmissionMap") != null)}]");
             }
-            int par = z.GetComponentsInChildren<ParticleSystem>(true).Length;
-            T.Nota($"{nome}: vida {c?.m_health}, escala {z.transform.localScale.x:0.##}, chefe {c?.m_boss}, chave '{c?.m_defeatSetGlobalKey}', faccao {c?.m_faction}, voa {c?.m_flying}, comps [{string.Join(",", comps)}], armas [{string.Join("; ", at)}], renderers [{string.Join("; ", rend)}], particulas {par}, ai: alerta {ai?.m_alertRange}, ve {ai?.m_viewRange}");
+            int particulas = prefab.GetComponentsInChildren<ParticleSystem>(true).Length;
+            T.Nota($"{nome}: vida {c?.m_health}, escala {prefab.transform.localScale.x:0.##}, chefe {c?.m_boss}, chave '{c?.m_defeatSetGlobalKey}', faccao {c?.m_faction}, voa {c?.m_flying}, comps [{string.Join(",", comps)}], armas [{string.Join("; ", ataques)}], renderers [{string.Join("; ", rend)}], particulas {particulas}, ai: alerta {ai?.m_alertRange}, ve {ai?.m_viewRange}");
         }
         var partes = new[] { "Seeker", "seeker", "Queen", "queen", "Egg", "egg", "Hive", "hive", "ocoon", "Nest", "nest", "Ygg", "ygg", "Jelly", "Spawner_", "Mistlands_", "mistlands_", "giant_" };
         var prefs = new System.Collections.Generic.List<string>();
-        foreach (var z in cena.m_prefabs)
+        foreach (var prefab in cena.m_prefabs)
         {
-            if (z == null) { continue; }
-            foreach (var p in partes) { if (z.name.Contains(p)) { prefs.Add(z.name); break; } }
+            if (prefab == null) { continue; }
+            foreach (var p in partes) { if (prefab.name.Contains(p)) { prefs.Add(prefab.name); break; } }
         }
         T.Nota("prefabs: " + string.Join(", ", prefs));
         var itens = new System.Collections.Generic.List<string>();
-        foreach (var z in new[] { "TrophySeekerQueen", "QueenDrop", "RoyalJelly", "Carapace", "Mandible", "Bilebag", "GiantBloodSack", "Softtissue", "BlackCore", "Sap", "Eitr", "DvergrKeyFragment", "DvergrKey", "TrophySeeker", "TrophySeekerBrute" })
+        foreach (var nome in new[] { "TrophySeekerQueen", "QueenDrop", "RoyalJelly", "Carapace", "Mandible", "Bilebag", "GiantBloodSack", "Softtissue", "BlackCore", "Sap", "Eitr", "DvergrKeyFragment", "DvergrKey", "TrophySeeker", "TrophySeekerBrute" })
         {
-            itens.Add(z + "=" + (ObjectDB.instance.GetItemPrefab(z) != null ? "ok" : "NAO"));
+            itens.Add(nome + "=" + (ObjectDB.instance.GetItemPrefab(nome) != null ? "ok" : "NAO"));
         }
         T.Nota("itens: " + string.Join(", ", itens));
         GameObject pedra = cena.GetPrefab("BossStone_SeekerQueen");
@@ -927,12 +927,12 @@ internal static class DiagnosticoTests
         var prefs = new System.Collections.Generic.List<string>();
         foreach (var nome in new[] { "forge", "blackforge", "piece_magetable", "piece_artisanstation", "blastfurnace", "smelter", "eitrrefinery" })
         {
-            GameObject z = ZNetScene.instance.GetPrefab(nome);
-            CraftingStation cs = z != null ? z.GetComponent<CraftingStation>() : null;
-            Smelter s = z != null ? z.GetComponent<Smelter>() : null;
+            GameObject prefab = ZNetScene.instance.GetPrefab(nome);
+            CraftingStation cs = prefab != null ? prefab.GetComponent<CraftingStation>() : null;
+            Smelter s = prefab != null ? prefab.GetComponent<Smelter>() : null;
             // A prefab can be a station, a smelter, both or neither. Neither leaves only the name
             // and "=".
-            prefs.Add(nome + "=" + (z == null ? "NAO" : (cs != null ? $"estacao '{cs.m_name}'" : "") + (s != null ? $" fornalha ({s.m_conversion.Count} conversoes, combustivel {s.m_fuelItem?.name})" : "")));
+            prefs.Add(nome + "=" + (prefab == null ? "NAO" : (cs != null ? $"estacao '{cs.m_name}'" : "") + (s != null ? $" fornalha ({s.m_conversion.Count} conversoes, combustivel {s.m_fuelItem?.name})" : "")));
         }
         T.Nota("estacoes: " + string.Join("; ", prefs));
 
@@ -940,12 +940,12 @@ internal static class DiagnosticoTests
         var oss = new System.Collections.Generic.List<string>();
         foreach (var nome in new[] { "giant_ribs", "giant_skull", "giant_helmet1", "giant_helmet2", "giant_sword1", "giant_sword2", "LargeBone" })
         {
-            GameObject z = ZNetScene.instance.GetPrefab(nome);
-            if (z == null) { oss.Add(nome + "=NAO"); continue; }
-            MineRock5 m5 = z.GetComponent<MineRock5>();
-            MineRock mr = z.GetComponent<MineRock>();
-            Destructible des = z.GetComponent<Destructible>();
-            DropOnDestroyed dod = z.GetComponent<DropOnDestroyed>();
+            GameObject prefab = ZNetScene.instance.GetPrefab(nome);
+            if (prefab == null) { oss.Add(nome + "=NAO"); continue; }
+            MineRock5 m5 = prefab.GetComponent<MineRock5>();
+            MineRock mr = prefab.GetComponent<MineRock>();
+            Destructible des = prefab.GetComponent<Destructible>();
+            DropOnDestroyed dod = prefab.GetComponent<DropOnDestroyed>();
             // The drop table is taken from MineRock5 first, then MineRock, then DropOnDestroyed.
             DropTable dt = m5 != null ? m5.m_dropItems : (mr != null ? mr.m_dropItems : (dod != null ? dod.m_dropWhenDestroyed : null));
             string drops = dt != null ? string.Join("/", dt.m_drops.ConvertAll(x => $"{x.m_item?.name}({x.m_stackMin}-{x.m_stackMax})")) : "-";
@@ -977,16 +977,16 @@ internal static class DiagnosticoTests
         }
         T.Nota("vegetacao: " + string.Join("; ", veg));
         var prefs = new System.Collections.Generic.List<string>();
-        foreach (var z in ZNetScene.instance.m_prefabs)
+        foreach (var prefab in ZNetScene.instance.m_prefabs)
         {
-            if (z == null) { continue; }
-            foreach (var k in proc) { if (z.name.Contains(k)) { prefs.Add(z.name); break; } }
+            if (prefab == null) { continue; }
+            foreach (var k in proc) { if (prefab.name.Contains(k)) { prefs.Add(prefab.name); break; } }
         }
         T.Nota("prefabs: " + string.Join(", ", prefs));
         var itens = new System.Collections.Generic.List<string>();
-        foreach (var i in new[] { "BoneFragments", "Ectoplasm", "Eitr", "BlackCore", "Ruby", "Crystal", "IronOre", "Iron", "BlackMetalScrap", "FlametalOreNew", "FlametalNew", "CharredBone", "MorgenSinew", "Bilebag", "WitheredBone", "TrophyWraith", "TrophyDraugrElite", "TrophySkeleton", "TrophyCharredMelee" })
+        foreach (var nome in new[] { "BoneFragments", "Ectoplasm", "Eitr", "BlackCore", "Ruby", "Crystal", "IronOre", "Iron", "BlackMetalScrap", "FlametalOreNew", "FlametalNew", "CharredBone", "MorgenSinew", "Bilebag", "WitheredBone", "TrophyWraith", "TrophyDraugrElite", "TrophySkeleton", "TrophyCharredMelee" })
         {
-            itens.Add(i + "=" + (ObjectDB.instance.GetItemPrefab(i) != null ? "ok" : "NAO"));
+            itens.Add(nome + "=" + (ObjectDB.instance.GetItemPrefab(nome) != null ? "ok" : "NAO"));
         }
         T.Nota("itens: " + string.Join(", ", itens));
         yield break;

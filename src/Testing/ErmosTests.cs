@@ -243,13 +243,13 @@ namespace CysaNia.Testing
         {
             // um spot fixo no meio do Ermos, amostrado por 2 minutos
             if (Eu == null) { T.Ok(false, "personagem"); yield break; }
-            float a = Random.Range(20f, 90f) * Mathf.Deg2Rad;
+            float ang = Random.Range(20f, 90f) * Mathf.Deg2Rad;
             // The radius is halfway between the inner and outer edge, away from both borders, so
             // the sample stays inside the Ermos.
-            float rr = (Anel.Rin + Anel.Rout) * 0.5f;
-            var c = new Vector3(Mathf.Sin(a) * rr, 0f, Mathf.Cos(a) * rr);
-            c.y = Anel.AlturaEmMetros(c.x, c.z) + 2f;
-            yield return Vai(c);
+            float raio = (Anel.Rin + Anel.Rout) * 0.5f;
+            var ponto = new Vector3(Mathf.Sin(ang) * raio, 0f, Mathf.Cos(ang) * raio);
+            ponto.y = Anel.AlturaEmMetros(ponto.x, ponto.z) + 2f;
+            yield return Vai(ponto);
             // Clears existing creatures first so the count reflects only what spawns during the
             // two minutes.
             Abertura.Raid.Recolhe(Eu.transform.position, 200f);
@@ -309,10 +309,10 @@ namespace CysaNia.Testing
 
         private static IEnumerator Acampamento()
         {
-            var sss = UnityEngine.Object.FindObjectsByType<SpawnSystem>(FindObjectsSortMode.None);
-            T.Ok(sss.Length > 0, "algum SpawnSystem carregado");
-            if (sss.Length == 0) yield break;
-            var ss = sss[0];
+            var sistemas = UnityEngine.Object.FindObjectsByType<SpawnSystem>(FindObjectsSortMode.None);
+            T.Ok(sistemas.Length > 0, "algum SpawnSystem carregado");
+            if (sistemas.Length == 0) yield break;
+            var sistema = sistemas[0];
             // Uses the first spawn entry of tier 9 only as a sample; an empty list fails the test.
             var sd = Setores.Alt(9).m_spawn.Count > 0 ? Setores.Alt(9).m_spawn[0] : null;
             T.Ok(sd != null, "lista de nascimento do tier 9");
@@ -321,7 +321,7 @@ namespace CysaNia.Testing
             var dentro = Anel.Acampamento() + new Vector3(10f, 0f, 0f);
             // The point is passed by ref because IsSpawnPointGood may adjust it; the test only
             // checks that it is refused.
-            T.Ok(!ss.IsSpawnPointGood(sd, ref dentro), "ponto no acampamento recusado para nascer");
+            T.Ok(!sistema.IsSpawnPointGood(sd, ref dentro), "ponto no acampamento recusado para nascer");
         }
 
         private static IEnumerator Loot()

@@ -6,7 +6,6 @@ using CysaNia.Expedicao;
 using CysaNia.Mundo;
 using CysaNia.Viagem;
 using UnityEngine;
-using TestAssert = CysaNia.Testing.T;
 
 namespace CysaNia.Testing
 {
@@ -152,12 +151,12 @@ namespace CysaNia.Testing
                 distancia < 15f,
                 $"renasceu no acampamento ({distancia:0.0} m da saida do portal)"
             );
-            var inv2 = novo.GetInventory();
-            T.Igual(inv2.GetAllItems().Count, itens, "mochila com o mesmo numero de itens");
-            T.Igual(inv2.CountItems("$item_wood", -1, true), madeira, "a madeira continua la");
-            var espada2 = inv2.GetAllItems()
+            var invNovo = novo.GetInventory();
+            T.Igual(invNovo.GetAllItems().Count, itens, "mochila com o mesmo numero de itens");
+            T.Igual(invNovo.CountItems("$item_wood", -1, true), madeira, "a madeira continua la");
+            var espadaNova = invNovo.GetAllItems()
                 .Find(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "Helheim_EspadaDaNinhada");
-            T.Ok(espada2 != null && espada2.m_equipped, "a espada continua equipada");
+            T.Ok(espadaNova != null && espadaNova.m_equipped, "a espada continua equipada");
 
             int caidas = 0;
             foreach (var s in novo.GetSkills().GetSkillList())
@@ -171,25 +170,25 @@ namespace CysaNia.Testing
             }
             T.Igual(caidas, 0, "nenhuma habilidade caiu");
 
-            var progresso2 = ValheimMMO.Progression.PlayerProgress.Get(novo);
-            if (progresso2 != null)
+            var progressoNovo = ValheimMMO.Progression.PlayerProgress.Get(novo);
+            if (progressoNovo != null)
             {
-                T.Igual(progresso2.Level, nivel, "nivel do Fenvelor igual");
+                T.Igual(progressoNovo.Level, nivel, "nivel do Fenvelor igual");
                 T.Ok(
-                    progresso2.Xp >= xp,
-                    $"XP do Fenvelor nao caiu ({xp} -> {progresso2.Xp})"
+                    progressoNovo.Xp >= xp,
+                    $"XP do Fenvelor nao caiu ({xp} -> {progressoNovo.Xp})"
                 );
             }
             yield return TelaTests.Print("expedicao-1-renasceu");
 
             // Removes what the test added so later tests start from the inventory the player had
             // before.
-            if (espada2 != null)
+            if (espadaNova != null)
             {
-                novo.UnequipItem(espada2, true);
-                inv2.RemoveItem(espada2);
+                novo.UnequipItem(espadaNova, true);
+                invNovo.RemoveItem(espadaNova);
             }
-            inv2.RemoveItem("$item_wood", 13, -1, true);
+            invNovo.RemoveItem("$item_wood", 13, -1, true);
         }
 
         /// Loot grande cai em pilhas cheias, e não uma instância por moeda.
@@ -311,31 +310,31 @@ namespace CysaNia.Testing
             // stop the coroutine.
             if (quadros.Length == 0)
             {
-                TestAssert.Ok(false, "quadro da expedicao no acampamento");
+                T.Ok(false, "quadro da expedicao no acampamento");
                 yield break;
             }
 
-            TestAssert.Ok(
+            T.Ok(
                 Vector3.Distance(quadros[0].transform.position, Quadro.Onde()) < 3f,
                 "quadro em frente ao portal do acampamento"
             );
             var texto = quadros[0].GetHoverText();
             T.Nota($"quadro: {texto.Replace("\n", " | ")}");
-            foreach (var (tier, item) in Quadro.Chefes)
+            foreach (var (tier, chefe) in Quadro.Chefes)
             {
                 // Every boss's biome appears on the board, even when its tier isn't unlocked yet.
                 var nomeBioma = Mundo.Setores.Nome(tier);
-                TestAssert.Ok(texto.Contains(nomeBioma), $"quadro cita {nomeBioma}");
+                T.Ok(texto.Contains(nomeBioma), $"quadro cita {nomeBioma}");
                 // The boss name and its state are only checked for unlocked tiers; locked tiers
                 // show just the biome.
                 if (!Progresso.Liberado(tier))
                 {
                     continue;
                 }
-                TestAssert.Ok(
-                    texto.Contains(item)
+                T.Ok(
+                    texto.Contains(chefe)
                         && texto.Contains(Progresso.ChefeMorto(tier) ? "derrotado" : "vivo"),
-                    $"quadro: {item} {(Progresso.ChefeMorto(tier) ? "derrotado" : "vivo")}"
+                    $"quadro: {chefe} {(Progresso.ChefeMorto(tier) ? "derrotado" : "vivo")}"
                 );
             }
 
@@ -406,25 +405,25 @@ namespace CysaNia.Testing
         private static IEnumerator MontariasRegistradas()
         {
             // A conferência é só de crescimento: que cada tier passe o anterior.
-            var zO = ObjectDB.instance;
+            var db = ObjectDB.instance;
             var velAnterior = 0f;
             // Defs are assumed to run in ascending tier order, since each one's speed is compared
             // with the previous def's.
             foreach (var d in Montaria.Defs)
             {
-                var item = zO.GetItemPrefab(d.Item)?.GetComponent<ItemDrop>()?.m_itemData;
-                TestAssert.Ok(
+                var item = db.GetItemPrefab(d.Item)?.GetComponent<ItemDrop>()?.m_itemData;
+                T.Ok(
                     item != null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility,
                     $"{d.NomeDoItem}: item de utilidade"
                 );
-                var receita = item != null ? zO.GetRecipe(item) : null;
-                TestAssert.Ok(
+                var receita = item != null ? db.GetRecipe(item) : null;
+                T.Ok(
                     receita != null && receita.m_craftingStation == Itens.Forja.Estacao,
                     $"{d.NomeDoItem}: receita na Forja de Helheim"
                 );
                 // mesmo feitio do equipamento: metal do tier
                 var material = Itens.Equipamento.LinhaDo(d.Tier).Material;
-                TestAssert.Ok(
+                T.Ok(
                     receita != null
                         && System.Array.Exists(
                             receita.m_resources,
@@ -440,7 +439,7 @@ namespace CysaNia.Testing
                 // reins as an ingredient.
                 if (anterior != null)
                 {
-                    TestAssert.Ok(
+                    T.Ok(
                         receita != null
                             && System.Array.Exists(
                                 receita.m_resources,
@@ -452,7 +451,7 @@ namespace CysaNia.Testing
                 }
                 var prefab = ZNetScene.instance.GetPrefab(d.Prefab);
                 var personagem = prefab != null ? prefab.GetComponent<Character>() : null;
-                TestAssert.Ok(
+                T.Ok(
                     personagem != null && prefab.GetComponentInChildren<Sadle>(true) != null,
                     $"{d.Nome}: criatura com sela"
                 );
@@ -462,13 +461,13 @@ namespace CysaNia.Testing
                 {
                     continue;
                 }
-                TestAssert.Ok(
+                T.Ok(
                     prefab.GetComponent<Tameable>().m_startsTamed
                         && !prefab.GetComponent<ZNetView>().m_persistent
                         && prefab.GetComponent<MontariaViva>() != null,
                     $"{d.Nome}: domada, nao salva no mundo"
                 );
-                TestAssert.Ok(
+                T.Ok(
                     personagem.m_runSpeed > velAnterior,
                     $"{d.Nome}: corre {personagem.m_runSpeed:0.0} m/s (acima do tier anterior, {velAnterior:0.0})"
                 );
@@ -494,11 +493,11 @@ namespace CysaNia.Testing
             }
             TiraRedeas(eu); // comeca do zero
 
-            var fenring = Montaria.DoTier(9);
+            var mamute = Montaria.DoTier(9);
             // fora de Helheim as redeas não chamam nada
             yield return Vai(Rota.Templo());
             // Equipped at the temple, outside Helheim, where the reins must not summon anything.
-            eu.EquipItem(Redeas(eu, fenring), true);
+            eu.EquipItem(Redeas(eu, mamute), true);
             yield return T.Espera(2.5f);
             T.Ok(
                 Montaria.DoJogador(eu) == null && !eu.IsRiding(),
@@ -510,7 +509,7 @@ namespace CysaNia.Testing
             eu.SetGodMode(false);
             // Raiders within 80 m are cleared so a boss doesn't kill the mount during the run.
             CysaNia.Abertura.Raid.Recolhe(eu.transform.position, 80f); // chefe saqueador nao mata a montaria no caminho
-            eu.EquipItem(Redeas(eu, fenring), true);
+            eu.EquipItem(Redeas(eu, mamute), true);
             yield return T.EsperaAte(
                 () => Montaria.DoJogador(eu) != null,
                 5f,
@@ -540,26 +539,26 @@ namespace CysaNia.Testing
             // Corre montado: depois do embalo, mede a distância andada no tempo da corrida.
             const float dur = 4f;
             const float embalo = 2f;
-            var tdezembro = Time.time;
+            var inicio = Time.time;
             var de = Vector3.zero;
             // The first two seconds are for accelerating; the distance only counts over the four
             // seconds that follow, so the speed reflects cruising pace.
-            while (Time.time - tdezembro < embalo + dur)
+            while (Time.time - inicio < embalo + dur)
             {
                 // Vector3.zero marks that the start point hasn't been recorded yet; it is set
                 // once, on the first frame after the warm-up.
-                if (de == Vector3.zero && Time.time - tdezembro >= embalo)
+                if (de == Vector3.zero && Time.time - inicio >= embalo)
                 {
                     de = viva.transform.position;
                 }
                 sela.ApplyControlls(Vector3.forward, frente, true, false, false);
                 yield return null;
             }
-            var ate = viva.transform.position - de;
-            ate.y = 0f;
-            var vel = ate.magnitude / dur;
+            var percurso = viva.transform.position - de;
+            percurso.y = 0f;
+            var vel = percurso.magnitude / dur;
             T.Nota(
-                $"o Mamute correu {ate.magnitude:0.0} m em {dur:0} s (depois de {embalo:0} s de embalo) = {vel:0.0} m/s (config {Montaria.Velocidade(9):0.0}); stamina da sela {sela.GetStamina():0}/{sela.GetMaxStamina():0}"
+                $"o Mamute correu {percurso.magnitude:0.0} m em {dur:0} s (depois de {embalo:0} s de embalo) = {vel:0.0} m/s (config {Montaria.Velocidade(9):0.0}); stamina da sela {sela.GetStamina():0}/{sela.GetMaxStamina():0}"
             );
             // The 6.5 m/s threshold sits just below a running player's roughly 7 m/s.
             T.Ok(
@@ -583,7 +582,7 @@ namespace CysaNia.Testing
             // tira as redeas: desmonta e a montaria some
             var redeas = eu.GetInventory()
                 .GetAllItems()
-                .Find(i => i.m_dropPrefab != null && i.m_dropPrefab.name == fenring.Item);
+                .Find(i => i.m_dropPrefab != null && i.m_dropPrefab.name == mamute.Item);
             eu.UnequipItem(redeas, true);
             yield return T.EsperaAte(
                 () => Montaria.DoJogador(eu) == null && !eu.IsRiding(),

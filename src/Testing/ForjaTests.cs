@@ -76,9 +76,9 @@ namespace CysaNia.Testing
                     // Power is total damage plus armour, so one rule covers weapons and armour
                     // alike. Each tier must beat the one below by more than 8%; for example, 200
                     // requires more than 216.
-                    float pA = antes.GetDamage().GetTotalDamage() + antes.m_shared.m_armor;
-                    float pD = depois.GetDamage().GetTotalDamage() + depois.m_shared.m_armor;
-                    T.Ok(pD > pA * 1.08f, $"{depois.m_shared.m_name}: {pD:0} acima de {antes.m_shared.m_name} ({pA:0})");
+                    float poderAntes = antes.GetDamage().GetTotalDamage() + antes.m_shared.m_armor;
+                    float poderDepois = depois.GetDamage().GetTotalDamage() + depois.m_shared.m_armor;
+                    T.Ok(poderDepois > poderAntes * 1.08f, $"{depois.m_shared.m_name}: {poderDepois:0} acima de {antes.m_shared.m_name} ({poderAntes:0})");
 
                     Recipe receita = db.GetRecipe(depois);
                     string material = Equipamento.LinhaDo(tier).Material;
@@ -158,13 +158,13 @@ namespace CysaNia.Testing
                         $"{item.m_shared.m_name}: segunda lamina");
                 }
 
-                GameObject damascadas = db.GetItemPrefab(Equipamento.PrefabDe("Adagas", 9));
+                GameObject adagasSepulcrais = db.GetItemPrefab(Equipamento.PrefabDe("Adagas", 9));
                 int chamas = 0;
                 // Searches inactive children too, so flame effects switched off on the prefab
                 // still count. Two are needed, one per blade.
-                if (damascadas != null)
-                    foreach (Transform raiz in damascadas.GetComponentsInChildren<Transform>(true))
-                        if (raiz.name == "Burny vfx")
+                if (adagasSepulcrais != null)
+                    foreach (Transform filho in adagasSepulcrais.GetComponentsInChildren<Transform>(true))
+                        if (filho.name == "Burny vfx")
                             chamas++;
                 T.Ok(chamas >= 2, $"Adagas Sepulcrais: chamas do Fogogelo nas duas laminas ({chamas})");
             }

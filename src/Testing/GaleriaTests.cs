@@ -111,10 +111,10 @@ internal static class GaleriaTests
         Vector3 centro = Mundo.Anel.Acampamento();
         Quaternion giro = Abertura.Objetos.GiroDoAcampamento();
         Vector3 olhar = giro * Vector3.forward;
-        Vector3 eu = centro + giro * new Vector3(0f, 0f, 40f);
+        Vector3 posicao = centro + giro * new Vector3(0f, 0f, 40f);
         // Ground height plus a small lift keeps the player from spawning inside the terrain.
-        eu.y = ZoneSystem.instance.GetGroundHeight(eu) + 0.2f;
-        Poe(eu);
+        posicao.y = ZoneSystem.instance.GetGroundHeight(posicao) + 0.2f;
+        Poe(posicao);
         Eu!.SetLookDir(olhar);
         yield return T.Espera(3f);
 
@@ -124,7 +124,7 @@ internal static class GaleriaTests
         {
             // Creatures are skipped so the list holds only scenery and camp pieces.
             if (v == null || v.GetComponent<Character>() != null) continue;
-            float d = Vector3.Distance(v.transform.position, eu);
+            float d = Vector3.Distance(v.transform.position, posicao);
             if (d > 30f) continue;
             string nome = Utils.GetPrefabName(v.gameObject);
             // Only the first object of each prefab name within 30 m is noted.
@@ -147,25 +147,25 @@ internal static class GaleriaTests
         yield return TelaTests.Print("pedras-2-esquerda");
 
         // pedras das Cinzas na frente da galeria, para comparar com as que o jogo poe
-        string[] teste = { "Ashlands_rock1", "Ashlands_rock2", "AshlandsTree1", "Charredskull", "giant_skull", "Ashlands_Pillar4" };
+        string[] prefabsDasCinzas = { "Ashlands_rock1", "Ashlands_rock2", "AshlandsTree1", "Charredskull", "giant_skull", "Ashlands_Pillar4" };
         // Cross(up, forward) is the horizontal right-hand direction of the view, used for the
         // row's sideways offset.
         Vector3 lado = Vector3.Cross(Vector3.up, olhar);
         List<GameObject> feitos = new List<GameObject>();
-        for (int k = 0; k < teste.Length; k++)
+        for (int k = 0; k < prefabsDasCinzas.Length; k++)
         {
-            GameObject? prefab = ZNetScene.instance.GetPrefab(teste[k]);
-            if (prefab == null) { T.Nota(teste[k] + " nao existe"); continue; }
+            GameObject? prefab = ZNetScene.instance.GetPrefab(prefabsDasCinzas[k]);
+            if (prefab == null) { T.Nota(prefabsDasCinzas[k] + " nao existe"); continue; }
             // Spreads the six props across the view, 6 m apart and centred on the line of sight:
             // k=0 sits 15 m to one side, k=5 15 m to the other, with 2.5 as the middle of 0..5.
-            Vector3 pos = eu + olhar * 14f + lado * ((k - 2.5f) * 6f);
+            Vector3 pos = posicao + olhar * 14f + lado * ((k - 2.5f) * 6f);
             pos.y = ZoneSystem.instance.GetGroundHeight(pos);
             // Each prop is turned to face the player, like the creatures in the gallery.
             GameObject go = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.LookRotation(-olhar));
             feitos.Add(go);
             MeshRenderer? m = go.GetComponentInChildren<MeshRenderer>();
             Material? mat = m != null ? m.sharedMaterial : null;
-            T.Nota($"fila {k + 1}: {teste[k]} shader {mat?.shader?.name} material {mat?.name} kw [{(mat != null ? string.Join(",", mat.shaderKeywords) : "")}]");
+            T.Nota($"fila {k + 1}: {prefabsDasCinzas[k]} shader {mat?.shader?.name} material {mat?.name} kw [{(mat != null ? string.Join(",", mat.shaderKeywords) : "")}]");
         }
         Eu!.SetLookDir(olhar);
         yield return T.Espera(2f);
@@ -203,15 +203,15 @@ internal static class GaleriaTests
             // fica parado perto de proposito: cada criatura cabe no quadro
             // (distancia com folga para criatura grande e escalada)
             float dist = 2.5f + 2.2f * def.Escala;
-            Vector3 eu = centro + Abertura.Objetos.GiroDoAcampamento() * new Vector3(0f, 0f, 14f);
+            Vector3 posicao = centro + Abertura.Objetos.GiroDoAcampamento() * new Vector3(0f, 0f, 14f);
             // The player's body is hidden for all creature shots and shown again only after the
             // loop ends.
             Eu!.m_visual.SetActive(false); // sem o corpo nas fotos
-            eu.y = ZoneSystem.instance.GetGroundHeight(eu) + 0.2f;
-            Poe(eu);
+            posicao.y = ZoneSystem.instance.GetGroundHeight(posicao) + 0.2f;
+            Poe(posicao);
             Eu!.SetLookDir(olhar);
             // a criatura diante do jogador
-            Vector3 p = eu + olhar * dist;
+            Vector3 p = posicao + olhar * dist;
             p.y = ZoneSystem.instance.GetGroundHeight(p) + 0.3f;
             GameObject? go = UnityEngine.Object.Instantiate(prefab, p, Quaternion.LookRotation(-olhar));
             if (go != null)
@@ -226,10 +226,10 @@ internal static class GaleriaTests
             // creature is standing there.
             if (def == Criaturas.Criaturas.Defs[0]) // só na primeira criatura: o que o jogo aplica no acampamento
             {
-                List<string> se = new List<string>();
-                foreach (StatusEffect se2 in Eu!.GetSEMan().GetStatusEffects())
-                    se.Add(se2.name + "/" + se2.m_name);
-                T.Nota($"status no acampamento: {string.Join(", ", se)}; queimando={EffectArea.IsPointInsideArea(Eu!.transform.position, EffectArea.Type.Burning, 0f) != null}, " +
+                List<string> efeitos = new List<string>();
+                foreach (StatusEffect efeito in Eu!.GetSEMan().GetStatusEffects())
+                    efeitos.Add(efeito.name + "/" + efeito.m_name);
+                T.Nota($"status no acampamento: {string.Join(", ", efeitos)}; queimando={EffectArea.IsPointInsideArea(Eu!.transform.position, EffectArea.Type.Burning, 0f) != null}, " +
                     $"calor={EffectArea.IsPointInsideArea(Eu!.transform.position, EffectArea.Type.Heat, 0f) != null}, lava={ZoneSystem.instance.IsLava(Eu!.transform.position, false)}, ambiente={EnvMan.instance.GetCurrentEnvironment()?.m_name}, " +
                     $"a {Vector3.Distance(Eu!.transform.position, centro):0} m do portal");
                 T.Nota("areas perto do acampamento: " + AreasPerto(centro, 60f));
@@ -237,7 +237,7 @@ internal static class GaleriaTests
             // Aims from eye height (1.6 m above the feet) at a point Escala metres above the
             // creature's base, so tall creatures are framed higher. Uses the spawn point if the
             // spawned object is missing.
-            Eu!.SetLookDir(((go != null ? go.transform.position : p) + Vector3.up * def.Escala - (eu + Vector3.up * 1.6f)).normalized);
+            Eu!.SetLookDir(((go != null ? go.transform.position : p) + Vector3.up * def.Escala - (posicao + Vector3.up * 1.6f)).normalized);
             yield return T.Espera(0.5f);
             // File names drop the "Helheim_" prefix and are lower-cased, so each creature gets one
             // short, stable name.
@@ -249,10 +249,10 @@ internal static class GaleriaTests
             luz.color = new Color(1f, 0.95f, 0.9f);
             // The light sits 45% of the way from the player to the creature and 2×Escala above
             // that point, so it reaches over large creatures. Its range also scales with Escala.
-            lum.transform.position = Vector3.Lerp(eu, go != null ? go.transform.position : p, 0.45f) + Vector3.up * (2f * def.Escala);
+            lum.transform.position = Vector3.Lerp(posicao, go != null ? go.transform.position : p, 0.45f) + Vector3.up * (2f * def.Escala);
             yield return T.Espera(0.5f);
             yield return TelaTests.Print("galeria-" + def.Prefab.Replace("Helheim_", "").ToLowerInvariant() + "-modelo");
-            UnityEngine.Object.Destroy(lum.gameObject);
+            UnityEngine.Object.Destroy(lum);
             if (go != null)
             {
                 // The networked destroy goes through the object's owner, so ownership is claimed

@@ -186,7 +186,7 @@ internal static class HelTests
             Vector3 v = Eu.transform.position + Eu.transform.right * (6f + 3f * i) + Eu.transform.forward * 10f;
             v.y = ZoneSystem.instance.GetGroundHeight(v) + 0.5f;
             GameObject condenado = Object.Instantiate(pre, v, Quaternion.identity);
-            (condenado.GetComponent<MonsterAI>() as BaseAI)?.SetHuntPlayer(true);
+            condenado.GetComponent<MonsterAI>()?.SetHuntPlayer(true);
         }
         yield return new WaitForSecondsRealtime(6f);
         float fpsComCriaturas = (Time.frameCount - q0) / Mathf.Max(0.01f, Time.realtimeSinceStartup - t0);
@@ -227,10 +227,9 @@ internal static class HelTests
             ZNetView instancia = ZNetScene.instance.FindInstance(zdo);
             if (instancia != null)
             {
-                ZNetView nview = instancia.GetComponent<ZNetView>();
-                if (nview != null && nview.IsValid())
+                if (instancia.IsValid())
                 {
-                    nview.ClaimOwnership();
+                    instancia.ClaimOwnership();
                     ZNetScene.instance.Destroy(instancia.gameObject);
                     continue;
                 }
@@ -331,7 +330,7 @@ internal static class HelTests
 
         // As barras dos dois chefes não podem ficar uma sobre a outra.
         List<float> barras = new List<float>();
-        // Only active bars of boss characters are compared; they must be at least 30 units apart
+        // Only active bars of boss characters are compared; they must be more than 30 units apart
         // vertically.
         foreach (KeyValuePair<Character, EnemyHud.HudData> k in EnemyHud.instance.m_huds)
         {
@@ -453,11 +452,11 @@ internal static class HelTests
     /// Returns the nearest component strictly within the radius, or null; the best distance shrinks
     /// as closer ones are found.
     /// </summary>
-    private static T2 Perto<T2>(Vector3 p, float raio) where T2 : Component
+    private static TComponente Perto<TComponente>(Vector3 p, float raio) where TComponente : Component
     {
-        T2 melhor = default(T2);
+        TComponente melhor = default(TComponente);
         float menor = raio;
-        foreach (T2 c in Object.FindObjectsByType<T2>(FindObjectsSortMode.None))
+        foreach (TComponente c in Object.FindObjectsByType<TComponente>(FindObjectsSortMode.None))
         {
             if (c != null && Vector3.Distance(c.transform.position, p) < menor)
             {

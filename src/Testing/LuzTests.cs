@@ -52,9 +52,9 @@ internal static class LuzTests
                  .Exists(p => p != null && p.name == "Helheim_BraseiroPortatil"),
             "Braseiro Portatil no martelo");
 
-        // The middle of tier 9, 8 units further in.
-        float inicio = (Anel.InicioDoTier(9) + Anel.FimDoTier(9)) * 0.5f;
-        Rota.Leva(Eu, Anel.PontoNoMeio(inicio + 8f) + Vector3.up * 2f);
+        // The middle of tier 9, 8 degrees further along the ring.
+        float meio = (Anel.InicioDoTier(9) + Anel.FimDoTier(9)) * 0.5f;
+        Rota.Leva(Eu, Anel.PontoNoMeio(meio + 8f) + Vector3.up * 2f);
         yield return T.EsperaAte(() => !Eu.IsTeleporting(), 90f, "teleporte");
         yield return T.Espera(2f);
 

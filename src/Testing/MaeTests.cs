@@ -141,12 +141,12 @@ namespace CysaNia.Testing
             T.Ok(mae.GetMaxHealth() >= 110000f, "vida de chefe");
             T.Ok(mae.IsBoss(), "e chefe (barra de chefe)");
             T.Igual(0, Eu.GetInventory().CountItems("Geleia da Ninhada", -1, true), "as 3 geleias foram consumidas");
-            var ninhos = 0;
-            foreach (var tw in mae.GetComponentsInChildren<Transform>(true))
+            var ovosNasCostas = 0;
+            foreach (var parte in mae.GetComponentsInChildren<Transform>(true))
             {
-                if (tw.name.StartsWith("Helheim_OvoNasCostas")) ninhos++;
+                if (parte.name.StartsWith("Helheim_OvoNasCostas")) ovosNasCostas++;
             }
-            T.Ok(ninhos >= 2, "ovos nas costas (" + ninhos + ")");
+            T.Ok(ovosNasCostas >= 2, "ovos nas costas (" + ovosNasCostas + ")");
             yield return T.Espera(2f);
             var mp = mae.transform.position;
             var mfw = mae.transform.forward;
@@ -191,15 +191,15 @@ namespace CysaNia.Testing
             Raid.Recolhe(Anel.Ninho(), 120f);
 
             // 4. 33%: a seiva que corrompe
-            var centroNinho = MaeDaNinhada.NoNinho(6f, 4f);
+            var pontoNoNinho = MaeDaNinhada.NoNinho(6f, 4f);
             // Places the player 0.3 m above the ground so the body does not start inside the
             // terrain.
-            centroNinho.y = ZoneSystem.instance.GetGroundHeight(centroNinho) + 0.3f;
+            pontoNoNinho.y = ZoneSystem.instance.GetGroundHeight(pontoNoNinho) + 0.3f;
             // Rigidbody and transform are both set and velocity zeroed so physics does not pull
             // the player back or carry momentum.
-            Eu.m_body.position = centroNinho;
+            Eu.m_body.position = pontoNoNinho;
             Eu.m_body.velocity = Vector3.zero;
-            Eu.transform.position = centroNinho;
+            Eu.transform.position = pontoNoNinho;
             // Corruption starts at 10; the wait requires at least 21, so 11 or more must come from
             // standing in the sap.
             Corrupcao.Corrupcao.Define(Eu, 10f);
@@ -281,9 +281,9 @@ namespace CysaNia.Testing
         /// <summary>
         /// Returns the first component of the type within the radius, not the closest.
         /// </summary>
-        private static T2 Perto<T2>(Vector3 p, float raio) where T2 : Component
+        private static TComponente Perto<TComponente>(Vector3 p, float raio) where TComponente : Component
         {
-            foreach (var c in UnityEngine.Object.FindObjectsByType<T2>(FindObjectsSortMode.None))
+            foreach (var c in UnityEngine.Object.FindObjectsByType<TComponente>(FindObjectsSortMode.None))
             {
                 if (c != null && Vector3.Distance(c.transform.position, p) < raio) return c;
             }

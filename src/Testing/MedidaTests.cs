@@ -76,14 +76,14 @@ namespace CysaNia.Testing
             }
             yield return T.Espera(3f);
             var vida = Eu.GetMaxHealth();
-            var pontoFixo = Eu.GetBodyArmor();
+            var armadura = Eu.GetBodyArmor();
             T.Nota("JOGADOR: vida " + vida.ToString("0") + ", stamina " + Eu.GetMaxStamina().ToString("0")
-                + ", armadura " + pontoFixo.ToString("0"));
+                + ", armadura " + armadura.ToString("0"));
             foreach (var bruto in new[] { 100f, 150f, 200f, 250f, 300f, 400f, 500f, 700f })
             {
                 // Uses the game's own armour formula on sample raw hits, so the notes show net
                 // damage and its share of max health.
-                var liquido = HitData.DamageTypes.ApplyArmor(bruto, pontoFixo);
+                var liquido = HitData.DamageTypes.ApplyArmor(bruto, armadura);
                 T.Nota("  golpe bruto " + bruto.ToString("0") + " -> " + liquido.ToString("0") + " de dano ("
                     + (liquido / vida).ToString("P0") + " da vida)");
             }

@@ -187,13 +187,13 @@ namespace CysaNia.Testing
             CysaNia.Abertura.Raid.Recolhe(Mundo.Anel.Arena(), 120f);
             // 4 units in front of the throne, put on the ground plus 0.3 so the body does not
             // start inside the terrain.
-            Vector3 trocado = Mundo.Anel.Arena() + ReiSemOlhos.GiroDoTrono() * new Vector3(0f, 0f, 4f);
-            trocado.y = ZoneSystem.instance.GetGroundHeight(trocado) + 0.3f;
+            Vector3 juntoAoTrono = Mundo.Anel.Arena() + ReiSemOlhos.GiroDoTrono() * new Vector3(0f, 0f, 4f);
+            juntoAoTrono.y = ZoneSystem.instance.GetGroundHeight(juntoAoTrono) + 0.3f;
             // Body, velocity and transform are all set so physics does not pull the player back to
             // the old spot.
-            Eu.m_body.position = trocado;
+            Eu.m_body.position = juntoAoTrono;
             Eu.m_body.velocity = Vector3.zero;
-            Eu.transform.position = trocado;
+            Eu.transform.position = juntoAoTrono;
             // Starts at 10; the check needs at least 24 within 8 s.
             CysaNia.Corrupcao.Corrupcao.Define(Eu, 10f);
             rei.SetHealth(rei.GetMaxHealth() * 0.3f);

@@ -172,9 +172,9 @@ internal static class RetratoTests
             var parts = new System.Collections.Generic.List<string>();
             foreach (ParticleSystem ps in go.GetComponentsInChildren<ParticleSystem>(true))
             {
-                ParticleSystemRenderer? r2 = ps.GetComponent<ParticleSystemRenderer>();
+                ParticleSystemRenderer? rendParticulas = ps.GetComponent<ParticleSystemRenderer>();
                 ParticleSystem.MinMaxGradient sc = ps.main.startColor;
-                parts.Add($"{ps.transform.parent?.name}/{ps.name}[{r2?.sharedMaterial?.name}" +
+                parts.Add($"{ps.transform.parent?.name}/{ps.name}[{rendParticulas?.sharedMaterial?.name}" +
                     $"|cor {sc.mode} {sc.color.ToString("F2")} {sc.colorMin.ToString("F2")}-{sc.colorMax.ToString("F2")}" +
                     $"|ativo {ps.gameObject.activeInHierarchy}]");
             }
@@ -266,14 +266,14 @@ internal static class RetratoTests
             // Both bosses are cleared before each run so that leftovers from the previous pass
             // don't show up in the shots or the particle count.
             LimpaChefe("Helheim_Nidhogg"); LimpaChefe("Helheim_Hel");
-            Humanoid visual = ZNetScene.instance.GetPrefab(prefab).GetComponent<Humanoid>();
+            Humanoid humanoide = ZNetScene.instance.GetPrefab(prefab).GetComponent<Humanoid>();
             int itensNoSangue = 0;
             // This counts default items of the prefab whose names start with HelheimT12_, as a
             // check on the prefab before any spawning.
-            foreach (GameObject? d in visual.m_defaultItems)
+            foreach (GameObject? d in humanoide.m_defaultItems)
                 if (d != null && d.name.StartsWith("HelheimT12_")) itensNoSangue++;
             T.Ok(itensNoSangue > 0,
-                $"{prefab}: ataques com efeitos na cor ({itensNoSangue} de {visual.m_defaultItems.Length})");
+                $"{prefab}: ataques com efeitos na cor ({itensNoSangue} de {humanoide.m_defaultItems.Length})");
             Transform t = Eu.transform;
             Vector3 onde = t.position + t.forward * 22f;
             onde.y = ZoneSystem.instance.GetGroundHeight(onde) + 1f;
@@ -289,12 +289,12 @@ internal static class RetratoTests
             {
                 // If the boss has been destroyed in the meantime, the camera aims at the spawn
                 // point instead.
-                Vector3 chef = go != null ? go.transform.position : onde;
+                Vector3 ondeChefe = go != null ? go.transform.position : onde;
                 // The camera sits behind and to the right of the player, aiming at the midpoint
                 // between player and boss, 3 m up, so both stay in frame while the boss attacks.
                 CamPos = Eu.transform.position
                     - Eu.transform.forward * 6f + Eu.transform.right * 8f + Vector3.up * 7f;
-                CamAlvo = (chef + Eu.transform.position) * 0.5f + Vector3.up * 3f;
+                CamAlvo = (ondeChefe + Eu.transform.position) * 0.5f + Vector3.up * 3f;
                 yield return T.Espera(2.5f);
                 yield return TelaTests.Print($"ataque-{curto}-{i}");
             }
@@ -313,18 +313,18 @@ internal static class RetratoTests
                     : sc.mode == ParticleSystemGradientMode.TwoColors ? sc.colorMax
                     : sc.gradient != null ? sc.gradient.Evaluate(0.5f) : Color.white;
                 var cd = ps.customData;
-                Color cor2 = Color.black;
+                Color corCustom1 = Color.black;
                 if (cd.enabled && cd.GetMode(UnityEngine.ParticleSystemCustomData.Custom1)
                     == ParticleSystemCustomDataMode.Color)
                 {
                     ParticleSystem.MinMaxGradient g = cd.GetColor(UnityEngine.ParticleSystemCustomData.Custom1);
-                    cor2 = g.mode == ParticleSystemGradientMode.Color ? g.color
+                    corCustom1 = g.mode == ParticleSystemGradientMode.Color ? g.color
                         : g.gradient != null ? g.gradient.Evaluate(0.5f) : Color.black;
                 }
                 // An emitter counts as green when green is over 1.3× red and above blue, in either
                 // the start colour or the Custom1 colour; a colour of (0.2, 0.3, 0.1) counts,
                 // since 0.3 > 0.26.
-                if ((cor.g > cor.r * 1.3f && cor.g > cor.b) || (cor2.g > cor2.r * 1.3f && cor2.g > cor2.b))
+                if ((cor.g > cor.r * 1.3f && cor.g > cor.b) || (corCustom1.g > corCustom1.r * 1.3f && corCustom1.g > corCustom1.b))
                 {
                     // Particles are keyed by root and name, so copies of the same emitter merge
                     // into one entry; the count is kept but only the keys are logged.
@@ -365,18 +365,18 @@ internal static class RetratoTests
             { rb.isKinematic = true; rb.useGravity = false; }
             Bounds b = Limites(go);
             // O maior eixo aponta para o alto.
-            Quaternion p = b.size.x >= b.size.y && b.size.x >= b.size.z
+            Quaternion eixoMaiorParaCima = b.size.x >= b.size.y && b.size.x >= b.size.z
                 ? Quaternion.FromToRotation(Vector3.right, Vector3.up)
                 : b.size.z >= b.size.y ? Quaternion.FromToRotation(Vector3.forward, Vector3.up)
                 : Quaternion.identity;
-            go.transform.rotation = Quaternion.LookRotation(-t.forward) * p;
-            // Seven slots per row, so up to 14 items fit in two rows; a fourteenth item would
+            go.transform.rotation = Quaternion.LookRotation(-t.forward) * eixoMaiorParaCima;
+            // Seven slots per row, so up to 14 items fit in two rows; a fifteenth item would
             // start a third row but would share the second row's height, since any row after the
             // first is placed 0.65 m below the centre.
-            int i2 = i % 7, fila = i / 7;
+            int coluna = i % 7, fila = i / 7;
             // Slots sit 0.7 m apart, centred on slot 3: slot 0 is 2.1 m to the left and slot 6 is
             // 2.1 m to the right.
-            Vector3 onde = centro + t.right * ((i2 - 3f) * 0.7f)
+            Vector3 onde = centro + t.right * ((coluna - 3f) * 0.7f)
                 + Vector3.up * (fila == 0 ? 0.55f : -0.65f);
             // Bounds are measured again after the rotation, so it is the visual centre that lands
             // on the slot, not the pivot.
@@ -585,7 +585,7 @@ internal static class RetratoTests
         Vector3 melhor = Eu.transform.position;
         // The first candidate always beats MaxValue, so some spoke is always chosen, even if the
         // start point itself was flatter.
-        float piorEntorno = float.MaxValue;
+        float menorDesnivel = float.MaxValue;
         Vector3 ancora = melhor;
         // 24 spokes at 15° steps, with the distance cycling 15, 35 and 55 m; spoke 4 (60°) sits 35
         // m out.
@@ -600,13 +600,13 @@ internal static class RetratoTests
             // summed, and the lowest sum wins; the note divides it by 8 to give a mean in metres.
             for (int j = 0; j < 8; j++)
             {
-                float a2 = j * 45f * Mathf.Deg2Rad;
+                float angEntorno = j * 45f * Mathf.Deg2Rad;
                 desnivel += Mathf.Abs(ZoneSystem.instance.GetGroundHeight(
-                    p + new Vector3(Mathf.Sin(a2), 0f, Mathf.Cos(a2)) * 12f) - h);
+                    p + new Vector3(Mathf.Sin(angEntorno), 0f, Mathf.Cos(angEntorno)) * 12f) - h);
             }
-            if (desnivel < piorEntorno) { piorEntorno = desnivel; melhor = p; }
+            if (desnivel < menorDesnivel) { menorDesnivel = desnivel; melhor = p; }
         }
-        T.Nota($"lugar dos retratos no tier {tier}: desnivel medio {piorEntorno / 8f:0.0} m");
+        T.Nota($"lugar dos retratos no tier {tier}: desnivel medio {menorDesnivel / 8f:0.0} m");
         // Set 0.1 m above the ground so the body doesn't start inside the terrain.
         melhor.y = ZoneSystem.instance.GetGroundHeight(melhor) + 0.1f;
         // Both the rigidbody and the transform are moved, and velocity is cleared, so physics
@@ -666,12 +666,12 @@ internal static class RetratoTests
         Transform? mao = Eu.m_visEquipment != null ? Eu.m_visEquipment.m_rightHand : null;
         // When shooting the held weapon without a right hand available, the shot falls back to the
         // chest, 1.2 m up.
-        Vector3 peito = naMao && mao != null ? mao.position
+        Vector3 alvo = naMao && mao != null ? mao.position
             : t.position + Vector3.up * 1.2f;
         Vector3 de = t.position + t.forward * distancia + t.right * lado
             + Vector3.up * altura;
-        T.Nota($"{nome}: camera {Vector3.Distance(de, peito):0.0} m do alvo");
-        CamPos = de; CamAlvo = peito;
+        T.Nota($"{nome}: camera {Vector3.Distance(de, alvo):0.0} m do alvo");
+        CamPos = de; CamAlvo = alvo;
         yield return T.Espera(1.5f);
         yield return TelaTests.Print(nome);
         CamPos = null;
@@ -699,8 +699,8 @@ internal static class RetratoTests
         // stops.
         yield return T.EsperaAte(() => Eu != null && !Eu.IsDead(), 30f, "personagem de pe");
         if (Eu == null) yield break;
-        // This runs after the surrounding mobs are removed and before the inventory is emptied, so
-        // only the listed items end up equipped.
+        // Leftover raid monsters within 80 m are removed; the inventory is then emptied, so only
+        // the listed items end up equipped.
         Raid.Recolhe(_lugar, 80f);
         Eu.UnequipAllItems();
         Eu.GetInventory().RemoveAll();
@@ -787,7 +787,7 @@ internal static class RetratoTests
             if (ai != null) ai.enabled = false;
             yield return T.Espera(2f);
             yield return Retrato("retrato-8-carnical", onde + Vector3.up * 1.2f,
-                onde + -frente * -0f + frente * -0f + (pe - onde).normalized * 3f + Vector3.up * 1.6f);
+                onde + (pe - onde).normalized * 3f + Vector3.up * 1.6f);
             if (go != null) { go.GetComponent<ZNetView>().ClaimOwnership(); ZNetScene.instance.Destroy(go); }
         }
 

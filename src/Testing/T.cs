@@ -52,10 +52,6 @@ namespace CysaNia.Testing
         public static void Perto(float e, float o, float tol, string oq)
             => Chama("Perto", new[] { typeof(float), typeof(float), typeof(float), typeof(string) }, e, o, tol, oq);
         public static IEnumerator Espera(float s) => (IEnumerator)Chama("Espera", new[] { typeof(float) }, s);
-        /// <summary>
-        /// Both loops count Time.time, which stays frozen while the game is paused, so paused time
-        /// does not use up the 4 s window.
-        /// </summary>
         public static IEnumerator EsperaAte(Func<bool> c, float lim, string oq)
             => (IEnumerator)Chama("EsperaAte", new[] { typeof(Func<bool>), typeof(float), typeof(string) }, c, lim, oq);
 
@@ -65,9 +61,9 @@ namespace CysaNia.Testing
         /// </summary>
         public static IEnumerator Vai(Vector3 destino)
         {
-            // The loop runs at most six times and stops early once Aps holds. A character that
+            // The loop runs at most six times and stops early once Chegou holds. A character that
             // never arrives still falls through to the final EsperaAte, which reports the failure.
-            for (int tentativa = 0; tentativa < 6 && !Aps(); tentativa++)
+            for (int tentativa = 0; tentativa < 6 && !Chegou(); tentativa++)
             {
                 Player p = Player.m_localPlayer;
                 if (p != null) Viagem.Rota.Leva(p, destino);
@@ -78,11 +74,11 @@ namespace CysaNia.Testing
                     && !Player.m_localPlayer.IsTeleporting()) yield return null;
                 while (Player.m_localPlayer != null && Player.m_localPlayer.IsTeleporting()) yield return null;
             }
-            yield return EsperaAte(Aps, 5f, "chegar ao destino do teleporte");
+            yield return EsperaAte(Chegou, 5f, "chegar ao destino do teleporte");
             yield return Espera(2f);
             // Arrival is measured in XZ only, within 40 m, because the landing height follows the
             // ground and does not match destino.y.
-            bool Aps() => Player.m_localPlayer != null && !Player.m_localPlayer.IsTeleporting()
+            bool Chegou() => Player.m_localPlayer != null && !Player.m_localPlayer.IsTeleporting()
                 && Vector2.Distance(
                     new Vector2(Player.m_localPlayer.transform.position.x, Player.m_localPlayer.transform.position.z),
                     new Vector2(destino.x, destino.z)) < 40f;

@@ -94,19 +94,19 @@ namespace CysaNia.Testing
 
             // ── Pacto ────────────────────────────────────────────────────
             yield return Empunha("Helheim_EspadaDeHel");
-            Character a = Alvo(frente);
+            Character alvo = Alvo(frente);
             yield return T.Espera(0.5f);
 
             // Both hits use the same 200 slash against a target at full health, and only the
             // Corrupção level changes. That makes com/sem the multiplier. For example, with
             // PactoMaximo 0.5 the ratio must fall between 1.35 and 1.65.
             Corrupcao.Corrupcao.Define(Eu, 0f);
-            float sem = Golpe(a, 200f);
+            float sem = Golpe(alvo, 200f);
             // Each hit waits one frame so that health and effects settle before the next step.
             yield return null;
-            a.SetHealth(a.GetMaxHealth());
+            alvo.SetHealth(alvo.GetMaxHealth());
             Corrupcao.Corrupcao.Define(Eu, 100f);
-            float com = Golpe(a, 200f);
+            float com = Golpe(alvo, 200f);
             yield return null;
             T.Nota($"Pacto: golpe com Corrupcao 0 tirou {sem:0.0}; com 100, {com:0.0} (x{com / Mathf.Max(0.01f, sem):0.00})");
             T.Ok(sem > 0f && com / sem > 1f + Cfg.PactoMaximo.Value * 0.7f
@@ -115,21 +115,21 @@ namespace CysaNia.Testing
 
             // Corrupção is reset so it does not raise the damage in the checks that follow.
             Corrupcao.Corrupcao.Define(Eu, 0f);
-            Some(a);
+            Some(alvo);
 
             // ── Sobrecarga ───────────────────────────────────────────────
             yield return Empunha("Helheim_EspadaDeBrasaNegra");
-            a = Alvo(frente);
-            Character b = Alvo(frente + eu.right * 2.2f);
-            Character c = Alvo(frente - eu.right * 2.2f);
+            alvo = Alvo(frente);
+            Character direita = Alvo(frente + eu.right * 2.2f);
+            Character esquerda = Alvo(frente - eu.right * 2.2f);
             yield return T.Espera(0.8f);
 
             // The charge starts at zero so that exactly golpes hits fill it.
             Itens.Tracos.Carga = 0;
             // Mathf.Max(1, …) keeps a setting of zero or less from producing zero hits.
             int golpes = Mathf.Max(1, Cfg.SobrecargaGolpes.Value);
-            // Health is restored after each hit so that a reaches the discharge alive.
-            for (int i = 0; i < golpes; i++) { Golpe(a, 50f); a.SetHealth(a.GetMaxHealth()); yield return null; }
+            // Health is restored after each hit so that alvo reaches the discharge alive.
+            for (int i = 0; i < golpes; i++) { Golpe(alvo, 50f); alvo.SetHealth(alvo.GetMaxHealth()); yield return null; }
             yield return T.Espera(0.5f);
 
             StatusEffect se = Eu.GetSEMan().GetStatusEffect(Itens.SE_Sobrecarga.Hash);
@@ -137,20 +137,20 @@ namespace CysaNia.Testing
                 $"Sobrecarga: {golpes} golpes carregam a arma (HUD {se?.GetIconText()})");
             yield return TelaTests.Print("tracos-1-sobrecarga-carregada");
 
-            float vb = b.GetHealth(), vc = c.GetHealth();
+            float vidaDireita = direita.GetHealth(), vidaEsquerda = esquerda.GetHealth();
             // The discharge count is saved before the hit, so the check works even when earlier
             // discharges have already happened.
             int descargas = Itens.Tracos.Descargas;
-            Golpe(a, 200f); // o que encher descarrega
+            Golpe(alvo, 200f); // o que encher descarrega
             yield return T.Espera(0.3f);
-            T.Nota($"Sobrecarga: vizinhos {vb:0} -> {b.GetHealth():0} e {vc:0} -> {c.GetHealth():0}");
+            T.Nota($"Sobrecarga: vizinhos {vidaDireita:0} -> {direita.GetHealth():0} e {vidaEsquerda:0} -> {esquerda.GetHealth():0}");
             T.Ok(Itens.Tracos.Descargas == descargas + 1 && Itens.Tracos.Carga == 0,
                 "Sobrecarga: o golpe seguinte descarrega e zera a carga");
-            T.Ok(b.GetHealth() < vb && c.GetHealth() < vc,
+            T.Ok(direita.GetHealth() < vidaDireita && esquerda.GetHealth() < vidaEsquerda,
                 "Sobrecarga: a descarga queima os inimigos em volta");
             yield return TelaTests.Print("tracos-2-descarga");
 
-            Some(a); Some(b); Some(c);
+            Some(alvo); Some(direita); Some(esquerda);
             Eu.UnequipAllItems();
             yield return T.Espera(0.5f);
             // The status effect must go away within 0.5 s of unequipping.
@@ -159,35 +159,35 @@ namespace CysaNia.Testing
 
             // ── Infestação ───────────────────────────────────────────────
             yield return Empunha("Helheim_EspadaDaNinhada");
-            a = Alvo(frente);
-            b = Alvo(frente + eu.right * 2.5f);
+            alvo = Alvo(frente);
+            direita = Alvo(frente + eu.right * 2.5f);
             yield return T.Espera(0.8f);
 
-            Golpe(a, 300f);
+            Golpe(alvo, 300f);
             yield return T.Espera(0.4f);
-            T.Ok(a.GetSEMan().HaveStatusEffect(Itens.SE_Larvas.Hash),
+            T.Ok(alvo.GetSEMan().HaveStatusEffect(Itens.SE_Larvas.Hash),
                 "Infestacao: o golpe deixa larvas no alvo");
-            T.Ok(a.GetSEMan().HaveStatusEffect(Itens.SE_ChamaNegra.Hash),
+            T.Ok(alvo.GetSEMan().HaveStatusEffect(Itens.SE_ChamaNegra.Hash),
                 "Infestacao: a Chama Negra continua junto");
-            float va = a.GetHealth();
+            float vidaAlvo = alvo.GetHealth();
             // The 2.5 s wait lets the damage-over-time effects tick on their own, with no further
             // hits.
             yield return T.Espera(2.5f);
-            T.Ok(a.GetHealth() < va, $"Infestacao: as larvas (e a chama) corroem o alvo ({va:0} -> {a.GetHealth():0})");
+            T.Ok(alvo.GetHealth() < vidaAlvo, $"Infestacao: as larvas (e a chama) corroem o alvo ({vidaAlvo:0} -> {alvo.GetHealth():0})");
             yield return TelaTests.Print("tracos-3-larvas");
 
             // The pulos counter is saved before the killing blow, so only a jump caused by this
             // death counts.
             int pulos = Itens.Character_OnDeath_LarvasPatch.Pulos;
-            Golpe(a, 1000000f); // o morto larga as larvas
+            Golpe(alvo, 1000000f); // o morto larga as larvas
             yield return T.EsperaAte(
-                () => b != null && b.GetSEMan().HaveStatusEffect(Itens.SE_Larvas.Hash), 3f,
+                () => direita != null && direita.GetSEMan().HaveStatusEffect(Itens.SE_Larvas.Hash), 3f,
                 "larvas pulam no vizinho");
             T.Ok(Itens.Character_OnDeath_LarvasPatch.Pulos > pulos
-                && b != null && b.GetSEMan().HaveStatusEffect(Itens.SE_Larvas.Hash),
+                && direita != null && direita.GetSEMan().HaveStatusEffect(Itens.SE_Larvas.Hash),
                 "Infestacao: o alvo morre infestado e as larvas pulam no vizinho");
 
-            Some(a); Some(b);
+            Some(alvo); Some(direita);
             Eu.UnequipAllItems();
 
             // God mode is turned off only at the end. If any step throws, the character is left in

@@ -26,7 +26,7 @@ namespace CysaNia.Testing
         // Tudo que tem com que colorir, de dentro de um prefab.
         internal static string Materiais(GameObject go)
         {
-            StringBuilder b = new StringBuilder();
+            StringBuilder sb = new StringBuilder();
             foreach (Renderer r in go.GetComponentsInChildren<Renderer>(true))
             {
                 if (r is ParticleSystemRenderer)
@@ -35,17 +35,17 @@ namespace CysaNia.Testing
                 {
                     if (m == null)
                         continue;
-                    b.Append($"[{r.name}: {m.shader.name}");
+                    sb.Append($"[{r.name}: {m.shader.name}");
                     if (m.HasProperty("_Color"))
-                        b.Append($" cor {m.color}");
+                        sb.Append($" cor {m.color}");
                     if (m.HasProperty("_EmissionColor"))
-                        b.Append($" emissao {m.GetColor("_EmissionColor")} mapa " +
+                        sb.Append($" emissao {m.GetColor("_EmissionColor")} mapa " +
                             $"{(m.HasProperty("_EmissionMap") && m.GetTexture("_EmissionMap") != null)} " +
                             $"kw {m.IsKeywordEnabled("_EMISSION")}");
-                    b.Append("] ");
+                    sb.Append("] ");
                 }
             }
-            return b.ToString();
+            return sb.ToString();
         }
 
         /// <summary>
@@ -67,8 +67,8 @@ namespace CysaNia.Testing
         {
             Transform attach = Attach(item);
             GameObject arma = attach != null ? attach.gameObject : item;
-            GameObject v = new GameObject("vitrine_" + item.name);
-            v.transform.SetPositionAndRotation(pos, giro);
+            GameObject vitrine = new GameObject("vitrine_" + item.name);
+            vitrine.transform.SetPositionAndRotation(pos, giro);
             foreach (MeshFilter mf in arma.GetComponentsInChildren<MeshFilter>(true))
             {
                 MeshRenderer r = mf.GetComponent<MeshRenderer>();
@@ -77,7 +77,7 @@ namespace CysaNia.Testing
                 if (r == null || (!mf.gameObject.activeInHierarchy && attach == null))
                     continue;
                 GameObject copia = new GameObject(mf.name);
-                copia.transform.SetParent(v.transform, false);
+                copia.transform.SetParent(vitrine.transform, false);
                 // Position and rotation are taken relative to the weapon root, so the copy keeps
                 // the layout of the parts whatever pose the prefab is stored in.
                 copia.transform.localPosition = arma.transform.InverseTransformPoint(mf.transform.position);
@@ -93,11 +93,11 @@ namespace CysaNia.Testing
             foreach (SkinnedMeshRenderer s in arma.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
                 GameObject copia = new GameObject(s.name);
-                copia.transform.SetParent(v.transform, false);
+                copia.transform.SetParent(vitrine.transform, false);
                 copia.AddComponent<MeshFilter>().sharedMesh = s.sharedMesh;
                 copia.AddComponent<MeshRenderer>().sharedMaterials = s.sharedMaterials;
             }
-            return v;
+            return vitrine;
         }
 
         private static string CorDoChao(Vector3 p)
@@ -112,13 +112,13 @@ namespace CysaNia.Testing
                 return "sem cores";
             // The sums are long so that adding many bytes of up to 255 each cannot overflow; the
             // mean is taken by integer division, so it rounds down.
-            long R = 0, G = 0, B = 0, A = 0;
+            long somaR = 0, somaG = 0, somaB = 0, somaA = 0;
             foreach (Color32 c in cores)
-            { R += c.r; G += c.g; B += c.b; A += c.a; }
+            { somaR += c.r; somaG += c.g; somaB += c.b; somaA += c.a; }
             int n = cores.Length;
             // Only the first corner's biome is reported, as a quick sign of which biome the tile
             // belongs to.
-            return $"RGBA media ({R / n}, {G / n}, {B / n}, {A / n}) em {n} vertices; " +
+            return $"RGBA media ({somaR / n}, {somaG / n}, {somaB / n}, {somaA / n}) em {n} vertices; " +
                 $"cantos: {h.m_cornerBiomes[0]?.Biome}";
         }
 
@@ -152,10 +152,10 @@ namespace CysaNia.Testing
             if (Eu == null)
                 { T.Ok(false, "personagem"); yield break; }
 
-            GameObject g = ObjectDB.instance.GetItemPrefab("SwordGold_FrostFire");
-            T.Ok(g != null, "SwordGold_FrostFire existe");
-            if (g == null) yield break;
-            foreach (ParticleSystem ps in g.GetComponentsInChildren<ParticleSystem>(true))
+            GameObject prefab = ObjectDB.instance.GetItemPrefab("SwordGold_FrostFire");
+            T.Ok(prefab != null, "SwordGold_FrostFire existe");
+            if (prefab == null) yield break;
+            foreach (ParticleSystem ps in prefab.GetComponentsInChildren<ParticleSystem>(true))
             {
                 ParticleSystemRenderer r = ps.GetComponent<ParticleSystemRenderer>();
                 var sh = ps.shape;
@@ -166,19 +166,19 @@ namespace CysaNia.Testing
                 else if (sh.shapeType == ParticleSystemShapeType.SkinnedMeshRenderer) malha = sh.skinnedMeshRenderer?.name;
                 else if (sh.shapeType == ParticleSystemShapeType.Mesh) malha = sh.mesh?.name;
                 var main = ps.main;
-                T.Nota($"FF {Caminho(ps.transform, g.transform)}: mat {r?.sharedMaterial?.name} " +
+                T.Nota($"FF {Caminho(ps.transform, prefab.transform)}: mat {r?.sharedMaterial?.name} " +
                     $"({r?.sharedMaterial?.shader?.name}), render {r?.renderMode}, " +
                     $"forma {sh.shapeType} {malha}, tam {main.startSizeMultiplier:0.###}, " +
                     $"vida {main.startLifetimeMultiplier:0.##}, taxa {ps.emission.rateOverTimeMultiplier:0.#}, " +
                     $"espaco {main.simulationSpace}, ativo {ps.gameObject.activeSelf}");
             }
-            foreach (Renderer r in g.GetComponentsInChildren<Renderer>(true))
+            foreach (Renderer r in prefab.GetComponentsInChildren<Renderer>(true))
             {
                 if (r is ParticleSystemRenderer) continue;
-                T.Nota($"FF malha {Caminho(r.transform, g.transform)}: {r.GetType().Name} mat {r.sharedMaterial?.name} ({r.sharedMaterial?.shader?.name})");
+                T.Nota($"FF malha {Caminho(r.transform, prefab.transform)}: {r.GetType().Name} mat {r.sharedMaterial?.name} ({r.sharedMaterial?.shader?.name})");
             }
-            foreach (Light l in g.GetComponentsInChildren<Light>(true))
-                T.Nota($"FF luz {Caminho(l.transform, g.transform)}: cor {l.color}, intensidade {l.intensity}, alcance {l.range}");
+            foreach (Light l in prefab.GetComponentsInChildren<Light>(true))
+                T.Nota($"FF luz {Caminho(l.transform, prefab.transform)}: cor {l.color}, intensidade {l.intensity}, alcance {l.range}");
 
             // Lá no ponto do Helheim.
             Rota.Leva(Eu, Rota.PontoDoTier(9));
@@ -232,9 +232,9 @@ namespace CysaNia.Testing
             EnvMan.instance.m_debugTime = 0.5f;
 
             // Primeiro o Ermo: um ponto 300 metros para fora do anel.
-            float a = Mathf.PI * 0.25f;
+            float ang = Mathf.PI * 0.25f;
             float r = Anel.Rin + 300f;
-            Vector3 ermo = new Vector3(Mathf.Sin(a) * r, 0f, Mathf.Cos(a) * r);
+            Vector3 ermo = new Vector3(Mathf.Sin(ang) * r, 0f, Mathf.Cos(ang) * r);
             ermo.y = Anel.AlturaEmMetros(ermo.x, ermo.z) + 2f;
             Rota.Leva(Eu, ermo);
             yield return T.EsperaAte(() => !Eu.IsTeleporting(), 90f, "teleporte ao Ermos");

@@ -9,7 +9,7 @@ namespace LorviRo.Tests
     {
         private static bool Chave(string k) => ZoneSystem.instance.GetGlobalKey(k);
 
-        // A1: with the eight temple stones lit, the server's frame starts the invasion.
+        // With the eight temple stones lit, the server's frame starts the invasion.
         [Fact]
         public void Oito_pedras_acesas_comecam_a_invasao()
         {
@@ -40,7 +40,7 @@ namespace LorviRo.Tests
             }
         }
 
-        // A2: the raid sends its waves by the temple portal, and at its end the portal opens, the leftovers go and
+        // The raid sends its waves by the temple portal, and at its end the portal opens, the leftovers go and
         // the players nearby get the prize.
         [Fact]
         public void Raid_manda_ondas_e_no_fim_abre_o_portal_e_premia()
@@ -88,7 +88,7 @@ namespace LorviRo.Tests
         private static T Instancia<T>(TipoObjeto tipo) where T : Component
             => Object.FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault(c => Marca.De(c) == tipo);
 
-        // A3: the open camp's objects are persistent marked ZDOs; "resetar" removes them and clears the keys.
+        // The open camp's objects are persistent marked ZDOs; "resetar" removes them and clears the keys.
         [Fact]
         public void Abertura_garante_os_objetos_e_resetar_os_remove()
         {
@@ -112,7 +112,7 @@ namespace LorviRo.Tests
             Assert.False(ZoneSystem.instance.GetGlobalKey("helheim_aberto"));
         }
 
-        // A4: the temple portal is sealed until open, then leads to the camp and back.
+        // The temple portal is sealed until open, then leads to the camp and back.
         [Fact]
         public void Portal_do_templo_selado_depois_leva_ao_acampamento_e_volta()
         {
@@ -151,7 +151,7 @@ namespace LorviRo.Tests
             }
         }
 
-        // A4: an ordinary portal pair that the game links, with ends on the two sides of radius 10,500, refuses the walk in.
+        // An ordinary portal pair that the game links, with ends on the two sides of radius 10,500, refuses the walk in.
         [Fact]
         public void Portais_comuns_nao_atravessam_o_abismo()
         {
@@ -173,7 +173,7 @@ namespace LorviRo.Tests
             finally { ZNetScene.instance.Destroy(aqui.gameObject); ZNetScene.instance.Destroy(la.gameObject); eu.transform.position = volta; }
         }
 
-        // A5: a marked object takes no damage and cannot be removed; the camp fire never runs out, the arena braziers do.
+        // A marked object takes no damage and cannot be removed; the camp fire never runs out, the arena braziers do.
         [Fact]
         public void Objetos_marcados_protegidos_e_fogueira_infinita()
         {

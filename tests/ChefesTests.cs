@@ -40,7 +40,7 @@ namespace LorviRo.Tests
             GameHost.Run(0.5f);
         }
 
-        // B1: the Empty Throne takes three Empty Eyes and wakes the King (not with fewer, not twice); at 66% the
+        // The Empty Throne takes three Empty Eyes and wakes the King (not with fewer, not twice); at 66% the
         // arena braziers go out and four Carniçais come, at 33% his shout corrupts; his death sets his key; his
         // stone takes his trophy and gives his power.
         [Fact]
@@ -91,7 +91,7 @@ namespace LorviRo.Tests
             finally { Fim(ReiSemOlhos.ChaveDerrotado, volta); }
         }
 
-        // B2: the Primordial Egg takes three jellies and wakes the Mother; at 66% four eggs hatch ticks (two at most
+        // The Primordial Egg takes three jellies and wakes the Mother; at 66% four eggs hatch ticks (two at most
         // each) while she lives; at 33% her sap pools hurt and corrupt the player on them; her death sets her key.
         [Fact]
         public void Mae_da_ninhada_ovos_seiva_e_chave()
@@ -129,7 +129,7 @@ namespace LorviRo.Tests
             finally { Fim(MaeDaNinhada.ChaveDerrotada, volta); }
         }
 
-        // B3: the Primordial Anvil takes three molten cores and wakes the Forger; at 66% apprentices, at 33% three
+        // The Primordial Anvil takes three molten cores and wakes the Forger; at 66% apprentices, at 33% three
         // molds, and while a mold stands he takes a quarter of each hit; his death sets his key.
         [Fact]
         public void Forjador_aprendizes_moldes_e_tempera()
@@ -164,7 +164,7 @@ namespace LorviRo.Tests
             }
         }
 
-        // B4: Hel's throne takes three seals and wakes Hel and Nidhogg; at 66% Hel calls the dead; when one falls the
+        // Hel's throne takes three seals and wakes Hel and Nidhogg; at 66% Hel calls the dead; when one falls the
         // other heals a quarter once and hits harder; the key comes only when both are down.
         [Fact]
         public void Hel_e_nidhogg_furia_e_chave_so_com_os_dois()
@@ -203,7 +203,7 @@ namespace LorviRo.Tests
             finally { Fim(Hel.ChaveDerrotada, volta); }
         }
     
-        // B5: the four guardian powers; boss bars stacked apart; in Helheim a boss's corpse drops its loot and goes
+        // The four guardian powers; boss bars stacked apart; in Helheim a boss's corpse drops its loot and goes
         // at once, and an unstamped one goes when it loads; a boss fight asks ValheimMMO to scale the boss.
         [Fact]
         public void Poderes_barras_corpos_e_escala()

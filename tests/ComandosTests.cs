@@ -7,7 +7,7 @@ namespace LorviRo.Tests
 {
     public class ComandosTests
     {
-        // S2: the value a user edited in the .cfg before the start is the one the ring uses.
+        // The value a user edited in the .cfg before the start is the one the ring uses.
         [Fact]
         public void Config_editada_antes_do_inicio_vale_para_o_anel()
         {
@@ -19,7 +19,7 @@ namespace LorviRo.Tests
             Assert.Contains(Jogo.Comando("helheim info"), l => l.Contains("anel de 10950 a 12200 m"));
         }
 
-        // S3: "helheim ir 10" lands the player on the ring's ground in tier 10, as "info" then shows.
+        // "helheim ir 10" lands the player on the ring's ground in tier 10, as "info" then shows.
         [Fact]
         public void Ir_10_leva_ao_tier_10_no_chao_do_anel()
         {
@@ -31,7 +31,7 @@ namespace LorviRo.Tests
             Jogo.Viaja("helheim voltar");
         }
 
-        // S3's error paths: a tier that is no number, an unknown word, and no world yet.
+        // The command's error paths: a tier that is no number, an unknown word, and no world yet.
         [Fact]
         public void Palavras_erradas_mostram_o_uso_e_sem_mundo_pede_um()
         {
@@ -44,7 +44,7 @@ namespace LorviRo.Tests
             finally { Player.m_localPlayer = eu; }
         }
 
-        // S3 and T1: "helheim teste <filter>" starts the selected in-game cases on ValheimMMO's runner, which reports
+        // "helheim teste <filter>" starts the selected in-game cases on ValheimMMO's runner, which reports
         // them in the log down to the totals.
         [Fact]
         public void Teste_inicia_a_suite_pelo_MmoTest()

@@ -23,7 +23,7 @@ namespace LorviRo.Tests
             return pkg;
         }
 
-        // S4: a client with the same version turns the ring on and is let in; on disconnect it is forgotten;
+        // A client with the same version turns the ring on and is let in; on disconnect it is forgotten;
         // the client's ZNet going away turns the flag off.
         [Fact]
         public void Mesma_versao_liga_o_anel_e_entra()
@@ -55,7 +55,7 @@ namespace LorviRo.Tests
             Assert.False(Estado.ServidorTemHelheim);
         }
 
-        // S4's refusals: a client that sent no version, or another one, gets the game's version error.
+        // The handshake's refusals: a client that sent no version, or another one, gets the game's version error.
         [Fact]
         public void Sem_versao_ou_outra_versao_recebe_erro_de_versao()
         {

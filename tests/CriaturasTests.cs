@@ -11,7 +11,7 @@ namespace LorviRo.Tests
         private static GameObject Nasce(string prefab, Vector3 onde)
             => Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), onde, Quaternion.identity);
 
-        // C1: after ZNetScene.Awake each creature is a registered prefab with its Def's name, the health of the
+        // After ZNetScene.Awake each creature is a registered prefab with its Def's name, the health of the
         // VidaEDano the user edited, and its boss parts; the base prefab is left as it was.
         [Fact]
         public void Prefabs_das_criaturas_seguem_as_defs_e_a_config()
@@ -28,7 +28,7 @@ namespace LorviRo.Tests
             Assert.NotNull(rei.GetComponent<CysaNia.Chefes.LutaDoRei>());
         }
 
-        // C2: a Helheim attacker's hit is scaled by its Def, another's is not; a Helheim creature with no drops
+        // A Helheim attacker's hit is scaled by its Def, another's is not; a Helheim creature with no drops
         // rolls its Def's loot.
         [Fact]
         public void Golpe_escalado_e_saque_da_def()
@@ -58,7 +58,7 @@ namespace LorviRo.Tests
             finally { foreach (var c in new[] { alvo, carnical, draugr }) ZNetScene.instance.Destroy(c.gameObject); }
         }
 
-        // C3: a Helheim creature wakes with its heat aura, a ghost does not; a tier 11 creature holds its recoloured
+        // A Helheim creature wakes with its heat aura, a ghost does not; a tier 11 creature holds its recoloured
         // weapon copy in hand, in its style's tone; a Sepulcral chest burns on the bones it covers and the flames go
         // when it comes off.
         [Fact]
@@ -106,7 +106,7 @@ namespace LorviRo.Tests
             return Corrupcao.Valor(Player.m_localPlayer);
         }
 
-        // K1: in the ring it rises by the base rate times the tier's (three times at night with no light in hand);
+        // In the ring it rises by the base rate times the tier's (three times at night with no light in hand);
         // it falls in the camp and outside Helheim; it is 0 with the feature off.
         [Fact]
         public void Medidor_sobe_no_anel_e_desce_no_acampamento_e_fora()
@@ -137,7 +137,7 @@ namespace LorviRo.Tests
             finally { CysaNia.Cfg.CorrupcaoAtiva.Value = true; env.m_debugTimeOfDay = false; eu.transform.position = volta; Corrupcao.Define(eu, 0f); }
         }
 
-        // K2: the status effect shows the value; regen falls from 50 and food health from 75; at 100 the player
+        // The status effect shows the value; regen falls from 50 and food health from 75; at 100 the player
         // bleeds and the Eco comes; a Helheim creature's hit adds PorGolpe; death resets it.
         [Fact]
         public void Efeitos_por_estagio_golpe_e_morte()

@@ -7,14 +7,14 @@ namespace LorviRo.Tests
 {
     public class DiagnosticoTests
     {
-        // T2: started with -mmotest, the program runs Vigia and Rastro; without the flag (this process) neither runs.
+        // Started with -mmotest, the program runs Vigia and Rastro; without the flag (this process) neither runs.
         [Fact]
         public void Com_mmotest_vigia_e_rastro_ligam()
         {
             Jogo.Inicia();
             Assert.DoesNotContain(Jogo.Log, l => l.Contains("[Vigia] ligado") || l.Contains("[Rastro]"));
             var raiz = Path.GetFullPath(Path.Combine(System.AppContext.BaseDirectory, "..", "..", "..", ".."));
-            var pasta = Directory.CreateTempSubdirectory("lorviro-t2").FullName;
+            var pasta = Directory.CreateTempSubdirectory("lorviro-mmotest").FullName;
             var dll = Path.Combine(raiz, "example", "bin", "Debug", "net10.0", "Example.dll");
             var psi = new ProcessStartInfo("dotnet", $"\"{dll}\" -mmotest") { WorkingDirectory = pasta, RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
             using var programa = Process.Start(psi);
@@ -26,14 +26,14 @@ namespace LorviRo.Tests
             Assert.Matches(@"\[Rastro\] [1-9]\d* metodo\(s\) marcados", saida);
         }
 
-        // T2: a photo of the in-game suites goes to BepInEx/helheim-prints.
+        // A photo of the in-game suites goes to BepInEx/helheim-prints.
         [Fact]
         public void Foto_vai_para_helheim_prints()
         {
             Jogo.Inicia();
-            var arquivo = Path.Combine(BepInEx.Paths.BepInExRootPath, "helheim-prints", "t2.png");
+            var arquivo = Path.Combine(BepInEx.Paths.BepInExRootPath, "helheim-prints", "foto-teste.png");
             if (File.Exists(arquivo)) File.Delete(arquivo);
-            CysaNia.Plugin.Instance.StartCoroutine(CysaNia.Testing.TelaTests.Print("t2"));
+            CysaNia.Plugin.Instance.StartCoroutine(CysaNia.Testing.TelaTests.Print("foto-teste"));
             Assert.True(Jogo.Espera(() => File.Exists(arquivo), 5f));
         }
     }

@@ -9,7 +9,7 @@ namespace LorviRo.Tests
 {
     public class ErmosTests
     {
-        // W2: the ring's vegetation comes from the game's list through the allowed and forbidden fragments;
+        // The ring's vegetation comes from the game's list through the allowed and forbidden fragments;
         // a ring zone is planted from it and the game's list is back afterwards.
         [Fact]
         public void Vegetacao_do_anel_filtrada_e_lista_do_jogo_restaurada()
@@ -30,7 +30,7 @@ namespace LorviRo.Tests
             Assert.Same(doJogo, zs.m_vegetation);
         }
 
-        // W2: arenas stay clear; grass grows in the ring only in tier 10.
+        // Arenas stay clear; grass grows in the ring only in tier 10.
         [Fact]
         public void Arena_limpa_e_grama_so_no_tier_10()
         {
@@ -43,7 +43,7 @@ namespace LorviRo.Tests
             Assert.NotNull(clutter.GenerateVegPatch(Patch(Anel.PontoNoMeio(150f)), 10f));
         }
 
-        // W3: each tier has its Helheim spawn list, and none with NascemNoErmos off.
+        // Each tier has its Helheim spawn list, and none with NascemNoErmos off.
         [Fact]
         public void Nascimentos_por_tier_e_desligados_pela_config()
         {
@@ -62,7 +62,7 @@ namespace LorviRo.Tests
             }
         }
 
-        // W3: in the ring the game's own lists do not run (a biome modifier's list does), and nothing spawns
+        // In the ring the game's own lists do not run (a biome modifier's list does), and nothing spawns
         // within 60 m of the camp.
         [Fact]
         public void No_anel_so_as_listas_do_helheim_e_nada_perto_do_acampamento()

@@ -15,7 +15,7 @@ namespace LorviRo.Tests
         private static Player Eu => Player.m_localPlayer;
         private static Trader Npc(TipoObjeto tipo) => Object.FindObjectsByType<Trader>(FindObjectsSortMode.None).FirstOrDefault(t => Marca.De(t) == tipo);
 
-        // P1: sectors open in order as the bosses fall, and the board says so.
+        // Sectors open in order as the bosses fall, and the board says so.
         [Fact]
         public void Setores_abrem_em_ordem_e_o_quadro_conta()
         {
@@ -35,7 +35,7 @@ namespace LorviRo.Tests
             finally { Chaves.Desliga("helheim_mae_derrotada"); Chaves.Desliga("helheim_rei_derrotado"); ZNetScene.instance.Destroy(quadro); }
         }
 
-        // P2 and P3: the camp's residents are marked for the MMO's city and renamed; the marked merchant's open store
+        // The camp's residents are marked for the MMO's city and renamed; the marked merchant's open store
         // adds the catalogue of opened tiers at the unit price times the lot; buy and sell prices come from the catalogue.
         [Fact]
         public void Moradores_marcados_e_loja_do_catalogo()
@@ -74,7 +74,7 @@ namespace LorviRo.Tests
             finally { ZNetScene.instance.Destroy(haldor.gameObject); Jogo.Viaja("helheim voltar"); }
         }
 
-        // P4: the tier-9 emissary's quests are the expedition's three, the same all day, with their state kept;
+        // The tier-9 emissary's quests are the expedition's three, the same all day, with their state kept;
         // loading the player drops the cached ones; no hunt for tier 9; the window's title; tiers 9..12 are named Helheim.
         [Fact]
         public void Missoes_do_helheim_no_tier_9()
@@ -108,7 +108,7 @@ namespace LorviRo.Tests
     {
         private static Player Eu => Player.m_localPlayer;
 
-        // E1: dying in Helheim leaves no tombstone and loses no item, skill or XP, and the player comes back at the camp.
+        // Dying in Helheim leaves no tombstone and loses no item, skill or XP, and the player comes back at the camp.
         [Fact]
         public void Morte_no_helheim_sem_perda_e_volta_ao_acampamento()
         {
@@ -134,7 +134,7 @@ namespace LorviRo.Tests
             finally { Eu.GetInventory().RemoveAll(); Eu.transform.position = volta; }
         }
 
-        // E2: equipping the reins in Helheim calls the tier's mount at its speed and mounts the player; it takes no
+        // Equipping the reins in Helheim calls the tier's mount at its speed and mounts the player; it takes no
         // damage; left too far behind it comes back beside the player; it goes without the reins.
         [Fact]
         public void Redeas_chamam_a_montaria_que_nao_apanha()

@@ -32,7 +32,7 @@ namespace LorviRo.Tests
             return h;
         }
 
-        // I1: the twenty materials are in the database and the scene with their names, stacks and weights.
+        // The twenty materials are in the database and the scene with their names, stacks and weights.
         [Fact]
         public void Materiais_registrados_com_nome_pilha_e_peso()
         {
@@ -46,7 +46,7 @@ namespace LorviRo.Tests
             }
         }
 
-        // I2: the forge is the Helheim recipes' station, the furnace melts sepulchral ore with corrupted bone, the vein exists.
+        // The forge is the Helheim recipes' station, the furnace melts sepulchral ore with corrupted bone, the vein exists.
         [Fact]
         public void Estacoes_forja_fornalha_e_veio()
         {
@@ -59,7 +59,7 @@ namespace LorviRo.Tests
             Assert.All(ObjectDB.instance.m_recipes.Where(r => r.name.StartsWith("Recipe_Helheim_")), r => Assert.Same(Forja.Estacao, r.m_craftingStation));
         }
 
-        // I3: every piece of the four lines, with the base's numbers times the (edited) multipliers, and its recipe.
+        // Every piece of the four lines, with the base's numbers times the (edited) multipliers, and its recipe.
         [Fact]
         public void Equipamento_das_quatro_linhas_escalado_com_receita()
         {
@@ -72,7 +72,7 @@ namespace LorviRo.Tests
             Assert.Contains("Helheim_EspadaDaNinhada=10:75000", (string)CysaNia.Cfg.LojaCatalogo.DefaultValue);
         }
 
-        // I4: the four pieces of a line carry its set; worn together they give its effect, three do not.
+        // The four pieces of a line carry its set; worn together they give its effect, three do not.
         [Fact]
         public void Conjunto_de_quatro_pecas_da_o_efeito()
         {
@@ -91,7 +91,7 @@ namespace LorviRo.Tests
             finally { eu.UnequipAllItems(); eu.GetInventory().RemoveAll(); }
         }
 
-        // I5: a Sepulcral hit lights the Black Flame on the target (with the drain in the ring), the flame burns a share
+        // A Sepulcral hit lights the Black Flame on the target (with the drain in the ring), the flame burns a share
         // of the damage over its time, and the mark it writes shows the fire on the target.
         [Fact]
         public void Chama_negra_acende_queima_e_aparece()
@@ -118,7 +118,7 @@ namespace LorviRo.Tests
             finally { eu.UnequipAllItems(); eu.GetInventory().RemoveAll(); ZNetScene.instance.Destroy(alvo.gameObject); eu.transform.position = volta; CysaNia.Corrupcao.Corrupcao.Define(eu, 0f); }
         }
 
-        // I6: tier 10 infests (and the larvae jump at death), tier 11 charges and discharges, tier 12 hits harder with corruption.
+        // Tier 10 infests (and the larvae jump at death), tier 11 charges and discharges, tier 12 hits harder with corruption.
         [Fact]
         public void Tracos_infestacao_sobrecarga_e_pacto()
         {
@@ -158,7 +158,7 @@ namespace LorviRo.Tests
             }
         }
 
-        // I7: the lantern and the mead are forged; the brazier is on the hammer; drinking purifies and a held lantern
+        // The lantern and the mead are forged; the brazier is on the hammer; drinking purifies and a held lantern
         // is a lantern nearby, and both cut the corruption gained.
         [Fact]
         public void Purificacao_lanterna_hidromel_e_braseiro()
@@ -183,7 +183,7 @@ namespace LorviRo.Tests
             finally { eu.UnequipAllItems(); eu.GetInventory().RemoveAll(); eu.GetSEMan().RemoveStatusEffect(Luz.NomePurificado.GetStableHashCode()); }
         }
 
-        // I8: with Adagas Cruzadas present both registry hooks are in, each line has its dagger, and the registry knows them.
+        // With Adagas Cruzadas present both registry hooks are in, each line has its dagger, and the registry knows them.
         [Fact]
         public void Adagas_cruzadas_reconhecem_as_do_helheim()
         {

@@ -11,11 +11,10 @@ namespace LorviRo.Tests
     {
         private static Vector3 NoTier(int tier)
         {
-            float g = (Anel.InicioDoTier(tier) + Anel.FimDoTier(tier)) * 0.5f;
-            return Anel.PontoNoMeio(g);
+            return Anel.PontoNoMeio((Anel.InicioDoTier(tier) + Anel.FimDoTier(tier)) * 0.5f);
         }
 
-        // W1: the ring's biome, height and sector come from the mod; outside it, the game's own answer.
+        // The ring's biome, height and sector come from the mod; outside it, the game's own answer.
         [Fact]
         public void Gerador_responde_o_anel_e_fora_dele_o_jogo()
         {
@@ -33,7 +32,7 @@ namespace LorviRo.Tests
                 Assert.True(Mathf.Abs(wg.GetHeight(-0.05f, r) - wg.GetHeight(0.05f, r)) < 0.5f, $"r = {r}");
         }
 
-        // W1's branch: the main menu's world never gets the ring.
+        // The main menu's world never gets the ring.
         [Fact]
         public void Mundo_do_menu_nao_tem_anel()
         {
@@ -45,7 +44,7 @@ namespace LorviRo.Tests
             finally { wg.m_world.m_menu = false; }
         }
 
-        // W4: a sky per tier, cloned from the first base environment that exists, with the configured fog.
+        // A sky per tier, cloned from the first base environment that exists, with the configured fog.
         [Fact]
         public void Ceu_de_cada_tier_vem_do_ambiente_base()
         {
@@ -59,7 +58,7 @@ namespace LorviRo.Tests
             Assert.Equal("Ashlands_ashrain", Ambiente.Base);
         }
 
-        // W5: in the ring lava only cools, the wind turns with the server's clock and the edge does not push.
+        // In the ring lava only cools, the wind turns with the server's clock and the edge does not push.
         [Fact]
         public void Regras_do_anel_lava_vento_e_borda()
         {
@@ -85,7 +84,7 @@ namespace LorviRo.Tests
             finally { eu.transform.position = volta; }
         }
 
-        // W6: the map's scale reaches the ring, the ring is painted, the cache mark is written (another ring setting
+        // The map's scale reaches the ring, the ring is painted, the cache mark is written (another ring setting
         // rejects the cache), and the saved
         // map keeps its explored points when read back at another scale.
         [Fact]
@@ -115,7 +114,7 @@ namespace LorviRo.Tests
             m.m_pixelSize = escala;
         }
 
-        // W7: loot of a stackable item drops as one full stack.
+        // Loot of a stackable item drops as one full stack.
         [Fact]
         public void Saque_empilhavel_cai_numa_pilha()
         {

@@ -7,7 +7,7 @@ namespace LorviRo.Tests
 {
     public class PluginTests
     {
-        // S1: BepInEx starts the plug-in; every [HarmonyPatch] class of the mod applies.
+        // BepInEx starts the plug-in; every [HarmonyPatch] class of the mod applies.
         [Fact]
         public void Awake_aplica_todas_as_classes_de_patch_e_anuncia_a_versao()
         {

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's rendering and physics components (Material, Shader, Renderer, Light, Mesh, Texture,
-// Sprite, Gradient, ParticleSystem, Rigidbody, Collider): plain holders of their values, nothing is drawn or simulated.
+// Sprite, Gradient, Rigidbody, Collider): plain holders of their values, nothing is drawn or simulated.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -48,7 +48,7 @@ public class Game : MonoBehaviour
         m_requestRespawn = true;
     }
     private bool m_requestRespawn;
-    /// <summary>The game's spawn point: after a death the bed or the start temple; on the first spawn the temple.</summary>
+    /// <summary>The game's spawn point: the start temple (the stand-in has no beds).</summary>
     public bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt)
     {
         usedLogoutPoint = false;
@@ -122,7 +122,7 @@ public static class GameHost
         Root.AddComponent<ClutterSystem>();
         Root.AddComponent<Pathfinding>();
         Root.AddComponent<GameCamera>();
-        var console = Root.AddComponent<Console>();
+        Root.AddComponent<Console>();
 
         new ZDOMan(1000001L);
         new ZRoutedRpc(true);

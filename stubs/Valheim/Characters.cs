@@ -1,4 +1,4 @@
-// Stand-in for the game's characters and their parts (Character, Humanoid, Player, HitData, SEMan, StatusEffect, SE_Stats,
+// Stand-in for the game's characters and their parts (Character, Humanoid, HitData, SEMan, StatusEffect, SE_Stats,
 // Skills, BaseAI, MonsterAI, Tameable, CharacterDrop, Ragdoll...): plain; health, damage, status effects and death as the
 // game keeps them, no AI, animation or physics.
 using System;
@@ -612,7 +612,7 @@ public class Tameable : MonoBehaviour, Interactable
     private ZNetView _nview;
     private void Awake() { _nview = GetComponent<ZNetView>(); }
     public bool IsTamed() => _nview != null && _nview.GetZDO() != null && _nview.GetZDO().GetBool(ZDOVars.s_tamed, false);
-    public void Tame() { _nview?.GetZDO()?.Set(ZDOVars.s_tamed, true); var c = GetComponent<Character>(); }
+    public void Tame() { _nview?.GetZDO()?.Set(ZDOVars.s_tamed, true); }
     public bool HaveSaddle() => _nview != null && _nview.GetZDO() != null && _nview.GetZDO().GetBool(ZDOVars.s_haveSaddleHash, false);
     public bool Interact(Humanoid user, bool hold, bool alt) => false;
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;

@@ -205,7 +205,7 @@ public static class Content
         Item("PickaxeIron", "$item_pickaxe_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon);
         Child(Items.Last(), "attach");
         Model(Items.Last().transform.Find("attach").gameObject, "default", Color.gray);
-        var lantern = Gear("Lantern", ItemDrop.ItemData.ItemType.Torch, ItemDrop.ItemData.AnimationState.LeftTorch, 0f, Skills.SkillType.None);
+        Gear("Lantern", ItemDrop.ItemData.ItemType.Torch, ItemDrop.ItemData.AnimationState.LeftTorch, 0f, Skills.SkillType.None);
         var mead = Item("MeadFrostResist", "$item_mead_frostres", ItemDrop.ItemData.ItemType.Consumable, 10, 1f);
         mead.GetComponent<ItemDrop>().m_itemData.m_shared.m_consumeStatusEffect = Effect<SE_Stats>("Potion_frostresist", 600f);
         var hammer = Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool);
@@ -216,7 +216,7 @@ public static class Content
         poison.m_startEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Prefab("vfx_poison", false) } };
 
         // Creatures.
-        var claws = Gear("Draugr_claws", I, A, 60f);
+        Gear("Draugr_claws", I, A, 60f);
         PlayerPrefab = Prefab("Player", true, typeof(Rigidbody), typeof(CapsuleCollider), typeof(Skills), typeof(Player), typeof(VisEquipment));
         PlayerPrefab.GetComponent<Player>().m_health = 25f;
         var pvis = PlayerPrefab.GetComponent<VisEquipment>();
@@ -342,7 +342,7 @@ public static class Content
         return se;
     }
 
-    /// <summary>The game places the start temple once, with its eight stones around it.</summary>
+    /// <summary>The game places the start temple once, with seven boss stones around it and the start platform at its centre.</summary>
     public static void PlaceStartTemple(ZoneSystem zs)
     {
         var pos = TemplePosition;

@@ -1,4 +1,4 @@
-// Stand-in for the game itself (Game, GameCamera, Terminal, Console, MessageHud, Hud, EnemyHud, InventoryGui, Localization,
+// Stand-in for the game itself (GameCamera, Terminal, Console, MessageHud, Hud, EnemyHud, InventoryGui, Localization,
 // Utils): plain. Messages and console lines go to the log; there is no screen. Boot/Frame in Boot.cs start a local world.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
-// Stand-in for the game's items and the player (ItemDrop, ItemData, SharedData, Inventory, VisEquipment, Sadle, Player):
-// plain holders of the game's values; equip, inventory, teleport and death as the game does them, no animation or rendering.
+// Stand-in for the game's items (ItemDrop, ItemData, SharedData, Inventory, VisEquipment, Sadle): plain holders of the
+// game's values; equip and inventory as the game does them, no animation or rendering.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -179,8 +179,8 @@ public class ZoneSystem : MonoBehaviour
     public Action<string> m_onGlobalKeyChanged;
 
     private void Awake() { instance = this; }
-    public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
-    public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * 64f, 0f, id.y * 64f);
+    public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + m_zoneSize / 2f) / m_zoneSize), Mathf.FloorToInt((point.z + m_zoneSize / 2f) / m_zoneSize));
+    public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * m_zoneSize, 0f, id.y * m_zoneSize);
 
     private static string KeyName(string key, out string value)
     {
@@ -264,7 +264,7 @@ public class ZoneSystem : MonoBehaviour
             int count = (int)(veg.m_min + rng.NextDouble() * Math.Max(0f, veg.m_max - veg.m_min));
             for (int i = 0; i < count; i++)
             {
-                var p = zoneCenterPos + new Vector3((float)rng.NextDouble() * 64f - 32f, 0f, (float)rng.NextDouble() * 64f - 32f);
+                var p = zoneCenterPos + new Vector3((float)rng.NextDouble() * m_zoneSize - m_zoneSize / 2f, 0f, (float)rng.NextDouble() * m_zoneSize - m_zoneSize / 2f);
                 var biome = WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(p) : Heightmap.Biome.None;
                 if ((veg.m_biome & biome) == 0) continue;
                 if (InsideClearArea(clearAreas, p)) continue;
